@@ -1,0 +1,26 @@
+using Newtonsoft.Json.Linq;
+using mt5api;
+using MT4ServerAPI;
+using Nethereum.Signer;
+using Nethereum.Signer.EIP712;
+using Nethereum.Util;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Collections.Concurrent;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using WpfBrushes = System.Windows.Media.Brushes;
+using WpfColor = System.Windows.Media.Color;
+using WpfBrush = System.Windows.Media.Brush;
+using Binance.Net.Interfaces.Clients;
+
+namespace bianokxnew
+{
+    /// <summary>
+    /// Pairs a position that could not be cleared with the reason shown for it.
+    /// </summary>
+    internal sealed record AccountClearIssue(VenueContractPosition Position, string Reason);
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace bianokxnew
+{
+    public partial class App : Application
+    {
+    }
+}

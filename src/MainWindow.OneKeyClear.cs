@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace bianokxnew;
+
+public partial class MainWindow
+{
+    private sealed partial class anu
+    {
+        internal async Task<string> lmt(
+                        string exchange,
+                        Func<IPositionIdCloseVenue> readAccount,
+                        PerpetualOrderRecovery recovery)
+        {
+            aoe a = new(); a.lph = this;
+            a.exchange = exchange;
+            PositionCloseTarget[] positions;
+            try
+            {
+                using var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(clearToken);
+                timeout.CancelAfter(TimeSpan.FromSeconds(25));
+                a.account = readAccount();
+                // The 25-second limit covers only the position read; user cancellation through
+                // clearToken still propagates because the filter below skips it.
+                positions = await a.account.ReadCloseTargetsAsync(timeout.Token);
+            }
+            catch (Exception ex) when (!clearToken.IsCancellationRequested)
+            {
+                Logger.Log("【一键清仓】" + a.exchange + " 持仓读取未完成 · " + ex.Message);
+                return a.exchange + " · 未能确认当前持仓，本次未发单。";
+            }
+            // Earlier unconfirmed closes are re-checked against the freshly read positions before
+            // new close orders go out.
+            int confirmed = await PositionIdClose.VerifyMissingClosesAsync(
+                a.exchange, a.account, positions, recovery, clearToken);
+            a.issues = new();
+            foreach (var position in positions)
+            {
+                aog b = new(); b.lpo = a;
+                clearToken.ThrowIfCancellationRequested();
+                // The holding carries the exchange position id so a recorded issue can identify
+                // the exact position later.
+                b.holding = position.Holding with { ExchangePositionId = position.Id };
+                string result;
+                try
+                {
+                    using var timeout = System.Threading.CancellationTokenSource
+                        .CreateLinkedTokenSource(clearToken);
+                    // Each close gets its own 12-second budget, so one slow position cannot
+                    // consume the time of the rest.
+                    timeout.CancelAfter(TimeSpan.FromSeconds(12));
+                    result = await b.lpo.account.ClosePositionAsync(
+                        position, recovery, lmq.lmn.EnsureAuthorized,
+                        timeout.Token, b.lpp);
+                }
+                catch (Exception ex) when (!clearToken.IsCancellationRequested)
+                {
+                    // A timeout leaves the order state unknown, so the message asks the user to
+                    // check positions and orders instead of reporting failure.
+                    result = ex is OperationCanceledException
+                        ? "请求超时，请核对当前持仓与委托。"
+                        : ex.Message;
+                    b.lpo.issues.Add(new AccountClearIssue(
+                        b.holding, DescribeAccountClearError(ex)));
+                }
+                Logger.Log($"【一键清仓】{b.lpo.exchange} {position.Holding.Symbol} · {position.Holding.Position.Describe()} · {result}");
+            }
+            // The final message comes from re-reading positions, not from the per-order results
+            // logged above.
+            string message = await VerifyAccountClearAsync(a.exchange, a.lpi, clearToken, a.issues);
+            return confirmed > 0
+                ? message + $" 已复查 {confirmed} 笔按编号清仓的持仓。"
+                : message;
+        }
+
+        internal async Task<string> lmu(
+                        string exchange,
+                        string[] symbols,
+                        IReadOnlyList<AccountClearIssue> issues)
+        {
+            aoh b = new(); b.lpq = this;
+            b.exchange = exchange; b.symbols = symbols;
+            return await VerifyAccountClearAsync(
+                b.exchange, b.lpr, clearToken, issues);
+        }
+
+        /// <summary>
+        /// Returns the positions found and the number of reads that failed; a failed bulk read
+        /// counts as one.
+        /// </summary>
+        internal async Task<(VenueContractPosition[], int)> lmv(string exchange, string[] symbols)
+        {
+            clearToken.ThrowIfCancellationRequested();
+            using var timeout = System.Threading.CancellationTokenSource
+                .CreateLinkedTokenSource(clearToken);
+            timeout.CancelAfter(TimeSpan.FromSeconds(25));
+            var rows = new List<VenueContractPosition>();
+            int unreadable = 0;
+            // Bulk-capable exchanges are read in one call; otherwise each monitored symbol is read
+            // separately under the shared 25-second budget.
+            if (HasBulkPositions(exchange))
+            {
+                try
+                {
+                    return (await lmq.lmn.ReadAccountPositionsAsync(exchange, timeout.Token), 0);
+                }
+                catch (Exception ex) when (!clearToken.IsCancellationRequested)
+                {
+                    Logger.Log("【一键清仓】" + exchange + " 持仓读取未完成 · " + ex.Message);
+                    return (Array.Empty<VenueContractPosition>(), 1);
+                }
+            }
+            foreach (string symbol in symbols)
+            {
+                aoi c = new(); c.symbol = symbol;
+                try
+                {
+                    VenuePositionDisplay[] displays = await lmq.lmn.ReadInstrumentPositionsAsync(
+                        new PerpetualInstrument(exchange, c.symbol), timeout.Token);
+                    rows.AddRange(displays.Select(c.lps));
+                }
+                catch (Exception ex) when (!clearToken.IsCancellationRequested)
+                {
+                    // A failed symbol is counted and skipped so the other symbols can still be
+                    // read.
+                    unreadable++;
+                    Logger.Log($"【一键清仓】{exchange} {c.symbol} 持仓读取未完成 · {ex.Message}");
+                }
+            }
+            return (rows.ToArray(), unreadable);
+        }
+
+        internal async Task<string> ClearExchangePositionsAsync(
+                        string exchange,
+                        string[] symbols,
+                        PerpetualOrderRecovery recovery)
+        {
+            aoc a = new(); a.lpb = this;
+            a.exchange = exchange;
+            clearToken.ThrowIfCancellationRequested();
+            // These exchanges close by position id through lmt and never use the symbol list.
+            if (a.exchange == "CoinW")
+                return await lmt(a.exchange,
+                    lmq.lmn.ReadCoinwAccount,
+                    recovery);
+            if (a.exchange == "OrangeX")
+                return await lmt(a.exchange,
+                    lmq.lmn.ReadOrangexAccount,
+                    recovery);
+            if (a.exchange == "CoinUp.io")
+                return await lmt(a.exchange,
+                    lmq.lmn.ReadCoinupAccount,
+                    recovery);
+            if (a.exchange == "BingX")
+                return await lmt(a.exchange,
+                    lmq.lmn.ReadBingxTradingVenue,
+                    recovery);
+            if (a.exchange == "OKX")
+            {
+                // OKX closes through its native account path; issues are collected through the
+                // callback and passed to the final verification.
+                lmq.lmn.ReadOkxTradingVenue();
+                List<AccountClearIssue> nativeIssues = [];
+                var (nativeCount, _) = await iokxorder
+                    .ClearNativeAccountPositionsAsync(
+                        recovery,
+                        lmq.lmn.EnsureAuthorized, clearToken,
+                        null, nativeIssues.Add);
+                string message = await lmu(a.exchange, symbols, nativeIssues);
+                return nativeCount > 0
+                    ? message + $" 已核对 {nativeCount} 笔清仓委托。"
+                    : message;
+            }
+            // Without bulk reads the monitored symbols are the only source of positions, so an
+            // empty list means nothing can be checked.
+            if (!HasBulkPositions(a.exchange) && symbols.Length == 0)
+                return a.exchange + " · 行情监控中没有可核对的合约。";
+            var (rows, unreadable) = await lmv(a.exchange, symbols);
+
+            if (unreadable > 0)
+                Logger.Log($"【一键清仓】{a.exchange} 有 {unreadable} 项持仓暂未查到。");
+            clearToken.ThrowIfCancellationRequested();
+            a.clearVenue = null;
+            // The WEEX native path is used only when every read succeeded, since it decides
+            // targets from the full row set.
+            WeexTradingVenue? weex = a.exchange == "WEEX" && unreadable == 0
+                ? (WeexTradingVenue)a.lpc(null)
+                : null;
+            var targetedSymbols = new HashSet<string>(StringComparer.Ordinal);
+            if (weex is not null)
+            {
+                // Symbols with separated positions or with unconfirmed native closes are routed to
+                // the native close below.
+                targetedSymbols.UnionWith(rows.Where(row => row.IsSeparated).Select(row => row.Symbol));
+                targetedSymbols.UnionWith(recovery.ReadUnconfirmedCloses(a.exchange, true)
+                    .Select(record => record.Operation.First.Symbol));
+            }
+            string verifiedNativeMessage = "";
+            // Pending closes are verified only against a complete read; a partial read could make
+            // an open position look flat.
+            if (unreadable == 0)
+            {
+                int verifiedNative = (await VerifyFlatPendingClosesAsync(
+                    a.exchange, rows, a.lpc,
+                    recovery, clearToken,
+                    UsesPositionIdScope(a.exchange)
+                        ? new Func<long, IPositionScopedAccountCloseVenue>(a.lpd)
+                        : null)).Item1;
+                if (verifiedNative > 0)
+                    verifiedNativeMessage += $" 已核对 {verifiedNative} 笔原清仓委托。";
+            }
+            if (weex is not null)
+            {
+                int verifiedMissing = (await weex.VerifyMissingNativeClosesAsync(
+                    rows, recovery, clearToken)).Item1;
+                if (verifiedMissing > 0)
+                    verifiedNativeMessage += $" 已复查 {verifiedMissing} 笔按编号清仓的持仓。";
+            }
+            // Rows from a partial read are still closed; only a read that found nothing and had
+            // failures stops here.
+            if (rows.Length == 0 && unreadable > 0)
+                return a.exchange + " · 未能确认当前持仓，本次未发单。";
+            a.issues = new List<AccountClearIssue>();
+            foreach (var row in rows)
+            {
+                aod c = new(); c.lpe = a; c.row = row;
+                var instrument = new PerpetualInstrument(c.lpe.exchange, c.row.Symbol);
+                try
+                {
+                    clearToken.ThrowIfCancellationRequested();
+                    using var timeout = System.Threading.CancellationTokenSource
+                        .CreateLinkedTokenSource(clearToken);
+                    // The native WEEX close has a longer 18-second budget and skips the generic
+                    // close path.
+                    if (weex is not null && targetedSymbols.Contains(c.row.Symbol))
+                    {
+                        timeout.CancelAfter(TimeSpan.FromSeconds(18));
+                        string nativeResult = await weex.CloseNativePositionAsync(
+                            c.row, recovery, lmq.lmn.EnsureAuthorized,
+                            timeout.Token, c.lpf);
+                        Logger.Log($"【一键清仓】{instrument} · {c.row.Position.Describe()} · {nativeResult}");
+                        continue;
+                    }
+                    PerpetualTradeLeg leg;
+                    if (UsesPositionIdScope(c.lpe.exchange)
+                        && (c.lpe.exchange != "Crypto.com" || c.row.IsSeparated))
+                    {
+                        long? parsed = PositionIdClose.ParseId(c.row.ExchangePositionId);
+                        // Without a parseable id the close is refused rather than sent against an
+                        // unscoped venue.
+                        if (parsed is not { } positionId)
+                            throw new ClearOrderNotSubmittedException("缺少持仓编号，本笔未发单。");
+                        var positionVenue = (IPerpetualTradingVenue)c.lpe.lpd(positionId);
+                        leg = new PerpetualTradeLeg(positionVenue, c.row.Symbol);
+                    }
+                    else
+                    {
+                        var margin = HtxMargin(c.row.Position.Margin);
+                        var venue = (IPerpetualTradingVenue)c.lpe.lpc(margin);
+                        leg = new PerpetualTradeLeg(venue, c.row.Symbol);
+                    }
+                    if (c.lpe.exchange == "HTX")
+                        timeout.CancelAfter(TimeSpan.FromSeconds(30));
+                    string result = await CloseCurrentPositionAsync(
+                        leg, c.row.Position.IsLong,
+                        recovery, lmq.lmn.EnsureAuthorized, timeout.Token, c.lpg);
+                    Logger.Log($"【一键清仓】{instrument} · {c.row.Position.Describe()} · {result}");
+                }
+                catch (Exception ex) when (!clearToken.IsCancellationRequested)
+                {
+                    c.lpe.issues.Add(new AccountClearIssue(c.row, DescribeAccountClearError(ex)));
+                    Logger.Log($"【一键清仓】{instrument} · {c.row.Position.Describe()} · {ex.Message}");
+                }
+            }
+            // The native verification notes are appended after the final position check.
+            return await lmu(a.exchange, symbols, a.issues) + verifiedNativeMessage;
+        }
+    }
+}

@@ -1,0 +1,48 @@
+namespace bianokxnew;
+
+internal sealed record MarketScanQuote(
+    string Symbol,
+    decimal? Open,
+    decimal? High,
+    decimal? Low,
+    decimal Last,
+    decimal Turnover)
+{
+    internal string BaseAsset { get; init; } = "";
+    internal bool HasComparableTurnover { get; init; } = true;
+
+    /// <summary>
+    /// Valid needs a positive Open on top of valid prices, so quotes without Open fail here.
+    /// </summary>
+    internal bool IsValid => Open > 0m && HasValidPrices;
+
+    internal bool HasValidPrices => Low > 0m && High >= Low && Last > 0m && Turnover >= 0m;
+
+    /// <summary>
+    /// Range uses Open as the basis, falling back to Low when Open is null; e.g. High 110, Low 90,
+    /// Open 100 gives 20.
+    /// </summary>
+    public decimal? Range => (Open ?? Low) is decimal basis && basis > 0m
+        ? (High - Low) / basis * 100m
+        : null;
+
+    public decimal? Change => Open is > 0m ? (Last - Open.Value) / Open.Value * 100m : null;
+
+    /// <summary>
+    /// Turnover is hidden when it cannot be compared across exchanges.
+    /// </summary>
+    public decimal? DisplayTurnover => HasComparableTurnover ? Turnover : null;
+
+    public decimal? DisplayLast => Last > 0m ? Last : null;
+}
+
+internal sealed record MarketScanRow(
+    int Rank,
+    string Exchange,
+    MarketScanQuote Quote)
+{
+    internal MarketScanPair[] Pairs { get; init; } = [];
+    public bool CanAdd => Pairs.Length > 0;
+}
+
+internal sealed record MarketBookSnapshot(PositionBook Book, DateTimeOffset ObservedAt);
