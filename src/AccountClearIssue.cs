@@ -1,6 +1,4 @@
 using Newtonsoft.Json.Linq;
-using mt5api;
-using MT4ServerAPI;
 using Nethereum.Signer;
 using Nethereum.Signer.EIP712;
 using Nethereum.Util;

@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Binance.Net.Enums;
 using OKX.Net.Enums;
-using bianokxnew.Quote;
 
 namespace bianokxnew;
 
@@ -217,7 +216,7 @@ public partial class MainWindow : Window
             // reader. OKX needs the symbol converted to its instrument id first.
             case "币安" or "OKX":
                 List<DerivativesPosition>? openPositions = instrument.Exchange == "币安"
-                    ? await bianokxnew.ibinance.GetOpenPositionsAsync(symbol, token)
+                    ? await bianokxnenw.ibinance.GetOpenPositionsAsync(symbol, token)
                     : await iokxorder.GetOpenPositionsAsync(iokxorder.NormalizeInstId(symbol), token, false);
                 // A null list means the read failed rather than that no position is open, so it is
                 // raised as an error instead of being shown as an empty table.

@@ -360,7 +360,7 @@ public partial class MainWindow : Window
         try
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-            var binance = bianokxnew.ibinance.GetTakerFeeAsync(key.Binance, timeout.Token);
+            var binance = bianokxnenw.ibinance.GetTakerFeeAsync(key.Binance, timeout.Token);
             var okx = iokxorder.GetTakerFeeAsync(key.Okx, feeGroup, timeout.Token);
             await Task.WhenAll(binance, okx);
             feeA = binance.Result;

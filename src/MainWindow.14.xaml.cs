@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Controls;      // 解决TextBox和Button的歧义
 using System.Windows.Media;         // 解决Colors和Brushes的引用问题
 using System.Windows.Media.Animation;
-using BianOkx;
 
 
 namespace bianokxnew

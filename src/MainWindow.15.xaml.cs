@@ -26,14 +26,12 @@ using Binance.Net.Clients;
 using Binance.Net.Enums;
 using CryptoExchange.Net.Authentication;
 using CryptoExchange.Net.Objects.Sockets;
-using Mt5Access;
 using Nethereum.Signer;
 using Nethereum.Util;
 using OKX;
 using OKX.Net.Clients;
 using OKX.Net.Enums;
 using static System.Net.WebRequestMethods;
-using static Mt5Access.Interop;
 using File = System.IO.File;
 
 namespace bianokxnew

@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Binance.Net.Clients;
-using bianokxnew.PerformanceModule;
 using Binance.Net.Enums;
 using CryptoExchange.Net.Authentication;
 using bianokxnenw;

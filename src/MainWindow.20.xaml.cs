@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Collections.Concurrent;
-using bianokxnew.Okx;
 using System.Windows.Controls;
 using System.Windows;
 using System.Linq;

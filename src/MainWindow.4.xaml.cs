@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Metatrader5Connector;
 using IoFile = System.IO.File;
 using WpfApplication = System.Windows.Application;
 using WpfBrushes = System.Windows.Media.Brushes;
@@ -23,6 +22,7 @@ using WpfMessageBox = System.Windows.MessageBox;
 using WpfButtons = System.Windows.MessageBoxButton;
 using WpfImages = System.Windows.MessageBoxImage;
 using WpfResults = System.Windows.MessageBoxResult;
+using bianokxnenw;
 
 namespace bianokxnew
 {

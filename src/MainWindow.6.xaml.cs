@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using bianokxnenw;
-using static bianokxnew.Performanceinitialization;
 
 namespace bianokxnew
 {

@@ -1,4 +1,3 @@
-using HabCrossGap.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -30,12 +29,12 @@ public partial class MainWindow
   string Resolve(string asset) => GuessMarketContract(exchange, asset) is { Length: > 0 } contract ? contract : raw;
   // Input already recognised as a contract on the target exchange is returned unchanged, and empty
   // input stays empty.
-  if (raw.Length == 0 || HabCrossGap.Wpf.PublicFuturesMarkets.BaseAsset(new HabCrossGap.Wpf.PerpetualInstrument(exchange, raw)) is not null) return raw;
+  if (raw.Length == 0 || PublicFuturesMarkets.BaseAsset(new PerpetualInstrument(exchange, raw)) is not null) return raw;
   // Otherwise the input is tried as a contract written in another exchange's format and, if
   // recognised, mapped through its base asset to the target exchange.
   foreach (var source in new[] { "币安", "OKX", "HTX" })
   {
-   if (HabCrossGap.Wpf.PublicFuturesMarkets.BaseAsset(new HabCrossGap.Wpf.PerpetualInstrument(source, raw)) is { } converted) return Resolve(converted);
+   if (PublicFuturesMarkets.BaseAsset(new PerpetualInstrument(source, raw)) is { } converted) return Resolve(converted);
   }
   // A bare alphanumeric entry is treated as a base asset; anything else is returned as typed so
   // validation can reject it.

@@ -93,7 +93,7 @@ public partial class MainWindow
         // Binance client returns its own result; every other exchange name, unknown names
         // included, falls through to the OKX client, so a new exchange needs its own branch above.
         var positions = exchange == "币安"
-            ? await bianokxnew.ibinance.GetOpenPositionsAsync(null, token)
+            ? await bianokxnenw.ibinance.GetOpenPositionsAsync(null, token)
             : await iokxorder.GetOpenPositionsAsync(null, token, false);
         // Cancellation is checked again after the await so a late result is never turned into
         // rows.

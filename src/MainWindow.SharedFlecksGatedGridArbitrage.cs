@@ -386,7 +386,7 @@ namespace bianokxnew
             {
                 // The Binance read takes both start and now, while the OKX and Bitget reads take
                 // only start.
-                return bianokxnew.ibinance.ReadMarketDayAsync(symbol, start, now, token);
+                return bianokxnenw.ibinance.ReadMarketDayAsync(symbol, start, now, token);
             }
 
             internal System.Threading.Tasks.Task<MarketScanQuote> lve(string symbol, System.Threading.CancellationToken token)

@@ -3,7 +3,6 @@ using Binance.Net.Enums;
 using Binance.Net.Objects.Models.Futures;
 using CryptoExchange.Net.Objects;
 using bianokxnenw;
-using MT4ServerAPI;
 using OKX.Net.Clients;
 using OKX.Net.Enums;
 using OKX.Net.Objects.Trading;
