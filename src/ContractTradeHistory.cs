@@ -70,3 +70,9 @@ internal sealed record ContractTradeHistory(IReadOnlyList<TradeFill> Fills,
 
 internal sealed class HistoryContractUnavailableException(string message)
     : IOException(message);
+
+internal sealed class HistoryPaginationException(TradeFill[] partialFills)
+    : IOException("成交记录分页超出上限，结果不完整。")
+{
+    internal TradeFill[] PartialFills { get; } = partialFills;
+}

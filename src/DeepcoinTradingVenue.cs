@@ -34,11 +34,11 @@ internal sealed class DeepcoinTradingVenue : IPositionScopedAccountCloseVenue, I
                 PositionIdClose.SplitMode,
             Units,
             Created,
-            DisplayIndex: null,
+            null,
             Updated,
-            Direction: null,
-            AverageEntry: Entry,
-            EquityAllocation: null);
+            null,
+            Entry,
+            null);
     }
 
     /// <summary>

@@ -148,3 +148,10 @@ internal sealed class ClearOrderSizeRejectedException : InvalidOperationExceptio
 
 internal sealed class ClearOrderNotSubmittedException(string message, Exception innerException = null)
     : InvalidOperationException(message, innerException);
+
+internal sealed class ClearOrderOutcomeUnknownException(string message, Exception innerException)
+    : InvalidOperationException(message, innerException);
+
+internal sealed class ClearOrderTimestampException(string message) : InvalidOperationException(message);
+
+internal sealed class BinanceEquityException(string message) : InvalidOperationException(message);

@@ -54,13 +54,13 @@ internal sealed class PerpetualPairExecution
         bool useBothDirections = false, TimeSpan? bookMaximumAge = null)
     {
         if (string.Equals(first.Venue.Exchange, second.Venue.Exchange, StringComparison.OrdinalIgnoreCase))
-            return new(PairExecutionState.Skipped, "两腿必须选择不同交易所。", []);
+            return new(PairExecutionState.Skipped, "两腿必须选择不同交易所。", [], []);
         cancellationToken.ThrowIfCancellationRequested();
         bool secondOnly = first.Venue is PerpetualReferenceVenue;
         var lockInstrument = secondOnly ? second.Instrument : first.Instrument;
         var lease = recovery?.TryAcquirePair(lockInstrument, second.Instrument);
         if (recovery != null && lease == null)
-            return new(PairExecutionState.Skipped, "此组合的合约正在处理另一笔订单。", []);
+            return new(PairExecutionState.Skipped, "此组合的合约正在处理另一笔订单。", [], []);
         var receipts = new List<OrderReceipt>(2);
         var attempts = new List<PerpetualOrderAttempt>(2);
         var operationId = Guid.NewGuid();
@@ -308,7 +308,7 @@ internal sealed class PerpetualPairExecution
         catch (ClearOrderNotSubmittedException ex)
         {
             return attempts.Count == 0
-                ? new(PairExecutionState.Skipped, ex.Message, [])
+                ? new(PairExecutionState.Skipped, ex.Message, [], [])
                 : Review(ex.Message, secondSubmitted: false);
         }
         catch (Exception ex) when (attempts.Count > 0)
@@ -502,6 +502,6 @@ internal sealed class PerpetualPairExecution
 
     internal static PairExecutionResult Skip(
         string message, PerpetualWaitReason reason = PerpetualWaitReason.Other)
-        => new(PairExecutionState.Skipped, message, []) { WaitReason = reason };
-    internal static PairExecutionResult Conflict(string message) => new(PairExecutionState.PositionConflict, message, []);
+        => new(PairExecutionState.Skipped, message, [], []) { WaitReason = reason };
+    internal static PairExecutionResult Conflict(string message) => new(PairExecutionState.PositionConflict, message, [], []);
 }

@@ -45,7 +45,7 @@ internal readonly record struct PairedTradeBook(PositionBook Binance, PositionBo
 
     // Needs a non-negative threshold. When fees are given, a gap that
     // can't cover them never opens.
-    internal bool CanOpen(bool binanceLong, decimal threshold, decimal? feeA, decimal? feeB)
+    internal bool CanOpen(bool binanceLong, decimal threshold, decimal? feeA = null, decimal? feeB = null)
     {
         // Sign is flipped for a Binance long so that a cheaper Binance ask gives a positive gap.
         var directed = OpeningSpread(binanceLong) * (binanceLong ? -1 : 1);

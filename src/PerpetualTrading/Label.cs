@@ -4,12 +4,8 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Binance.Net.Clients;
-using Binance.Net.Enums;
-using CryptoExchange.Net.Authentication;
-using CryptoExchange.Net.Objects.Sockets;
 
-namespace PerpetualTrading {
+namespace bianokxnew {
     /// <summary>
     /// LastTrade is member 0, so an unset value of this enum reads as LastTrade.
     /// </summary>
@@ -31,7 +27,11 @@ namespace PerpetualTrading {
     internal interface IRecoverableAccountCloseVenue : IPerpetualTradingVenue {
         bool AccountClearOnly { get; }
         ClosePositionBefore DescribeClosePosition(string symbol, bool isLong);
-        Task<(string OrderId, decimal Quantity)?> RecoverClearAsync(
+        /// <summary>
+        /// Null when the original order cannot be settled yet; otherwise its id and the units that
+        /// stay open in this direction, so zero means the position is cleared.
+        /// </summary>
+        Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
             PerpetualOrderAttempt attempt, bool isLong, CancellationToken token);
     }
 
@@ -40,7 +40,7 @@ namespace PerpetualTrading {
     }
 
     internal enum OrderReceiptIdKind {
-        ExchangeOrder,
+        Exchange,
         ClientOrder,
         TransactionHash
     }
@@ -53,7 +53,11 @@ namespace PerpetualTrading {
         Completed,
         Skipped,
         NeedsReview,
-        PositionConflict
+        PositionConflict,
+        Opened,
+        OpenedPartially,
+        ClosedPartially,
+        Succeeded
     }
 
     /// <summary>
@@ -67,6 +71,7 @@ namespace PerpetualTrading {
         StaleBook,
         StaleConversion,
         Equity,
-        QueryFailure
+        QueryFailure,
+        None
     }
 }

@@ -1,0 +1,55 @@
+namespace bianokxnew;
+
+/// <summary>
+/// The venue's REST form of a contract, for venues whose requests name the contract otherwise
+/// than its symbol.
+/// </summary>
+internal sealed record PerpetualPairMapping(string Asset, string RestRequest);
+
+internal sealed record PerpetualListedSymbol(PerpetualInstrument Instrument, PerpetualPairMapping Mapping);
+
+internal sealed partial record PerpetualPairConfiguration
+{
+    /// <summary>
+    /// Each venue's USDT (or its own settlement) perpetual symbol: prefix, base asset, suffix.
+    /// </summary>
+    private static readonly Dictionary<string, (string Prefix, string Suffix)> NativeFormats = new()
+    {
+        ["币安"] = ("", "USDT"), ["OKX"] = ("", "-USDT-SWAP"), ["Bybit"] = ("", "USDT"), ["Zoomex"] = ("", "USDT"),
+        ["Gate"] = ("", "_USDT"), ["MEXC"] = ("", "_USDT"), ["BYDFi"] = ("", "-USDT"), ["BingX"] = ("", "-USDT"),
+        ["KuCoin"] = ("", "USDTM"), ["HTX"] = ("", "-USDT"), ["BitMart"] = ("", "USDT"), ["Phemex"] = ("", "USDT"),
+        ["WhiteBIT"] = ("", "_PERP"), ["Bitunix"] = ("", "USDT"), ["WEEX"] = ("", "USDT"),
+        ["Bitfinex"] = ("t", "F0:USTF0"), ["Deribit"] = ("", "_USDC-PERPETUAL"), ["Kraken"] = ("PF_", "USD"),
+        ["Crypto.com"] = ("", "USD-PERP"), ["Bitrue"] = ("E-", "-USDT"), ["Deepcoin"] = ("", "-USDT-SWAP"),
+        ["LBank"] = ("", "USDT"), ["XT"] = ("", "_USDT"), ["Toobit"] = ("", "-SWAP-USDT"), ["CoinW"] = ("", "USDT"),
+        ["OrangeX"] = ("", "-USDT-PERPETUAL"), ["CoinUp.io"] = ("E-", "-USDT"), ["Aster"] = ("", "USDT"),
+        ["Bitget"] = ("", "USDT"), ["CoinEx"] = ("", "USDT"), ["Hyperliquid"] = ("", ""),
+        ["Orderly"] = ("PERP_", "_USDC")
+    };
+
+    internal static bool Supports(PerpetualInstrument instrument) =>
+        Find(instrument.Exchange, instrument.Symbol) != null;
+
+    /// <summary>
+    /// Null for a venue whose symbols are not built from the asset and a fixed suffix.
+    /// </summary>
+    internal static string? NativeSuffix(string exchange) =>
+        NativeFormats.TryGetValue(exchange, out var format) && format.Prefix.Length == 0 ? format.Suffix : null;
+
+    /// <summary>
+    /// The symbol's base asset and REST form ("/" before the prefix and asset), or null when the
+    /// symbol is not a perpetual of that venue.
+    /// </summary>
+    internal static PerpetualListedSymbol? Find(string exchange, string symbol)
+    {
+        if (!NativeFormats.TryGetValue(exchange, out var format)
+            || symbol.Length <= format.Prefix.Length + format.Suffix.Length
+            || !symbol.StartsWith(format.Prefix, StringComparison.Ordinal)
+            || !symbol.EndsWith(format.Suffix, StringComparison.Ordinal))
+            return null;
+        var asset = symbol[format.Prefix.Length..^format.Suffix.Length];
+        return asset.All(char.IsAsciiLetterOrDigit)
+            ? new(new(exchange, symbol), new(asset, "/" + format.Prefix + asset))
+            : null;
+    }
+}
