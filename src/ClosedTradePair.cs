@@ -162,6 +162,33 @@ internal static partial class TradePairHistory
         internal bool IsComplete => IsFlat && _overlapped && !_missingOpeningQuantity;
     }
 
+    private sealed partial class Cycle
+    {
+        /// <summary>
+        /// Adds the fill to its leg's open quantity when it opens and takes it off when it reduces;
+        /// a reduction larger than what is open means the opening lies outside the history.
+        /// </summary>
+        internal void Apply(TradeFill fill, bool firstLeg, bool opening)
+        {
+            Fills.Add(fill);
+            ref var open = ref firstLeg ? ref _firstOpen : ref _secondOpen;
+            if (opening)
+            {
+                open += fill.Quantity;
+            }
+            else if (fill.Quantity > open)
+            {
+                _missingOpeningQuantity = true;
+                open = 0;
+            }
+            else
+            {
+                open -= fill.Quantity;
+            }
+            _overlapped |= _firstOpen > 0 && _secondOpen > 0;
+        }
+    }
+
     private static ILookup<string, PerpetualInstrument> MarketSymbols(ILookup<PerpetualInstrument, TradeFill> lookup, string exchange, HashSet<PerpetualInstrument> known) =>
         lookup.Select(group => group.Key).Where(instrument => instrument.Exchange == exchange && !known.Contains(instrument))
             .Select(instrument => (instrument, Base: PublicFuturesMarkets.BaseAsset(instrument)))

@@ -76,3 +76,9 @@ internal sealed class HistoryPaginationException(TradeFill[] partialFills)
 {
     internal TradeFill[] PartialFills { get; } = partialFills;
 }
+
+/// <summary>
+/// The history tab's query: the two legs, whether every contract of the two venues is read, and
+/// how many days back.
+/// </summary>
+internal sealed record HistoryRequest(PerpetualInstrument First, PerpetualInstrument Second, bool All, int Days);

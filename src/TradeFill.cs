@@ -113,3 +113,19 @@ internal sealed record TradeHistoryPnl(decimal? Gross, string FeeText, decimal? 
 
     internal static string Usdt(decimal? amount) => amount is null ? "—" : $"{PositionPnl.Format(amount)} USDT";
 }
+
+internal static class TradeHistory
+{
+    /// <summary>
+    /// Fills of several reads of one venue, each trade once, in time order.
+    /// </summary>
+    internal static IReadOnlyList<TradeFill> Merge(IEnumerable<TradeFill> fills)
+    {
+        var unique = new Dictionary<string, TradeFill>();
+        foreach (var fill in fills)
+        {
+            TradeFill.AddUnique(unique, fill);
+        }
+        return unique.Values.OrderBy(fill => fill.Time).ToArray();
+    }
+}
