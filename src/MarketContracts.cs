@@ -46,3 +46,29 @@ internal sealed record MarketScanRow(
 }
 
 internal sealed record MarketBookSnapshot(PositionBook Book, DateTimeOffset ObservedAt);
+
+/// <summary>
+/// One venue's book stream on the market tab: its reader, the symbols it streams, their latest
+/// books, and the token that stops it; Stop is null while the stream is idle.
+/// </summary>
+internal sealed class MarketBookSubscription(
+    Func<string[], Action<string, MarketBookSnapshot>, CancellationToken, Task> read)
+{
+    internal Func<string[], Action<string, MarketBookSnapshot>, CancellationToken, Task> Read { get; } = read;
+    internal string[] Symbols { get; set; } = [];
+    internal System.Collections.Concurrent.ConcurrentDictionary<string, MarketStreamQuote> Books { get; set; } = new();
+    internal CancellationTokenSource? Stop { get; set; }
+}
+
+/// <summary>
+/// A streamed book with the number of the connection that delivered it.
+/// </summary>
+internal sealed record MarketStreamQuote(MarketBookSnapshot Snapshot, long Connection);
+
+internal static class MarketHealth
+{
+    /// <summary>
+    /// Books older than this are neither traded on nor shown as current.
+    /// </summary>
+    internal static readonly TimeSpan MaxTradeBookAge = TimeSpan.FromSeconds(3);
+}
