@@ -1,6 +1,6 @@
 namespace bianokxnew;
 
-internal readonly record struct DisplayedMarketPrice(
+internal record struct DisplayedMarketPrice(
     decimal Value,
     DisplayedPriceSource Source = DisplayedPriceSource.LastTrade,
     long Connection = 0,

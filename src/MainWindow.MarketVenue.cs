@@ -225,7 +225,7 @@ namespace bianokxnew
 
                 // A missing exchange or symbol gives a default price rather than throwing.
                 DisplayedMarketPrice quoted = markets.GetValueOrDefault(leg.Exchange)?.GetValueOrDefault(leg.Symbol) ?? default;
-                DisplayedMarketPrice price = quoted.At(now);
+                DisplayedMarketPrice price = quoted.ActiveAt(now);
                 PerpetualQuoteConversion rate = window.ReadMarketQuoteRate(leg, now);
                 // Without a conversion rate the price becomes 0 instead of staying in its native
                 // quote, so unconverted values are never mixed with converted ones. Example: 2.5
