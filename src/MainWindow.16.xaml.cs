@@ -15,7 +15,6 @@ namespace bianokxnew
     {
     public partial class MainWindow : Window
     {
-        private bool _multiPairWorking { get; }
         private async Task 开仓(PriceRowData row, OrderSide binanceSide, decimal quantity, bool automated = false)
         {
             if (_accountLossTripped || _multiPairWorking || !row.允许交易 || !EnsureAuthorized() || _closingAll || _settingMaxLeverage)

@@ -144,6 +144,7 @@ public partial class MainWindow
         _perpetualExecution = new(PerpetualOrderRecovery.ForCurrentUser, null, ReadSingleLegCachedBook);
         MetaTraderAccounts.Load();
         InitializeComponent();
+        ConnectNamedElements();
         // Lighter choices are enabled only when LighterOrderSigner reports a packaged build.
         pairLighterChoiceA.IsEnabled = pairLighterChoiceB.IsEnabled = LighterOrderSigner.IsPackaged;
         DataContext = this;
