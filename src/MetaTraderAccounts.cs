@@ -10,6 +10,8 @@ namespace bianokxnew;
 internal sealed record MetaTraderProfile(ulong Login, string Password, string Host, int Port,
     decimal FeeRate, IReadOnlyDictionary<string, string> Contracts)
 {
+    internal const string MetaTrader5 = "MT5";
+
     internal static MetaTraderProfile Parse(string venue, string[] values)
     {
         // MT4 logins must also fit in an int, so 3000000000 is rejected for MT4 but accepted for
@@ -62,6 +64,15 @@ internal static class MetaTraderAccounts
 
     internal static bool IsMetaTrader(string exchange) => exchange is "MT4" or "MT5";
     internal static bool IsPackaged => true;
+
+    /// <summary>
+    /// Reads the saved profiles once at start; no file means none saved.
+    /// </summary>
+    internal static void Load()
+    {
+        var profiles = UserProtectedJson.Load<Dictionary<string, string[]>>(PathName);
+        lock (Sync) _profiles = new(profiles ?? [], StringComparer.Ordinal);
+    }
 
     internal static string[] ReadFields(string venue)
     {
@@ -132,5 +143,22 @@ internal static class MetaTraderAccounts
             foreach (var venue in Venues.Values) venue.Stop();
             Venues.Clear();
         }
+    }
+}
+
+/// <summary>
+/// The latency probe of a MetaTrader venue: a connect to the saved broker server, named after the
+/// symbol the asset maps to.
+/// </summary>
+internal static class MetaTraderConnector
+{
+    internal static bool SupportsStandardSymbolProbe(string exchange) =>
+        MetaTraderAccounts.IsMetaTrader(exchange) && MetaTraderAccounts.ReadFields(exchange) is not null;
+
+    internal static Uri StandardSymbolProbeUri(string exchange, string asset)
+    {
+        var fields = MetaTraderAccounts.ReadFields(exchange);
+        var host = fields[2].Contains(':') ? $"[{fields[2]}]" : fields[2];
+        return new Uri($"tcp://{host}:{fields[3]}/{Uri.EscapeDataString(MetaTraderAccounts.Contract(exchange, asset) ?? asset)}");
     }
 }
