@@ -88,7 +88,9 @@ internal static class MetaTraderBrokerDirectory
             using var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
             var watch = System.Diagnostics.Stopwatch.StartNew();
             await socket.ConnectAsync(addresses, server.Port, timeout.Token);
-            var result = (((System.Net.IPEndPoint)socket.RemoteEndPoint!).Address.ToString(), (int?)Math.Max(1, (int)watch.ElapsedMilliseconds));
+            var remote = ((System.Net.IPEndPoint)socket.RemoteEndPoint!).Address;
+            // The dual-mode socket reports an IPv4 server as a mapped IPv6 address.
+            var result = ((remote.IsIPv4MappedToIPv6 ? remote.MapToIPv4() : remote).ToString(), (int?)Math.Max(1, (int)watch.ElapsedMilliseconds));
             return Measured[(server.Host, server.Port)] = result;
         }
         catch (Exception ex) when (ex is SocketException or OperationCanceledException && !token.IsCancellationRequested)
