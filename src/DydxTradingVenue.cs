@@ -88,7 +88,7 @@ internal sealed partial class DydxTradingVenue : IRecoverableAccountCloseVenue, 
         return checked((uint)expiry);
     }
 
-    public async Task<(string OrderId, decimal FilledUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         if (!AccountClearOnly || attempt.Exchange != Name || !IsSymbol(attempt.Symbol)) return null;
         var market = await ReadMarketAsync(attempt.Symbol, token);
@@ -334,6 +334,56 @@ internal sealed partial class DydxTradingVenue : IRecoverableAccountCloseVenue, 
             AllowsCloseInBatches = AccountClearOnly
         };
     }
+    public async Task<OrderReceipt> SubmitMarketAsync(string symbol, string clientOrderId, bool isBuy, bool reduceOnly,
+        decimal orderUnits, decimal referencePrice, CancellationToken token)
+    {
+        RequireSymbol(symbol);
+        if (_wallet == null || !uint.TryParse(clientOrderId, NumberStyles.None, CultureInfo.InvariantCulture, out var client) || client == 0 ||
+            referencePrice <= 0 || !_markets.TryGetValue(symbol, out var market) || orderUnits <= 0 || orderUnits % market.StepSize != 0)
+            throw new ArgumentException("dYdX 市价委托参数无效、缺少私钥或尚未核对规则。");
+        var accountTask = QueryAsync("/cosmos.auth.v1beta1.Query/Account", token);
+        var statusTask = ReadAsync(ValidatorBase + "/status", null, token);
+        await Task.WhenAll(accountTask, statusTask);
+        var height = ReadNodeHeight(statusTask.Result);
+        // A clear order expires with its snapshot; any other order ClearBlockWindow blocks after
+        // the node's height.
+        var goodTil = AccountClearOnly
+            ? await CheckClearTargetAsync(symbol, market, height, isBuy, reduceOnly, orderUnits, token)
+            : checked((uint)(height + ClearBlockWindow));
+        var (accountNumber, sequence) = DydxOrderWire.ReadAccount(accountTask.Result.Value, _owner);
+        // The IOC limit lies Slippage through the reference, rounded onto the tick toward it: a
+        // buy at 100 with tick 0.1 gives 100.5.
+        decimal limit = isBuy
+            ? QuantityRule.RoundDown(referencePrice * (1 + Slippage), market.TickSize)
+            : QuantityRule.RoundUp(referencePrice * (1 - Slippage), market.TickSize);
+        var tx = _wallet.SignOrder(Chain, _subaccount, market.ClobPairId, client, goodTil, isBuy, reduceOnly,
+            ExactUnits(orderUnits * market.QuantumsPerCoin), ExactUnits(limit * market.SubticksPerDollar), accountNumber, sequence);
+        var sent = DateTimeOffset.UtcNow;
+        var timer = System.Diagnostics.Stopwatch.StartNew();
+        var reply = await ReadAsync(ValidatorBase, JsonSerializer.Serialize(new
+        {
+            jsonrpc = "2.0", id = 1, method = "broadcast_tx_sync", @params = new { tx = Convert.ToBase64String(tx) }
+        }), token);
+        // A node that refuses the transaction in CheckTx never places the order.
+        var result = Field(reply.Data, "result");
+        if (Text(result, "code") != "0")
+            throw AccountClearOnly
+                ? new ClearOrderNotSubmittedException("dYdX 节点拒绝本笔清仓委托。" + Text(result, "log"))
+                : new InvalidDataException("dYdX 节点拒绝委托。" + Text(result, "log"));
+        var id = DydxOrderWire.OrderId(_owner, _subaccount, market.ClobPairId, client);
+        var attempt = new PerpetualOrderAttempt(Name, symbol, clientOrderId, orderUnits)
+        {
+            ExchangeOrderId = id,
+            PositionBeforeClose = AccountClearOnly ? market.Holding.Describe(ClearScope(market), market.IndexedHeight) : null,
+            SubmittedAtMilliseconds = sent.ToUnixTimeMilliseconds()
+        };
+        return new(Exchange, symbol, isBuy, reduceOnly, orderUnits, "币", SettlementAsset, id, referencePrice, sent, timer.Elapsed,
+            token => ReadFillsAsync(symbol, id, isBuy, reduceOnly, token))
+        {
+            RequiresFinalCloseProof = AccountClearOnly,
+            ReadFinalCloseOrder = AccountClearOnly ? token => WaitForFinalClearAsync(attempt, market, !isBuy, token) : null
+        };
+    }
     async Task<IReadOnlyList<TradeFill>> ReadFillsAsync(string symbol, string id, bool isBuy, bool closing, CancellationToken token)
     {
         var response = await ReadAsync(IndexerBase + "/v4/fills?" + AccountQuery + "&market=" + symbol + "&marketType=PERPETUAL&limit=100", null, token);
@@ -351,7 +401,7 @@ internal sealed partial class DydxTradingVenue : IRecoverableAccountCloseVenue, 
                 throw new InvalidDataException("dYdX 分笔成交与对应委托不符。");
             var fill = new TradeFill(DateTimeOffset.Parse(Text(row, "createdAt"), CultureInfo.InvariantCulture), Name, symbol, isBuy ? "买" : "卖",
                 closingSide == "LONG" ? "多仓" : "空仓", price, quantity, symbol[..^Suffix.Length], Number(row, "fee") is { } fee ? -fee : null,
-                SettlementAsset, closing && Text(row, "positionSideBefore") == closingSide && Number(row, "entryPriceBefore") is { Value: > 0 } entry && Number(row, "positionSizeBefore") is { } before && Math.Abs(before) >= quantity
+                SettlementAsset, closing && Text(row, "positionSideBefore") == closingSide && Number(row, "entryPriceBefore") is > 0m and var entry && Number(row, "positionSizeBefore") is { } before && Math.Abs(before) >= quantity
                     ? (isBuy ? entry - price : price - entry) * quantity : closing ? null : 0m, id, eventId) { RealizedPnlAsset = SettlementAsset };
             // The same fill may appear twice only if both copies are equal.
             if (result.TryGetValue(eventId, out var prior) && prior != fill) throw new InvalidDataException("dYdX 返回了冲突的分笔成交。");
@@ -459,7 +509,7 @@ internal sealed partial class DydxTradingVenue : IRecoverableAccountCloseVenue, 
         // A fill on the same side as the position adds to it, so no PnL is realized.
         if (wasLong == buy) return (buy ? "多仓" : "空仓", 0m);
         decimal before = Math.Abs(signed);
-        decimal? pnl = Number(row, "entryPriceBefore") is { Value: > 0 } entry
+        decimal? pnl = Number(row, "entryPriceBefore") is > 0m and var entry
             ? (buy ? entry - price : price - entry) * Math.Min(before, quantity) : null;
         return (quantity > before ? "反手" : wasLong ? "多仓" : "空仓", pnl);
     }

@@ -161,7 +161,7 @@ internal sealed partial class EdgeXTradingVenue :
         return target;
     }
 
-    public async Task<(string, decimal)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         if (!AccountClearOnly || !IsSymbol(attempt.Symbol)) return null;
@@ -985,6 +985,24 @@ internal sealed partial class EdgeXTradingVenue :
               Math.Abs(after.OpenValue / after.Net) != before.EntryPrice;
         if (stale) return null;
         return (orderId, rawFilled, remaining);
+    }
+
+    // 先按委托编号（无编号时按客户端编号）查询；查不到时在发单前一分钟起的历史委托中查找。
+    private async Task<JsonElement> ReadClearOrderAsync(PerpetualOrderAttempt attempt,
+        Market market, long sent, CancellationToken token)
+    {
+        JsonElement found = (attempt.ExchangeOrderId is { } orderId
+            ? await SendAsync(OrderPath, "accountId=" + _account + "&orderIdList=" + orderId, token)
+            : await SendAsync(ClientOrderPath, "accountId=" + _account +
+                "&clientOrderIdList=" + attempt.ClientOrderId, token)).Data;
+        if (found.GetArrayLength() == 1) return found[0];
+        List<JsonElement> rows = [];
+        await foreach (JsonElement row in ReadHistoryRowsAsync(OrderHistoryPath,
+                           ClearFilters(market, sent - 60000), token))
+            if (EdgeXMarketData.Text(row, "clientOrderId") == attempt.ClientOrderId)
+                rows.Add(row);
+        // No row, or several rows with the same client id, leave the close unproven.
+        return rows.Count == 1 ? rows[0] : default;
     }
 
     private SortedDictionary<string, string> ClearFilters(Market market,

@@ -141,7 +141,7 @@ internal sealed partial class LighterTradingVenue : IRecoverableAccountCloseVenu
         return target;
     }
 
-    public async Task<(string, decimal)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         if (!AccountClearOnly || attempt.Exchange != Name || !IsSymbol(attempt.Symbol))
         {
@@ -249,6 +249,18 @@ internal sealed partial class LighterTradingVenue : IRecoverableAccountCloseVenu
             return null;
         }
         return (id, filled, remaining);
+    }
+
+    private async Task<JsonElement> ReadClearOrderAsync(Market market, long client, long sent, CancellationToken token)
+    {
+        // An IOC order is listed among the inactive orders once it ends. The row must carry the
+        // client id and lie within a minute of the submit time; no single such row leaves the
+        // attempt unconfirmed.
+        JsonElement[] rows = (await ReadAsync(FormattableString.Invariant($"accountInactiveOrders?account_index={_account}&market_id={market.Id}&limit=100"), Authorization(), token)).Data
+            .GetProperty("orders").EnumerateArray()
+            .Where(row => Number(row, "client_order_index") == client && Math.Abs(ClearOrderTime(row, "created_at") - sent) <= 60000)
+            .ToArray();
+        return rows.Length == 1 ? rows[0] : default;
     }
 
     private static long ClearOrderTime(JsonElement order, string field)
@@ -467,6 +479,52 @@ internal sealed partial class LighterTradingVenue : IRecoverableAccountCloseVenu
         // Validation throws on any rule violation; the computed amounts are discarded.
         ReadOrderAmounts(market, isBuy, reduceOnly, orderUnits, isBuy ? market.Ask : market.Bid);
         return Task.CompletedTask;
+    }
+
+    public async Task<OrderReceipt> SubmitMarketAsync(string symbol, string clientOrderId, bool isBuy, bool reduceOnly, decimal orderUnits, decimal referencePrice, CancellationToken token)
+    {
+        Market market = RequireFreshMarket(symbol);
+        if (!long.TryParse(clientOrderId, NumberStyles.None, CultureInfo.InvariantCulture, out long client) || client <= 0 || client > MaximumClientId)
+        {
+            throw new ArgumentException("Lighter 客户端委托编号无效。");
+        }
+        (long baseAmount, uint price) = ReadOrderAmounts(market, isBuy, reduceOnly, orderUnits, referencePrice);
+        ClearHolding target = AccountClearOnly ? await CheckClearHoldingAsync(market, isBuy, reduceOnly, orderUnits, token) : null;
+        LighterOrderSigner signer = _signer ?? throw new InvalidOperationException("Lighter 交易需要配置 API 私钥。");
+        // One order at a time per API key, so every nonce read is signed and sent exactly once.
+        SemaphoreSlim gate = SubmitGates.GetOrAdd((_host, _account, _key), _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync(token);
+        try
+        {
+            long nonce = Integer((await ReadAsync(FormattableString.Invariant($"nextNonce?account_index={_account}&api_key_index={_key}"), null, token)).Data, "nonce");
+            LighterOrderSigner.SignedOrder order = signer.SignMarketOrder(market.Id, client, baseAmount, price, !isBuy, reduceOnly, nonce);
+            DateTimeOffset sent = DateTimeOffset.UtcNow;
+            System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
+            using MultipartFormDataContent form = new()
+            {
+                { new StringContent(order.Type.ToString(CultureInfo.InvariantCulture)), "tx_type" },
+                { new StringContent(order.Json), "tx_info" },
+            };
+            await ReadAsync("sendTx", null, token, form);
+            // The signed transaction hash identifies the order until its fills name it.
+            PerpetualOrderAttempt attempt = new(Name, symbol, clientOrderId, orderUnits)
+            {
+                TransactionHash = order.Hash,
+                PositionBeforeClose = target?.Describe(),
+                SubmittedAtMilliseconds = sent.ToUnixTimeMilliseconds(),
+            };
+            return new OrderReceipt(Exchange, symbol, isBuy, reduceOnly, orderUnits, "币", QuoteAsset, order.Hash, referencePrice, sent, timer.Elapsed,
+                ct => ReadFillsAsync(market, client, order.Hash, isBuy, reduceOnly, orderUnits, sent, ct))
+            {
+                IdentifierKind = OrderReceiptIdKind.TransactionHash,
+                RequiresFinalCloseProof = target != null,
+                ReadFinalCloseOrder = target == null ? null : ct => ReadFinalClearAsync(market, attempt, !isBuy, ct),
+            };
+        }
+        finally
+        {
+            gate.Release();
+        }
     }
 
     private async Task<IReadOnlyList<TradeFill>> ReadFillsAsync(Market market, long clientId, string hash, bool isBuy, bool closing, decimal quantity, DateTimeOffset sent, CancellationToken token)
