@@ -72,3 +72,34 @@ internal static class MarketHealth
     /// </summary>
     internal static readonly TimeSpan MaxTradeBookAge = TimeSpan.FromSeconds(3);
 }
+
+/// <summary>单个交易所上市的合约，记录基础币种与交易代码。</summary>
+internal sealed record ListedContract(string BaseAsset, string Symbol);
+
+/// <summary>
+/// A pair exists only for a base asset listed on both exchanges; an asset with two symbols on one
+/// side yields one pair per combination.
+/// </summary>
+internal sealed record ContractPair(string BaseAsset, string Binance, string Okx)
+{
+    /// <summary>
+    /// Join is case-insensitive on base asset; the result is sorted so the list order is stable
+    /// across loads.
+    /// </summary>
+    internal static IReadOnlyList<ContractPair> Match(
+        IEnumerable<ListedContract> binance, IEnumerable<ListedContract> okx) =>
+        binance.Join(okx, item => item.BaseAsset, item => item.BaseAsset,
+                (a, b) => new ContractPair(a.BaseAsset, a.Symbol, b.Symbol),
+                StringComparer.OrdinalIgnoreCase)
+            .Distinct()
+            .OrderBy(pair => pair.BaseAsset, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(pair => pair.Binance, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(pair => pair.Okx, StringComparer.OrdinalIgnoreCase)
+            .ToArray();
+
+    internal bool MatchesSearch(string search) =>
+        BaseAsset.Contains(search, StringComparison.OrdinalIgnoreCase)
+        || Binance.Contains(search, StringComparison.OrdinalIgnoreCase)
+        || Okx.Contains(search, StringComparison.OrdinalIgnoreCase);
+}
+

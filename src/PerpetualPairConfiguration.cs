@@ -24,11 +24,16 @@ internal sealed partial record PerpetualPairConfiguration
         ["LBank"] = ("", "USDT"), ["XT"] = ("", "_USDT"), ["Toobit"] = ("", "-SWAP-USDT"), ["CoinW"] = ("", "USDT"),
         ["OrangeX"] = ("", "-USDT-PERPETUAL"), ["CoinUp.io"] = ("E-", "-USDT"), ["Aster"] = ("", "USDT"),
         ["Bitget"] = ("", "USDT"), ["CoinEx"] = ("", "USDT"), ["Hyperliquid"] = ("", ""),
-        ["Orderly"] = ("PERP_", "_USDC")
+        ["Orderly"] = ("PERP_", "_USDC"), ["dYdX"] = ("", "-USD"), ["edgeX"] = ("", "USDC"), ["Lighter"] = ("", "")
     };
 
-    internal static bool Supports(PerpetualInstrument instrument) =>
-        Find(instrument.Exchange, instrument.Symbol) != null;
+    internal static bool Supports(PerpetualInstrument instrument) => instrument.Exchange switch
+    {
+        DydxTradingVenue.Name => DydxTradingVenue.IsSymbol(instrument.Symbol),
+        LighterTradingVenue.Name => LighterTradingVenue.IsSymbol(instrument.Symbol),
+        EdgeXMarketData.Name => EdgeXTradingVenue.IsSymbol(instrument.Symbol),
+        _ => Find(instrument.Exchange, instrument.Symbol) != null
+    };
 
     /// <summary>
     /// Null for a venue whose symbols are not built from the asset and a fixed suffix.
