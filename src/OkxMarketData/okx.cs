@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using CryptoExchange.Net.Authentication;
 using bianokxnew;
 
-namespace OkxMarketData
+namespace bianokxnenw
 {
     /// <summary>
     /// A snapshot of one push; the shown code replaces it whole on each update rather than changing
@@ -28,7 +28,7 @@ namespace OkxMarketData
         /// <summary>本地收到数据的时间</summary>
         public DateTimeOffset ReceivedAt { get; init; } = DateTimeOffset.UtcNow;
     }
-    internal class OkxExchangeService
+    internal class iokx
     {
         private static OKXSocketClient socketClient = new OKXSocketClient();
         public static ConcurrentDictionary<string, TickerDataokx> PriceMap = new();

@@ -19,9 +19,9 @@ namespace bianokxnenw
     {
         private static Binance.Net.Clients.BinanceSocketClient socketClient = new Binance.Net.Clients.BinanceSocketClient();
         public static event Action<string>? PricePushed;
-        public static System.Collections.Concurrent.ConcurrentDictionary<string, TickerDatabinance> PriceMap = new();
+        public static System.Collections.Concurrent.ConcurrentDictionary<string, TickerDataokx> PriceMap = new();
 
-        public static TickerDatabinance? GetPrice(string symbol)
+        public static TickerDataokx? GetPrice(string symbol)
         {
             return PriceMap.TryGetValue(symbol, out var ticker) ? ticker : null;
         }
@@ -40,7 +40,7 @@ namespace bianokxnenw
                         {
                             decimal bid = update.Data.BestBidPrice;
                             decimal ask = update.Data.BestAskPrice;
-                            PriceMap[symbol] = new TickerDatabinance
+                            PriceMap[symbol] = new TickerDataokx
                             {
                                 Last = bid > 0 && ask >= bid ? (ask + bid) / 2 : 0,
                                 Bid = bid,
