@@ -573,7 +573,7 @@ internal sealed class BitmartTradingVenue : IRecoverableAccountCloseVenue, IPerp
         }
         return current.Describe(state.Positions.Hedge);
     }
-    public async Task<(string OrderId, decimal Quantity)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt,
         bool isLong,
         CancellationToken token)

@@ -127,7 +127,8 @@ internal sealed class BitunixTradingVenue(HttpClient client, string key, string 
         var rule = new PerpetualQuantityRule(
             Text(pair, "base"),
             1,
-            new QuantityRule(step, Amount(pair, "minTradeVolume"), Amount(pair, "maxMarketOrderVolume")));
+            new QuantityRule(step, Amount(pair, "minTradeVolume"), Amount(pair, "maxMarketOrderVolume")),
+            0m);
         var positions = ReadPositions(
             await pendingTask,
             symbol,
@@ -148,9 +149,8 @@ internal sealed class BitunixTradingVenue(HttpClient client, string key, string 
             StandardTakerFee,
             positions.Long?.Units ?? 0,
             positions.Short?.Units ?? 0,
-            AvailableMargin: null,
-            OpenOrderAllowed: tradable && !AccountClearOnly,
-            AccountClearAllowed: tradable) { TakerFeeEstimated = true, AllowsCloseInBatches = AccountClearOnly };
+            OpeningAllowed: tradable && !AccountClearOnly,
+            ClosingAllowed: tradable) { TakerFeeEstimated = true, AllowsCloseInBatches = AccountClearOnly };
         // The state is stored only after all checks pass. Preflight and submit rely on this last
         // successful snapshot.
         _states[symbol] = new TradingState(positions, rule, tradable);

@@ -524,7 +524,7 @@ internal sealed class BybitTradingVenue : IRecoverableAccountCloseVenue,
             target.Sequence,
             _zoomex ? PositiveMilliseconds(target.UpdatedAt) : null);
     }
-    public async Task<(string ExchangeOrderId, decimal RemainingUnits)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         // An attempt is recovered only with a valid client id, a recorded position with mode 0 or

@@ -457,7 +457,7 @@ internal sealed class GateTradingVenue(
         return target.Describe(state.Hedge);
     }
 
-    public async Task<(string OrderId, decimal Quantity)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt,
         bool isLong,
         CancellationToken token
@@ -860,7 +860,7 @@ internal sealed class GateTradingVenue(
             );
         }
         // A positive Age header means the order book came from a cache, so its prices are refused.
-        if (orderBook && response.Headers.Age is > TimeSpan.Zero)
+        if (orderBook && response.Headers.Age is { } age && age > TimeSpan.Zero)
             throw new InvalidDataException("Gate 接口返回了缓存盘口。");
         // The element is cloned because the document is disposed on return.
         return (

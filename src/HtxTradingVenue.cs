@@ -184,12 +184,12 @@ internal sealed class HtxTradingVenue : IRecoverableAccountCloseVenue, IPerpetua
         if (AccountClearOnly) uiMaximum = Math.Max(1, uiMaximum);
         if (uiMaximum < 1) throw new InvalidDataException("HTX V5 未确认开仓限额，当前也无可平仓位。");
         var rule = new PerpetualQuantityRule(Text(contract, "symbol"), contractSize,
-            new QuantityRule(1, 1, uiMaximum));
+            new QuantityRule(1, 1, uiMaximum), 0m);
         if (!rule.IsValid) throw new InvalidDataException("HTX 合约张数规则无效。");
         _states[symbol] = new TradingState(account, rule, openMaximum, positions.Long, positions.Short);
         return new PerpetualTradingSnapshot(rule, market.Book, market.ObservedAt,
-            TakerFeeRate: EstimatedTakerFee, positions.Long?.Units ?? 0, positions.Short?.Units ?? 0,
-            CanOpenNewExposure: openMaximum >= 1, CanSubmitOrders: true)
+            TakerFee: EstimatedTakerFee, positions.Long?.Units ?? 0, positions.Short?.Units ?? 0,
+            OpeningAllowed: openMaximum >= 1, ClosingAllowed: true)
         { TakerFeeEstimated = true, MarketOpenMaximum = openMaximum };
     }
 
@@ -204,12 +204,12 @@ internal sealed class HtxTradingVenue : IRecoverableAccountCloseVenue, IPerpetua
             || support != "all" && support != (cross ? "cross" : "isolated"))
             throw new InvalidDataException("HTX 合约未开放交易，或不支持当前保证金模式。");
         var rule = new PerpetualQuantityRule(Text(contract, "symbol"), Decimal(contract, "contract_size"),
-            new QuantityRule(1, 1, decimal.MaxValue));
+            new QuantityRule(1, 1, decimal.MaxValue), 0m);
         if (!rule.IsValid) throw new InvalidDataException("HTX 合约张数规则无效。");
         var market = await ReadSnapshotBookAsync(http, symbol, token);
         return new PerpetualTradingSnapshot(
-            rule, market.Book, market.ObservedAt, TakerFeeRate: EstimatedTakerFee,
-            0, 0, CanOpenNewExposure: true, CanSubmitOrders: true) { TakerFeeEstimated = true };
+            rule, market.Book, market.ObservedAt, TakerFee: EstimatedTakerFee,
+            0, 0, OpeningAllowed: true, ClosingAllowed: true) { TakerFeeEstimated = true };
     }
 
     internal static async Task<MarketBookSnapshot> ReadSnapshotBookAsync(HttpClient http, string symbol, CancellationToken token)

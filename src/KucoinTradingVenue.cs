@@ -434,7 +434,7 @@ internal sealed class KucoinTradingVenue : IPerpetualEquityVenue, IRecoverableAc
         return target.Describe(state.Hedge, state.MarginMode);
     }
 
-    public async Task<(string ExchangeOrderId, decimal RemainingUnits)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         // Mode 0/1 and OpenType 1/2 are the values written by OpenPosition.Describe (hedge flag,

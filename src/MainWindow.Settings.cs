@@ -273,7 +273,7 @@ public partial class MainWindow : Window
             "Bitget" => ReadBitgetTradingVenue(),
             "Gate" => ReadGateTradingVenue(),
             "MEXC" => ReadMexcTradingVenue(),
-            "BYDFi" => ReadMexcTradingVenue(byDfi: true),
+            "BYDFi" => ReadMexcTradingVenue(bydfi: true),
             "BingX" => ReadBingxTradingVenue(),
             "KuCoin" => ReadKucoinTradingVenue(),
             "HTX" => ReadHtxTradingVenue(),

@@ -189,7 +189,7 @@ namespace bianokxnew
             var book = new PositionBook(Amount(root, "bidRp"), Amount(root, "askRp"));
             return new PerpetualTradingSnapshot(quantityRule, book, Nanoseconds(root, "timestamp"),
                 takerFeeRate, longPosition, shortPosition, Number(root, "markRp") is { } mark && mark > 0 ? mark : null,
-                CanOpenVolumes: !AccountClearOnly, ContractCrossValue: true) { AllowsCloseInBatches = AccountClearOnly };
+                OpeningAllowed: !AccountClearOnly, ClosingAllowed: true) { AllowsCloseInBatches = AccountClearOnly };
         }
 
         private static decimal ReadFeeRate(JsonElement result, string symbol)
@@ -377,7 +377,7 @@ namespace bianokxnew
             throw new InvalidOperationException("Phemex 尚未确认清仓目标。");
         }
 
-        public async Task<(string ExchangeOrderId, decimal RemainingUnits)?> RecoverClearAsync(
+        public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
             PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
         {
             // Recovery only runs in clear-only mode; Mode 0 is one-way and 1 is hedged, matching

@@ -113,3 +113,20 @@ internal sealed record TradeHistoryPnl(decimal? Gross, string FeeText, decimal? 
 
     internal static string Usdt(decimal? amount) => amount is null ? "—" : $"{PositionPnl.Format(amount)} USDT";
 }
+
+internal static class TradeHistory
+{
+    /// <summary>
+    /// One fill per symbol and trade id, newest first; a repeated trade must carry the same data.
+    /// </summary>
+    internal static IReadOnlyList<TradeFill> Merge(IEnumerable<TradeFill> fills)
+    {
+        var merged = new Dictionary<(string Symbol, string TradeId), TradeFill>();
+        foreach (TradeFill fill in fills)
+        {
+            if (!merged.TryAdd((fill.Symbol, fill.TradeId), fill) && merged[(fill.Symbol, fill.TradeId)] != fill)
+                throw new InvalidDataException($"{fill.Exchange} 返回了相互冲突的成交回报。");
+        }
+        return [.. merged.Values.OrderByDescending(fill => fill.Time)];
+    }
+}

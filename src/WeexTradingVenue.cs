@@ -164,7 +164,7 @@ internal sealed class WeexTradingVenue : IRecoverableAccountCloseVenue, IPerpetu
         return SendAsync("/capi/v3/order", "orderId=" + id, token, true);
     }
 
-    public async Task<(string OrderId, decimal Remaining)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         // Recovery applies only to this exchange's clear-only mode, with a 32-hex-digit client id

@@ -294,7 +294,7 @@ internal sealed class WhitebitTradingVenue : IRecoverableAccountCloseVenue,
             _ => null
         };
     }
-    public async Task<(string Id, decimal UnitsDelta)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         // Recovery applies only to this venue's account-clear attempts that carry a complete prior
@@ -339,8 +339,8 @@ internal sealed class WhitebitTradingVenue : IRecoverableAccountCloseVenue,
         var remaining = original.Units - result.FilledUnits;
         if (remaining == 0m)
         {
-            // A fully filled close is confirmed only when the position is gone. The returned delta
-            // is 0.
+            // A fully filled close is confirmed only when the position is gone. The returned
+            // remainder is 0.
             return current == null ? (id, 0m) : null;
         }
         // Apart from size and update time, the live position must be the same position as before:
@@ -454,6 +454,54 @@ internal sealed class WhitebitTradingVenue : IRecoverableAccountCloseVenue,
                 "USDT", null)));
         }
         return [.. displays];
+    }
+
+    internal async Task<IReadOnlyList<TradeFill>> ReadTradeHistoryAsync(
+        string? symbol, DateTimeOffset from, DateTimeOffset to, CancellationToken token)
+    {
+        var deals = await ReadHistoryRowsAsync(
+            "/api/v4/trade-account/executed-history", symbol, from, to, token);
+        // Deals carry no position side; each order's positionSide and reduceOnly come from the
+        // order history, keyed by market and order id.
+        var orders = (await ReadHistoryRowsAsync(
+                "/api/v4/trade-account/order/history", symbol, from, to, token))
+            .ToLookup(order => (order.Symbol, Text(order.Row, "id")), order => order.Row);
+        List<TradeFill> fills = [];
+        foreach (var (market, row) in deals)
+        {
+            var time = Timestamp(row, "time");
+            if (time < from || time > to)
+            {
+                continue;
+            }
+            var orderId = Text(row, "orderId");
+            var order = orders[(market, orderId)].FirstOrDefault();
+            var side = Text(row, "side");
+            var price = Amount(row, "price");
+            var units = Amount(row, "amount");
+            if (orderId.Length == 0 || side is not ("buy" or "sell") || price <= 0m || units <= 0m)
+            {
+                throw new InvalidDataException("WhiteBIT 返回了无法识别的成交。");
+            }
+            // Without the order, or without its reduceOnly flag, opening or closing stays unknown
+            // and a one-way fill is shown as "单向".
+            bool? closing = order.ValueKind == JsonValueKind.Object &&
+                order.TryGetProperty("reduceOnly", out var reduceOnly) &&
+                reduceOnly.ValueKind is JsonValueKind.True or JsonValueKind.False
+                ? reduceOnly.GetBoolean() : null;
+            var positionSide = Text(order, "positionSide") switch
+            {
+                "LONG" => "多仓",
+                "SHORT" => "空仓",
+                "BOTH" when closing is { } value => (side == "buy") == value ? "空仓" : "多仓",
+                _ => "单向"
+            };
+            fills.Add(new TradeFill(time, Name, market, side == "buy" ? "买" : "卖", positionSide,
+                price, units, "币", Number(row, "fee") is { } fee ? -fee : null,
+                Text(row, "feeAsset"), closing == false ? 0m : Number(row, "realizedPnl"),
+                orderId, Text(row, "id")));
+        }
+        return [.. fills.OrderByDescending(fill => fill.Time)];
     }
 
     private async Task<List<(string Symbol, JsonElement Row)>> ReadHistoryRowsAsync(
