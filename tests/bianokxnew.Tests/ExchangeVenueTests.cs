@@ -286,4 +286,94 @@ public class ExchangeVenueTests
         Assert.Equal((sign, "pass"), (Header(request, "ACCESS-SIGN"), Header(request, "ACCESS-PASSPHRASE")));
         Assert.Equal("702345922861826624", receipt.OrderId);
     }
+
+    [Fact]
+    public async Task GateRecoveryAfterAPartialFillReturnsTheUnitsStillOpen()
+    {
+        const string gateId = "t-0123456789abcdef0123456789ab";
+        var routes = new[]
+        {
+            ("/orders/15675394", $$$"""{"id":15675394,"contract":"BTC_USDT","text":"{{{gateId}}}","size":-4,"is_reduce_only":true,"price":"0","tif":"ioc","status":"finished","finish_as":"ioc","left":-1}"""),
+            ("/accounts", """{"currency":"USDT","position_mode":"single"}"""),
+            ("/positions/BTC_USDT", """{"contract":"BTC_USDT","size":7,"mode":"single","open_time":1700000000,"pos_margin_mode":"cross"}""")
+        };
+        var venue = new GateTradingVenue(new RecordingHandler(routes).Client(), "key", "secret") { AccountClearOnly = true };
+        var attempt = new PerpetualOrderAttempt("Gate", "BTC_USDT", gateId, 4m)
+        {
+            ExchangeOrderId = "15675394",
+            PositionBeforeClose = new ClosePositionBefore(0, 2, 0, 10m, 1700000000000)
+        };
+
+        Assert.Equal(("15675394", 7m), await venue.RecoverClearAsync(attempt, true, default));
+        // Three filled of ten must leave seven; six open means something else traded the position.
+        routes[2] = ("/positions/BTC_USDT", """{"contract":"BTC_USDT","size":6,"mode":"single","open_time":1700000000,"pos_margin_mode":"cross"}""");
+        await Assert.ThrowsAsync<InvalidDataException>(() => venue.RecoverClearAsync(attempt, true, default));
+    }
+
+    [Fact]
+    public async Task BingxRefusesToSendWhenTheHedgeModeChangedAfterTheSnapshot()
+    {
+        var routes = new[]
+        {
+            ("/v2/quote/contracts", """{"code":0,"data":[{"symbol":"BTC-USDT","asset":"BTC","currency":"USDT","quantityPrecision":4,"status":1,"apiStateOpen":"true","apiStateClose":"true","tradeMinQuantity":0.0001,"tradeMinUSDT":2}]}"""),
+            ("/v1/tradingRules", """{"code":0,"data":{"minSizeCoin":"0.0001","minSizeUsd":"5"}}"""),
+            ("/v1/positionSide/dual", """{"code":0,"data":{"dualSidePosition":"true"}}"""),
+            ("/v2/user/commissionRate", """{"code":0,"data":{"commission":{"takerCommissionRate":0.0005}}}"""),
+            ("/v2/user/positions", """{"code":0,"data":[]}"""),
+            ("/v2/quote/ticker", """{"code":0,"data":{"symbol":"BTC-USDT","bidPrice":"65000","bidQty":"3","askPrice":"65001","askQty":"2","closeTime":1700000000000}}""")
+        };
+        var handler = new RecordingHandler(routes);
+        var venue = new BingxTradingVenue(handler.Client(), "key", "secret");
+        await venue.ReadTradingSnapshotAsync("BTC-USDT", default);
+
+        routes[2] = ("/v1/positionSide/dual", """{"code":0,"data":{"dualSidePosition":"false"}}""");
+
+        await Assert.ThrowsAsync<ClearOrderNotSubmittedException>(() =>
+            venue.SubmitMarketAsync("BTC-USDT", Cid, true, false, 0.01m, 65001m, default));
+        Assert.DoesNotContain(handler.Requests, sent => sent.Request.Method == HttpMethod.Post);
+    }
+
+    [Theory]
+    [InlineData("BTCUSDT")]
+    [InlineData("_USDT")]
+    [InlineData("BTC/X_USDT")]
+    public async Task GateRefusesSymbolsOutsideItsUsdtFormatBeforeSending(string symbol)
+    {
+        var handler = new RecordingHandler();
+        var venue = new GateTradingVenue(handler.Client(), "key", "secret");
+        await Assert.ThrowsAsync<ArgumentException>(() => venue.ReadTradingSnapshotAsync(symbol, default));
+        Assert.Empty(handler.Requests);
+    }
+
+    [Fact]
+    public async Task WhitebitHistoryTakesThePositionSideFromTheOrder()
+    {
+        var handler = new RecordingHandler(
+            ("/executed-history", """[{"id":149156519,"clientOrderId":"","time":1700000000.5,"side":"buy","amount":"0.01","price":"65000","fee":"0.325","feeAsset":"USDT","orderId":4180284841,"realizedPnl":"1.5"}]"""),
+            ("/order/history", """[{"id":4180284841,"market":"BTC_PERP","side":"buy","type":"market","positionSide":"BOTH","reduceOnly":true}]"""));
+        var venue = new WhitebitTradingVenue(handler.Client(), "key", "secret");
+
+        var fills = await venue.ReadTradeHistoryAsync("BTC_PERP",
+            DateTimeOffset.FromUnixTimeSeconds(1699999999), DateTimeOffset.FromUnixTimeSeconds(1700000001), default);
+
+        var fill = Assert.Single(fills);
+        Assert.Equal(("买", "空仓", 1.5m, -0.325m, "4180284841", "149156519"),
+            (fill.Side, fill.PositionSide, fill.RealizedPnl, fill.Fee, fill.OrderId, fill.TradeId));
+    }
+
+    [Fact]
+    public async Task HtxClearHistoryReadsBothMarginModesAndKeepsEachTradeOnce()
+    {
+        var handler = new RecordingHandler(
+            ("/v5/trade/order/details", """{"code":200,"data":[{"id":"1","contract_code":"BTC-USDT","margin_mode":"cross","side":"sell","position_side":"long","trade_price":"65000","trade_volume":"2","trade_fee":"0.05","fee_currency":"USDT","profit":"3","order_id":"1234567890","trade_id":"987","created_time":1700000000000}]}"""),
+            ("/v5/trade/order/history", """{"code":200,"data":[{"id":"5","contract_code":"BTC-USDT","margin_mode":"cross","order_id":"1234567890","reduce_only":"true","updated_time":1700000000000}]}"""));
+        var venue = new HtxTradingVenue(handler.Client(), "key", "secret", true) { AccountClearOnly = true };
+
+        var fills = await venue.ReadTradeHistoryAsync("BTC-USDT",
+            DateTimeOffset.FromUnixTimeSeconds(1699999999), DateTimeOffset.FromUnixTimeSeconds(1700000001), default);
+
+        Assert.Equal(2, handler.Requests.Count(sent => sent.Request.RequestUri!.AbsolutePath == "/v5/trade/order/details"));
+        var fill = Assert.Single(fills);
+        Assert.Equal(("卖", "多仓", 3m, -0.05m, "987"), (fill.Side, fill.PositionSide, fill.RealizedPnl, fill.Fee, fill.TradeId));
+    }
 }
