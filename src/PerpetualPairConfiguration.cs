@@ -16,7 +16,7 @@ internal sealed partial record PerpetualPairConfiguration
     private static readonly Dictionary<string, (string Prefix, string Suffix)> NativeFormats = new()
     {
         ["币安"] = ("", "USDT"), ["OKX"] = ("", "-USDT-SWAP"), ["Bybit"] = ("", "USDT"), ["Zoomex"] = ("", "USDT"),
-        ["Gate"] = ("", "_USDT"), ["MEXC"] = ("", "_USDT"), ["BYDFi"] = ("", "-USDT"), ["BingX"] = ("", "-USDT"),
+        ["Gate"] = ("", "_USDT"), ["MEXC"] = ("", "_USDT"), ["BYDFi"] = ("", "_USDT"), ["BingX"] = ("", "-USDT"),
         ["KuCoin"] = ("", "USDTM"), ["HTX"] = ("", "-USDT"), ["BitMart"] = ("", "USDT"), ["Phemex"] = ("", "USDT"),
         ["WhiteBIT"] = ("", "_PERP"), ["Bitunix"] = ("", "USDT"), ["WEEX"] = ("", "USDT"),
         ["Bitfinex"] = ("t", "F0:USTF0"), ["Deribit"] = ("", "_USDC-PERPETUAL"), ["Kraken"] = ("PF_", "USD"),
