@@ -412,7 +412,8 @@ internal sealed class BitgetTradingVenue(HttpClient client, string key, string s
         // Each candle is [time, open, high, low, close, base volume, quote volume], oldest first.
         var candles = (await SendPublicAsync(http, "/api/v2/mix/market/candles", token,
             [("symbol", symbol), ("productType", Product), ("granularity", "1H"),
-             ("startTime", start.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture)), ("limit", "24")]))
+             ("startTime", start.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture)),
+             ("endTime", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture)), ("limit", "24")]))
             .EnumerateArray()
             .Select(candle => candle.EnumerateArray().Select(value => ParseDecimal(value.ToString()) ??
                 throw new InvalidDataException("Bitget K 线数值无效。")).ToArray())
@@ -439,7 +440,6 @@ internal sealed class BitgetTradingVenue(HttpClient client, string key, string s
         request.Headers.Add("ACCESS-SIGN", Convert.ToBase64String(signature));
         request.Headers.Add("ACCESS-TIMESTAMP", timestamp);
         request.Headers.Add("ACCESS-PASSPHRASE", passphrase);
-        request.Headers.Add("locale", "zh-CN");
         return await ReadDataAsync(client, request, path, token);
     }
 

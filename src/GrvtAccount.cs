@@ -170,7 +170,7 @@ internal sealed class GrvtAccount(string apiKey, string subaccount, HttpClient? 
             : QuantityRule.RoundUp(referencePrice * (1 - SlippageLimit), market.Tick);
         var sent = DateTimeOffset.UtcNow;
         var order = GrvtOrderSignature.BuildIoc(
-            new EthECKey(signingKey.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? signingKey[2..] : signingKey),
+            new EthECKey(signingKey),
             ulong.Parse(subaccount, CultureInfo.InvariantCulture), symbol, market.Hash, market.SizeScale,
             orderUnits, limit, isBuy, reduceOnly, clientId,
             BinaryPrimitives.ReadUInt32LittleEndian(RandomNumberGenerator.GetBytes(4)),
