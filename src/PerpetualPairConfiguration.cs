@@ -23,7 +23,7 @@ internal sealed partial record PerpetualPairConfiguration
         ["Crypto.com"] = ("", "USD-PERP"), ["Bitrue"] = ("E-", "-USDT"), ["Deepcoin"] = ("", "-USDT-SWAP"),
         ["LBank"] = ("", "USDT"), ["XT"] = ("", "_USDT"), ["Toobit"] = ("", "-SWAP-USDT"), ["CoinW"] = ("", "USDT"),
         ["OrangeX"] = ("", "-USDT-PERPETUAL"), ["CoinUp.io"] = ("E-", "-USDT"), ["Aster"] = ("", "USDT"),
-        ["Bitget"] = ("", "USDT"), ["CoinEx"] = ("", "USDT"), ["Hyperliquid"] = ("", ""),
+        ["Bitget"] = ("", "USDT"), ["CoinEx"] = ("", "USDT"), ["Hyperliquid"] = ("", ""), ["GRVT"] = ("", "_USDT_Perp"),
         ["Orderly"] = ("PERP_", "_USDC"), ["dYdX"] = ("", "-USD"), ["edgeX"] = ("", "USDC"), ["Lighter"] = ("", "")
     };
 
