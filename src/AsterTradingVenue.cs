@@ -133,7 +133,7 @@ internal sealed class AsterTradingVenue :
         return (current.Hedge, target);
     }
 
-    public async Task<(string OrderId, decimal ClosedUnits)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token) =>
         await VerifyClearAsync(attempt, isLong, token) is var (order, closed) ? (order.Id, closed) : null;
 
@@ -148,7 +148,7 @@ internal sealed class AsterTradingVenue :
         return new(order.Filled, order.Filled > 0m && closed > 0m, false);
     }
 
-    async Task<(ClearOrder Order, decimal ClosedUnits)?> VerifyClearAsync(
+    async Task<(ClearOrder Order, decimal RemainingUnits)?> VerifyClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         ClosePositionBefore? target = attempt.PositionBeforeClose;

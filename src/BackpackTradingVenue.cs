@@ -136,7 +136,7 @@ internal sealed class BackpackTradingVenue : IRecoverableAccountCloseVenue, IPer
     /// rwaMarketType is null.
     /// </summary>
     internal static bool IsCryptoPerpetual(JsonElement row) =>
-        Text(row, "symbol") is { Length: > Suffix.Length } symbol && Text(row, "baseSymbol") + Suffix == symbol
+        Text(row, "symbol") is var symbol && symbol.Length > Suffix.Length && Text(row, "baseSymbol") + Suffix == symbol
         && Text(row, "marketType") == "PERP" && Text(row, "quoteSymbol") == QuoteAsset
         && Field(row, "rwaMarketType").ValueKind == JsonValueKind.Null;
 

@@ -179,7 +179,7 @@ internal sealed class ExtendedTradingVenue : IRecoverableAccountCloseVenue, IPer
             Text(l2, "collateralId") != "0x1" || Text(l2, "syntheticId").Length == 0)
             throw new InvalidDataException("Extended 返回无效的价格、交易精度或手续费。");
         var units = new PerpetualQuantityRule(baseAsset, 1m,
-            new QuantityRule(quantityTick, minQty, QuantityRule.RoundDown(maxValue / (bestAsk * (1m + PriceBuffer)), quantityTick)));
+            new QuantityRule(quantityTick, minQty, QuantityRule.RoundDown(maxValue / (bestAsk * (1m + PriceBuffer)), quantityTick)), 0m);
         if (!units.IsValid) throw new InvalidDataException("Extended 市价数量限制无效。");
         var venueActive = account.Active && Field(markets.EnumerateArray().Single(row =>
             Text(row, "name") == symbol), "isOffHours").ValueKind == JsonValueKind.False;
@@ -257,7 +257,7 @@ internal sealed class ExtendedTradingVenue : IRecoverableAccountCloseVenue, IPer
         return target;
     }
 
-    public async Task<(string OrderId, decimal FillUnits)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token) {
         var account = await ReadAccountAsync(token);
         var proof = await VerifyClearAsync(attempt, account.Id, isLong, token);

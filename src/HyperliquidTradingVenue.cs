@@ -94,7 +94,7 @@ internal sealed class HyperliquidTradingVenue :
         return target;
     }
 
-    public async Task<(string ExchangeOrderId, decimal FilledUnits)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token) =>
         await VerifyClearAsync(attempt, isLong, null, token) is var proof && proof.HasValue
             ? (proof.Value.OrderId, proof.Value.Remainder)
@@ -672,7 +672,7 @@ internal sealed class HyperliquidTradingVenue :
                 Turnover: Number(row.Context, "dayNtlVlm")))
             .Where(row => PerpetualPairConfiguration.Supports(new(Name, row.Symbol)) &&
                 row.Last is > 0m && row.Turnover is >= 0m)
-            .Select(row => new PublicFuturesRow(Name, row.Symbol, row.Last!.Value,
+            .Select(row => new PublicFuturesRow(Name, row.Symbol, row.Last!.Value, null, null,
                 Turnover: row.Turnover!.Value))
             .ToArray();
         var displayed = rows.OrderByDescending(row => row.Turnover).Take(12).ToArray();
@@ -696,13 +696,13 @@ internal sealed class HyperliquidTradingVenue :
             var bars = (await PostAsync(Client, "/info", body, linked.Token)).Body;
             // "Today" means since UTC midnight. The request covers two days so today's bar is
             // present, and the range is left empty if today has no bar yet.
-            long start = DateTimeOffset.UtcNow.Date.ToUnixTimeMilliseconds();
+            long start = new DateTimeOffset(DateTime.UtcNow.Date).ToUnixTimeMilliseconds();
             var today = bars.EnumerateArray().Where(bar =>
                 Text(bar, "s") == row.Symbol && bar.GetProperty("t").GetInt64() >= start).ToArray();
             return today.Length == 0
                 ? row
-                : row with { High24 = today.Max(bar => Amount(bar, "h")),
-                    Low24 = today.Min(bar => Amount(bar, "l")) };
+                : row with { High = today.Max(bar => Amount(bar, "h")),
+                    Low = today.Min(bar => Amount(bar, "l")) };
         }
         catch (OperationCanceledException) when (linked.IsCancellationRequested && !token.IsCancellationRequested)
         {
@@ -758,7 +758,7 @@ internal sealed class HyperliquidTradingVenue :
         using var document = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync(token));
         // A cached response (Age above zero) has a Date header that is not the current server
         // time, so it is ignored.
-        var serverTime = response.Headers.Age is > TimeSpan.Zero ? null : response.Headers.Date;
+        var serverTime = response.Headers.Age > TimeSpan.Zero ? null : response.Headers.Date;
         return (document.RootElement.Clone(), requested, serverTime);
     }
 

@@ -579,7 +579,7 @@ internal sealed class OrderlyTradingVenue :
         return target;
     }
 
-    public async Task<(string OrderId, decimal FilledQuantity)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         var verified = await VerifyClearAsync(attempt, isLong, token);

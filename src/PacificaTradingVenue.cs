@@ -90,7 +90,7 @@ internal sealed class PacificaTradingVenue
 		return target;
 	}
 
-	public async Task<(string OrderId, decimal Remaining)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong,
+	public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong,
 		CancellationToken token) => await VerifyClearAsync(attempt, isLong, token) is (var order, _, var remaining)
 		? (order, remaining) : null;
 

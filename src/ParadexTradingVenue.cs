@@ -151,7 +151,7 @@ internal sealed class ParadexTradingVenue : IRecoverableAccountCloseVenue, IPerp
         return target;
     }
 
-    public async Task<(string Id, decimal Units)?> RecoverClearAsync(PerpetualOrderAttempt attempt,
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt,
         bool isLong, CancellationToken token)
     {
         var record = await VerifyClearAsync(attempt, isLong, token);
@@ -442,7 +442,7 @@ internal sealed class ParadexTradingVenue : IRecoverableAccountCloseVenue, IPerp
         _markets[symbol] = new Market(quantityRule, priceTick, maxSlippage,
             bid, ask, observedAt, canOpen, canClose, holding);
         return new PerpetualTradingSnapshot(quantityRule, new PositionBook(bid, ask), observedAt,
-            fee, longSize, shortSize, CanOpen: canOpen, CanClose: canClose)
+            fee, longSize, shortSize, OpeningAllowed: canOpen, ClosingAllowed: canClose)
         { QuoteAsset = QuoteAsset, SettlementAsset = SettlementAsset,
           TakerFeeEstimated = true, AllowsCloseInBatches = AccountClearOnly };
     }
@@ -459,17 +459,16 @@ internal sealed class ParadexTradingVenue : IRecoverableAccountCloseVenue, IPerp
     public async Task<OrderReceipt> SubmitMarketAsync(string symbol, string clientOrderId,
         bool isBuy, bool reduceOnly, decimal orderUnits, decimal referencePrice, CancellationToken token)
     {
-        var attempt = new ClearOrderContext(symbol, clientOrderId, isBuy, reduceOnly, orderUnits,
-            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         try
         {
             var market = RequireFreshMarket(symbol);
             decimal price = PreparePrice(market, isBuy, reduceOnly, orderUnits, referencePrice);
             var auth = await AuthenticateAsync(token);
+            ClearHolding? target = null;
             if (AccountClearOnly)
             {
                 if (!reduceOnly) throw new ClearOrderNotSubmittedException("断开账户清仓只允许平仓。");
-                _ = await CheckClearHoldingAsync(symbol, market, isBuy, reduceOnly, orderUnits,
+                target = await CheckClearHoldingAsync(symbol, market, isBuy, reduceOnly, orderUnits,
                     auth, token);
                 // In clear-only mode the protective price is rebuilt from the cached book side,
                 // not from the caller's reference price.
@@ -477,20 +476,20 @@ internal sealed class ParadexTradingVenue : IRecoverableAccountCloseVenue, IPerp
                     isBuy ? market.Ask : market.Bid);
             }
 
-            var signedOrder = _signer?.Sign(symbol, isBuy, orderUnits, price, clientOrderId,
-                DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), null);
+            var sent = DateTimeOffset.UtcNow;
+            var signature = _signer?.SignLimit(sent.ToUnixTimeMilliseconds(), symbol, isBuy, orderUnits, price);
             var body = JsonSerializer.Serialize(new
             {
                 market = symbol,
                 side = isBuy ? "BUY" : "SELL",
                 type = "LIMIT",
-                size = JsonQuantity(orderUnits),
+                size = QuantityRule.Format(orderUnits),
                 instruction = "IOC",
-                reduce_only = reduceOnly,
-                price = JsonQuantity(price),
+                flags = reduceOnly ? new[] { "REDUCE_ONLY" } : [],
+                price = QuantityRule.Format(price),
                 client_id = clientOrderId,
-                signature = signedOrder?.Signature,
-                signature_timestamp = signedOrder?.SignatureTimestamp
+                signature,
+                signature_timestamp = sent.ToUnixTimeMilliseconds()
             });
             var watch = Stopwatch.StartNew();
             try
@@ -498,7 +497,6 @@ internal sealed class ParadexTradingVenue : IRecoverableAccountCloseVenue, IPerp
                 var response = await ReadAsync("/orders", token, auth, body);
                 watch.Stop();
                 string id = Text(response.Data, "id");
-                string status = Text(response.Data, "status").ToUpperInvariant();
                 if (!MatchesAccount(Text(response.Data, "account")) ||
                     Text(response.Data, "client_id") != clientOrderId ||
                     Text(response.Data, "market") != symbol ||
@@ -506,24 +504,23 @@ internal sealed class ParadexTradingVenue : IRecoverableAccountCloseVenue, IPerp
                     Text(response.Data, "instruction") != "IOC" ||
                     Text(response.Data, "type") != "LIMIT" ||
                     Number(response.Data, "size") != orderUnits || Number(response.Data, "price") != price ||
-                    (reduceOnly ? !HasFlag(response.Data, "REDUCE_ONLY") :
-                        Number(response.Data, "flags") is not { } flags || flags != 0) ||
-                    (_signer is not null && (signedOrder!.Value.Nonce !=
-                        Text(response.Data, "signature_timestamp") ||
-                        !ParadexOrderSignature.RecordSignatureMatches(response.Data, signedOrder.Value.R,
-                            signedOrder.Value.S))))
+                    HasFlag(response.Data, "REDUCE_ONLY") != reduceOnly ||
+                    (_signer is not null && Text(response.Data, "timestamp") !=
+                        sent.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture)))
                     throw new InvalidDataException("Paradex 下单响应与请求不匹配。");
                 long created = Epoch(response.Data, "created_at").ToUnixTimeMilliseconds();
                 // The exchange's creation time must fall within 1 s of the local submit time.
                 // Otherwise the response is not taken as this request.
-                if (Math.Abs(created - attempt.SubmittedAtMilliseconds) > 1_000)
+                if (Math.Abs(created - sent.ToUnixTimeMilliseconds()) > 1_000)
                     throw new InvalidDataException("Paradex 委托创建时间与本机请求窗口不一致。");
-                // An IOC that ends canceled or expired is reported as pending with its id. Any
-                // other accepted status is reported as filled at the limit price.
-                if (status is "CANCELED" or "CANCELLED" or "EXPIRED") return OrderReceipt.Pending(id);
-                return new OrderReceipt(OrderStateCode.Filled, id, price,
-                    attempt.SubmittedAtMilliseconds, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                    watch.Elapsed.TotalMilliseconds);
+                // Whatever the IOC's final status, its fills tell how much was done.
+                var attempt = new PerpetualOrderAttempt(Name, symbol, clientOrderId, orderUnits)
+                    { ExchangeOrderId = id, PositionBeforeClose = target?.Describe(), SubmittedAtMilliseconds = sent.ToUnixTimeMilliseconds() };
+                return new OrderReceipt(Name, symbol, isBuy, reduceOnly, orderUnits, market.Quantity.BaseAsset,
+                    SettlementAsset, id, referencePrice, sent, watch.Elapsed,
+                    ct => ReadFillsAsync(symbol, id, clientOrderId, isBuy, reduceOnly, sent, ct))
+                { ReadFinalCloseOrder = target is null ? null : ct => ReadFinalClearAsync(attempt, !isBuy, ct),
+                  RequiresFinalCloseProof = target is not null };
             }
             catch (InvalidDataException) when (AccountClearOnly)
             { throw; }
@@ -533,10 +530,7 @@ internal sealed class ParadexTradingVenue : IRecoverableAccountCloseVenue, IPerp
                     "Paradex 断开账户平仓响应未确认，远端最终状态必须以账户查询为准。", error);
             }
         }
-        catch (ClearOrderNotSubmittedException error)
-        { return OrderReceipt.RejectedBeforeAcceptance(error.Message); }
-        catch (ClearOrderTimestampException error)
-        { return OrderReceipt.TimestampRejected(errorMessage: error.Message); }
+        catch (ClearOrderNotSubmittedException) { throw; }
         catch (ClearOrderOutcomeUnknownException) { throw; }
         catch (Exception error)
         {
