@@ -93,11 +93,11 @@ internal sealed class ParadexOrderSignature
 {
     internal const string MainnetChain = "PRIVATE_SN_PARACLEAR_MAINNET";
     private static readonly Org.BouncyCastle.Math.BigInteger LowMask = Org.BouncyCastle.Math.BigInteger.One.ShiftLeft(248).Subtract(Org.BouncyCastle.Math.BigInteger.One);
-    private static readonly Org.BouncyCastle.Math.EC.ECPoint Shift = Point("49ee3eba8c1600700ee1b87eb599f16716b0b1022947733551fde4050ca6804", "3ca02590725a863a1e8d2daeeff82bf2b4d160c7f15117dcc56a2d2a5964348");
-    private static readonly Org.BouncyCastle.Math.EC.ECPoint LeftLow = Point("234287dcbaffe7f969c748655fca9e58fa8120b6d56eb0c1080d17957ebe47b", "3b05568d8d1c2c9b5842386944429704508307ba8ac31209fb98ffadd86342b");
-    private static readonly Org.BouncyCastle.Math.EC.ECPoint LeftHigh = Point("4fa56f376c83db33f9dab2656558f3399099ec1de5e3018b7a6932dba8aa378", "3fa54c56121ca97619bd253b9e4fb3df49b1d6dcd7df111f293984bcf082b15");
-    private static readonly Org.BouncyCastle.Math.EC.ECPoint RightLow = Point("4ba4cc166be8dec764910f75b45f74b40c690c74709e90f3aa372f0bd2d6997", "40310a12295ce0d4ba232b2a7265bae2a1a490ff532d03c5193f23277a1d4d");
-    private static readonly Org.BouncyCastle.Math.EC.ECPoint RightHigh = Point("54302dcb0e6cc1c6e44cca8f61a63bb2ca65048d53fb325d36ff12c49a58202", "1b7311150738b38170007d08f5d1f3bebc26ab0c433bf97967060e8cdbbb19f");
+    private static readonly Org.BouncyCastle.Math.EC.ECPoint Shift = Point("49ee3eba8c1600700ee1b87eb599f16716b0b1022947733551fde4050ca6804", "3ca0cfe4b3bc6ddf346d49d06ea0ed34e621062c0e056c1d0405d266e10268a");
+    private static readonly Org.BouncyCastle.Math.EC.ECPoint LeftLow = Point("234287dcbaffe7f969c748655fca9e58fa8120b6d56eb0c1080d17957ebe47b", "3b056f100f96fb21e889527d41f4e39940135dd7a6c94cc6ed0268ee89e5615");
+    private static readonly Org.BouncyCastle.Math.EC.ECPoint LeftHigh = Point("4fa56f376c83db33f9dab2656558f3399099ec1de5e3018b7a6932dba8aa378", "3fa0984c931c9e38113e0c0e47e4401562761f92a7a23b45168f4e80ff5b54d");
+    private static readonly Org.BouncyCastle.Math.EC.ECPoint RightLow = Point("4ba4cc166be8dec764910f75b45f74b40c690c74709e90f3aa372f0bd2d6997", "40301cf5c1751f4b971e46c4ede85fcac5c59a5ce5ae7c48151f27b24b219c");
+    private static readonly Org.BouncyCastle.Math.EC.ECPoint RightHigh = Point("54302dcb0e6cc1c6e44cca8f61a63bb2ca65048d53fb325d36ff12c49a58202", "1b77b3e37d13504b348046268d8ae25ce98ad783c25561a879dcc77e99c2426");
     private static readonly Org.BouncyCastle.Math.BigInteger DomainType = StarkOrderKey.Selector("StarkNetDomain(name:felt,chainId:felt,version:felt)");
     private static readonly Org.BouncyCastle.Math.BigInteger AuthType = StarkOrderKey.Selector("Request(method:felt,path:felt,body:felt,timestamp:felt,expiration:felt)");
     private static readonly Org.BouncyCastle.Math.BigInteger OrderType = StarkOrderKey.Selector("Order(timestamp:felt,market:felt,side:felt,orderType:felt,size:felt,price:felt)");

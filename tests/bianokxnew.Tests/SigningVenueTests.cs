@@ -1,0 +1,167 @@
+using System.Buffers;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
+using MessagePack;
+using Nethereum.Signer;
+using Nethereum.Signer.EIP712;
+using Nethereum.Util;
+
+namespace bianokxnew.Tests;
+
+/// <summary>
+/// Dates every reply as the exchanges' servers do; a request whose body the test answers itself
+/// (an API taking every query on one path, or a reply that echoes the request) skips the recorder.
+/// </summary>
+internal sealed class ExchangeServer(RecordingHandler inner, Func<string, string?>? answer = null)
+    : DelegatingHandler(inner)
+{
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+    {
+        var body = request.Content == null ? "" : await request.Content.ReadAsStringAsync(token);
+        var reply = answer?.Invoke(body) is { } json
+            ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) }
+            : await base.SendAsync(request, token);
+        reply.Headers.Date = DateTimeOffset.UtcNow;
+        return reply;
+    }
+}
+
+public class SigningVenueTests
+{
+    static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+    [Fact]
+    public async Task HyperliquidMarketOrderIsSignedByTheAgentOverTheBodySent()
+    {
+        var agent = EthECKey.GenerateKey();
+        string user = EthECKey.GenerateKey().GetPublicAddress().ToLowerInvariant();
+        var recorder = new RecordingHandler(("/exchange",
+            """{"status":"ok","response":{"type":"order","data":{"statuses":[{"filled":{"totalSz":"0.001","avgPx":"60050","oid":777}}]}}}"""));
+        var server = new ExchangeServer(recorder, ByType(
+            ("metaAndAssetCtxs", """[{"universe":[{"name":"BTC","szDecimals":5,"maxLeverage":40}],"collateralToken":0},[{"markPx":"60000"}]]"""),
+            ("clearinghouseState", """{"assetPositions":[]}"""),
+            ("userFees", """{"userCrossRate":"0.00045"}"""),
+            ("userRole", $$$"""{"role":"agent","data":{"user":"{{{user}}}"}}"""),
+            ("l2Book", $$"""{"coin":"BTC","time":{{Now}},"levels":[[{"px":"59999","sz":"1","n":1}],[{"px":"60001","sz":"1","n":1}]]}"""),
+            ("userFillsByTime", $$"""[{"coin":"BTC","px":"60050","sz":"0.001","side":"B","time":{{Now}},"oid":777,"tid":9,"fee":"0.027","feeToken":"USDC","closedPnl":"0"}]""")));
+        IPerpetualTradingVenue venue = new HyperliquidTradingVenue(user, agent.GetPrivateKey(), new HttpClient(server));
+
+        var snapshot = await venue.ReadTradingSnapshotAsync("BTC", default);
+        var receipt = await venue.SubmitMarketAsync("BTC", venue.NewClientOrderId(), true, false, 0.001m,
+            snapshot.Book.Ask, default);
+
+        using var sent = JsonDocument.Parse(recorder.Requests.Single().Body);
+        var root = sent.RootElement;
+        var order = root.GetProperty("action").GetProperty("orders")[0];
+        Assert.Equal("60061", order.GetProperty("p").GetString());   // 60001 + 0.1 %, whole dollars at 5 size decimals
+        Assert.Equal("0.001", order.GetProperty("s").GetString());
+        // The exchange hashes the msgpack of the action in the order its keys were sent.
+        var packed = new ArrayBufferWriter<byte>();
+        var writer = new MessagePackWriter(packed);
+        Pack(ref writer, root.GetProperty("action"));
+        writer.Flush();
+        long nonce = root.GetProperty("nonce").GetInt64();
+        var tail = new byte[18];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(tail, nonce);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(tail.AsSpan(10), root.GetProperty("expiresAfter").GetInt64());
+        string hash = Convert.ToHexString(Sha3Keccack.Current.CalculateHash([.. packed.WrittenSpan.ToArray(), .. tail])).ToLowerInvariant();
+        string typed = """{"types":{"EIP712Domain":[{"name":"name","type":"string"},{"name":"version","type":"string"},{"name":"chainId","type":"uint256"},{"name":"verifyingContract","type":"address"}],"Agent":[{"name":"source","type":"string"},{"name":"connectionId","type":"bytes32"}]},"primaryType":"Agent","domain":{"name":"Exchange","version":"1","chainId":1337,"verifyingContract":"0x0000000000000000000000000000000000000000"},"message":{"source":"a","connectionId":"0x"""
+            + hash + "\"}}";
+        var signature = root.GetProperty("signature");
+        string rsv = signature.GetProperty("r").GetString() + signature.GetProperty("s").GetString()![2..]
+            + signature.GetProperty("v").GetInt32().ToString("x2");
+        Assert.Equal(agent.GetPublicAddress(), new Eip712TypedDataSigner().RecoverFromSignatureV4(typed, rsv), ignoreCase: true);
+
+        Assert.Equal("777", receipt.OrderId);
+        var fill = Assert.Single(await receipt.ReadFills(default));
+        Assert.Equal((60050m, 0.001m, "多仓"), (fill.Price, fill.Quantity, fill.PositionSide));
+    }
+
+    [Fact]
+    public async Task ParadexMarketOrderCarriesAStarkSignatureOfTheSentFields()
+    {
+        string account = "0x" + Convert.ToHexString(RandomNumberGenerator.GetBytes(31)).ToLowerInvariant();
+        var secret = new Org.BouncyCastle.Math.BigInteger(1, RandomNumberGenerator.GetBytes(31));
+        string cid = Guid.NewGuid().ToString("N"), symbol = "BTC-USD-PERP";
+        var recorder = new RecordingHandler(
+            ("/auth/", """{"jwt_token":"eyJ.e30.sig"}"""),
+            ("/markets?", """{"results":[{"symbol":"BTC-USD-PERP","asset_kind":"PERP","market_kind":"cross","base_currency":"BTC","quote_currency":"USD","settlement_currency":"USDC","expiry_at":0,"open_at":1,"order_size_increment":"0.001","price_tick_size":"0.1","position_limit":"100","max_order_size":"50","max_slippage":"0.05","min_notional":"10","trading_mode":"STANDARD","fee_config":{"api_fee":{"taker_fee":{"fee":"0.0003"}}}}]}"""),
+            ("/bbo/", $$"""{"market":"BTC-USD-PERP","bid":"60000","ask":"60001","last_updated_at":{{Now}}}"""),
+            ("/account/margin", $$"""{"account":"{{account}}","configs":[{"market":"BTC-USD-PERP","margin_type":"CROSS"}]}"""),
+            ("/account", $$"""{"account":"{{account}}","settlement_asset":"USDC","status":"ACTIVE","free_collateral":"1000"}"""),
+            ("/positions", """{"results":[]}"""),
+            ("/fills?", $$"""{"results":[{"id":"f1","order_id":"o1","client_id":"{{cid}}","account":"{{account}}","market":"BTC-USD-PERP","side":"BUY","fill_type":"FILL","size":"0.01","price":"60100","created_at":{{Now}},"fee":"0.18","fee_currency":"USDC","realized_pnl":"0"}]}"""));
+        // The order reply echoes the request as Paradex documents it: flags as a list, the
+        // signature time as "timestamp".
+        string? sentOrder = null;
+        string? AnswerOrder(string body)
+        {
+            if (!body.Contains("signature_timestamp")) return null;
+            sentOrder = body;
+            return JsonSerializer.Serialize(new
+        {
+            id = "o1", account, client_id = cid, market = symbol, side = "BUY", instruction = "IOC", type = "LIMIT",
+            size = "0.01", price = "60301", flags = Array.Empty<string>(), status = "NEW", created_at = Now,
+            timestamp = JsonDocument.Parse(body).RootElement.GetProperty("signature_timestamp").GetInt64()
+        });
+        }
+        var server = new ExchangeServer(recorder, AnswerOrder);
+        IPerpetualTradingVenue venue = new ParadexTradingVenue(account, "0x" + secret.ToString(16), transport: new HttpClient(server));
+
+        var snapshot = await venue.ReadTradingSnapshotAsync(symbol, default);
+        var receipt = await venue.SubmitMarketAsync(symbol, cid, true, false, 0.01m, snapshot.Book.Ask, default);
+
+        var positions = recorder.Requests.First(sent => sent.Request.RequestUri!.AbsolutePath.EndsWith("/positions")).Request;
+        Assert.Equal("Bearer eyJ.e30.sig", positions.Headers.Authorization!.ToString());
+        var order = JsonDocument.Parse(sentOrder!).RootElement;
+        Assert.Equal(("0.01", "60301", 0), (order.GetProperty("size").GetString(), order.GetProperty("price").GetString(),
+            order.GetProperty("flags").GetArrayLength()));
+        var rs = JsonDocument.Parse(order.GetProperty("signature").GetString()!).RootElement;
+        var hash = new ParadexOrderSignature(account, "0x" + secret.ToString(16)).LimitHash(
+            order.GetProperty("signature_timestamp").GetInt64(), symbol, true, 0.01m, 60301m);
+        // ECDSA on the Stark curve: r must equal x(z/s·G + r/s·Q) for the key's public point Q.
+        var n = StarkOrderKey.Order;
+        var g = StarkOrderKey.Curve.CreatePoint(
+            new("1ef15c18599971b7beced415a40f0c7deacfd9b0d1819e03d723d8bc943cfca", 16),
+            new("5668060aa49730b7be4801df46ec62de53ecd11abe43a32873000c36e8dc1f", 16));
+        Org.BouncyCastle.Math.BigInteger r = new(rs[0].GetString()), w = new Org.BouncyCastle.Math.BigInteger(rs[1].GetString()).ModInverse(n);
+        var point = g.Multiply(hash.Multiply(w).Mod(n)).Add(g.Multiply(secret).Multiply(r.Multiply(w).Mod(n))).Normalize();
+        Assert.Equal(r, point.AffineXCoord.ToBigInteger());
+
+        Assert.Equal(("o1", "BTC", "USDC"), (receipt.OrderId, receipt.QuantityUnit, receipt.PnlAsset));
+        Assert.Equal(60100m, Assert.Single(await receipt.ReadFills(default)).Price);
+    }
+
+    [Fact]
+    public void ParadexPedersenHashMatchesStarkwaresTestVector()
+    {
+        var pedersen = typeof(ParadexOrderSignature).GetMethod("Pedersen",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var hash = pedersen.Invoke(null, [new Org.BouncyCastle.Math.BigInteger("3d937c035c878245caf64531a5756109c53068da139362728feb561405371cb", 16),
+            new Org.BouncyCastle.Math.BigInteger("208a0a10250e382e1e4bbe2880906c2791bf6275695e02fbbc6aeff9cd8b31a", 16)]);
+        Assert.Equal("30e480bed5fe53fa909cc0f8c4d99b8f9f2c016be4c41e13a4848797979c662",
+            ((Org.BouncyCastle.Math.BigInteger)hash!).ToString(16));
+    }
+
+    static Func<string, string?> ByType(params (string Type, string Json)[] routes) =>
+        body => routes.FirstOrDefault(route => body.Contains($"\"type\":\"{route.Type}\"")).Json;
+
+    static void Pack(ref MessagePackWriter writer, JsonElement value)
+    {
+        switch (value.ValueKind)
+        {
+            case JsonValueKind.Object:
+                writer.WriteMapHeader(value.EnumerateObject().Count());
+                foreach (var property in value.EnumerateObject()) { writer.Write(property.Name); Pack(ref writer, property.Value); }
+                break;
+            case JsonValueKind.Array:
+                writer.WriteArrayHeader(value.GetArrayLength());
+                foreach (var item in value.EnumerateArray()) Pack(ref writer, item);
+                break;
+            case JsonValueKind.String: writer.Write(value.GetString()); break;
+            case JsonValueKind.Number: writer.Write(value.GetInt64()); break;
+            default: writer.Write(value.GetBoolean()); break;
+        }
+    }
+}
