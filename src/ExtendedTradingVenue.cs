@@ -632,7 +632,10 @@ internal sealed class ExtendedTradingVenue : IRecoverableAccountCloseVenue, IPer
             using var document = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync(token));
             var root = document.RootElement;
             if (Text(root, "status") != "OK") throw new InvalidDataException("Extended 接口未返回成功。");
-            return new Sample(root.GetProperty("data").Clone(), Field(root, "pagination").Clone(),
+            // Only paged replies carry "pagination", and a missing element cannot be cloned.
+            var pagination = Field(root, "pagination");
+            return new Sample(root.GetProperty("data").Clone(),
+                pagination.ValueKind == JsonValueKind.Undefined ? default : pagination.Clone(),
                 started, response.Headers.Date, response.Headers.Age ?? TimeSpan.Zero);
         } finally {
             response?.Dispose();

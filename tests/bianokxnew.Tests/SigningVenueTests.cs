@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Net;
 using System.Security.Cryptography;
+using Org.BouncyCastle.Math;
 using System.Text.Json;
 using MessagePack;
 using Nethereum.Signer;
@@ -82,7 +83,7 @@ public class SigningVenueTests
     public async Task ParadexMarketOrderCarriesAStarkSignatureOfTheSentFields()
     {
         string account = "0x" + Convert.ToHexString(RandomNumberGenerator.GetBytes(31)).ToLowerInvariant();
-        var secret = new Org.BouncyCastle.Math.BigInteger(1, RandomNumberGenerator.GetBytes(31));
+        var secret = new BigInteger(1, RandomNumberGenerator.GetBytes(31));
         string cid = Guid.NewGuid().ToString("N"), symbol = "BTC-USD-PERP";
         var recorder = new RecordingHandler(
             ("/auth/", """{"jwt_token":"eyJ.e30.sig"}"""),
@@ -120,14 +121,7 @@ public class SigningVenueTests
         var rs = JsonDocument.Parse(order.GetProperty("signature").GetString()!).RootElement;
         var hash = new ParadexOrderSignature(account, "0x" + secret.ToString(16)).LimitHash(
             order.GetProperty("signature_timestamp").GetInt64(), symbol, true, 0.01m, 60301m);
-        // ECDSA on the Stark curve: r must equal x(z/s·G + r/s·Q) for the key's public point Q.
-        var n = StarkOrderKey.Order;
-        var g = StarkOrderKey.Curve.CreatePoint(
-            new("1ef15c18599971b7beced415a40f0c7deacfd9b0d1819e03d723d8bc943cfca", 16),
-            new("5668060aa49730b7be4801df46ec62de53ecd11abe43a32873000c36e8dc1f", 16));
-        Org.BouncyCastle.Math.BigInteger r = new(rs[0].GetString()), w = new Org.BouncyCastle.Math.BigInteger(rs[1].GetString()).ModInverse(n);
-        var point = g.Multiply(hash.Multiply(w).Mod(n)).Add(g.Multiply(secret).Multiply(r.Multiply(w).Mod(n))).Normalize();
-        Assert.Equal(r, point.AffineXCoord.ToBigInteger());
+        Assert.True(StarkVerifies(hash, new(rs[0].GetString()), new(rs[1].GetString()), secret));
 
         Assert.Equal(("o1", "BTC", "USDC"), (receipt.OrderId, receipt.QuantityUnit, receipt.PnlAsset));
         Assert.Equal(60100m, Assert.Single(await receipt.ReadFills(default)).Price);
@@ -138,10 +132,65 @@ public class SigningVenueTests
     {
         var pedersen = typeof(ParadexOrderSignature).GetMethod("Pedersen",
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
-        var hash = pedersen.Invoke(null, [new Org.BouncyCastle.Math.BigInteger("3d937c035c878245caf64531a5756109c53068da139362728feb561405371cb", 16),
-            new Org.BouncyCastle.Math.BigInteger("208a0a10250e382e1e4bbe2880906c2791bf6275695e02fbbc6aeff9cd8b31a", 16)]);
+        var hash = pedersen.Invoke(null, [new BigInteger("3d937c035c878245caf64531a5756109c53068da139362728feb561405371cb", 16),
+            new BigInteger("208a0a10250e382e1e4bbe2880906c2791bf6275695e02fbbc6aeff9cd8b31a", 16)]);
         Assert.Equal("30e480bed5fe53fa909cc0f8c4d99b8f9f2c016be4c41e13a4848797979c662",
-            ((Org.BouncyCastle.Math.BigInteger)hash!).ToString(16));
+            ((BigInteger)hash!).ToString(16));
+    }
+
+    [Fact]
+    public async Task ExtendedMarketOrderSettlementIsSignedOverTheSentAmounts()
+    {
+        var secret = new BigInteger(1, RandomNumberGenerator.GetBytes(31));
+        string key = "0x" + secret.ToString(16), cid = Guid.NewGuid().ToString("N");
+        var signer = new ExtendedOrderSignature(key);
+        string ok(string data) => $$"""{"status":"OK","data":{{data}}}""";
+        var recorder = new RecordingHandler(
+            ("/user/account/info", ok($$"""{"accountId":"1001","l2Key":"{{signer.PublicKey}}","l2Vault":"10001","status":"ACTIVE"}""")),
+            ("/orderbook", ok("""{"market":"BTC-USD","bid":[{"price":"59999","qty":"1"}],"ask":[{"price":"60001","qty":"1"}]}""")),
+            ("/info/markets?", ok("""[{"name":"BTC-USD","assetName":"BTC","type":"PERPETUAL","category":"Crypto","collateralAssetName":"USD","isRfq":false,"tradingHours":"CONTINUOUS","isOffHours":false,"status":"ACTIVE","tradingConfig":{"minOrderSizeChange":"0.0001","minOrderSize":"0.0001","minPriceChange":"1","maxMarketOrderValue":"1000000"},"marketStats":{"markPrice":"60000"},"l2Config":{"syntheticResolution":"1000000","collateralResolution":"1000000","collateralId":"0x1","syntheticId":"0x4254432d3600000000000000000000"}}]""")),
+            ("/user/positions", ok("[]")),
+            ("/user/fees", ok("""[{"market":"BTC-USD","takerFeeRate":"0.00025"}]""")),
+            ("/user/balance", ok("""{"collateralName":"USD","availableForTrade":"1000","equity":"1000"}""")),
+            ("/user/order", ok($$"""{"id":"555","externalId":"{{cid}}"}""")),
+            ("/user/trades", ok($$"""[{"id":"7","orderId":"555","accountId":"1001","market":"BTC-USD","side":"BUY","tradeType":"TRADE","price":"60100","qty":"0.001","fee":"0.015","createdTime":{{Now}}}]""")));
+        IPerpetualTradingVenue venue = new ExtendedTradingVenue("api-key", key, transport: new HttpClient(new ExchangeServer(recorder)));
+
+        var snapshot = await venue.ReadTradingSnapshotAsync("BTC-USD", default);
+        var receipt = await venue.SubmitMarketAsync("BTC-USD", cid, true, false, 0.001m, snapshot.Book.Ask, default);
+
+        var (request, body) = recorder.Requests.Single(sent => sent.Request.Method == HttpMethod.Post);
+        Assert.Equal("api-key", request.Headers.GetValues("X-Api-Key").Single());
+        var order = JsonDocument.Parse(body).RootElement;
+        Assert.Equal(("0.001", "60301", "0.00055"), (order.GetProperty("qty").GetString(), order.GetProperty("price").GetString(),
+            order.GetProperty("fee").GetString()));
+        // Signing again the amounts, fee, nonce and expiry that were sent gives the signature sent.
+        var settlement = signer.Sign(10001, "0x4254432d3600000000000000000000", "0x1", 1_000_000m, 1_000_000m, true, 0.001m, 60301m,
+            0.00055m, uint.Parse(order.GetProperty("nonce").GetString()!),
+            DateTimeOffset.FromUnixTimeMilliseconds(order.GetProperty("expiryEpochMillis").GetInt64()));
+        var signature = order.GetProperty("settlement").GetProperty("signature");
+        Assert.Equal((settlement.R, settlement.S), (signature.GetProperty("r").GetString(), signature.GetProperty("s").GetString()));
+        Assert.True(StarkVerifies(new(settlement.Hash[2..], 16), new(settlement.R[2..], 16), new(settlement.S[2..], 16), secret));
+
+        Assert.Equal(("555", "BTC"), (receipt.OrderId, receipt.QuantityUnit));
+        Assert.Equal(60100m, Assert.Single(await receipt.ReadFills(default)).Price);
+    }
+
+    [Fact]
+    public void StarkPoseidonMatchesTheStarknetHash() =>
+        Assert.Equal("2f0d8840bcf3bc629598d8a6cc80cb7c0d9e52d93dab244bbf9cd0dca0ad082",
+            StarkPoseidon.Hash(BigInteger.One, BigInteger.Two, BigInteger.Three).ToString(16));
+
+    /// <summary>ECDSA on the Stark curve: r must equal x(z/s·G + r/s·Q) for the key's public point Q.</summary>
+    static bool StarkVerifies(BigInteger hash, BigInteger r, BigInteger s, BigInteger secret)
+    {
+        var n = StarkOrderKey.Order;
+        var g = StarkOrderKey.Curve.CreatePoint(
+            new("1ef15c18599971b7beced415a40f0c7deacfd9b0d1819e03d723d8bc943cfca", 16),
+            new("5668060aa49730b7be4801df46ec62de53ecd11abe43a32873000c36e8dc1f", 16));
+        var w = s.ModInverse(n);
+        var point = g.Multiply(hash.Multiply(w).Mod(n)).Add(g.Multiply(secret).Multiply(r.Multiply(w).Mod(n))).Normalize();
+        return r.Equals(point.AffineXCoord.ToBigInteger());
     }
 
     static Func<string, string?> ByType(params (string Type, string Json)[] routes) =>
