@@ -128,6 +128,39 @@ public class SigningVenueTests
     }
 
     [Fact]
+    public async Task AsterMarketOrderFormIsSignedByTheAgent()
+    {
+        var agent = EthECKey.GenerateKey();
+        string user = EthECKey.GenerateKey().GetPublicAddress(), cid = Guid.NewGuid().ToString("N");
+        var recorder = new RecordingHandler(
+            ("/exchangeInfo", """{"symbols":[{"symbol":"BTCUSDT","contractType":"PERPETUAL","underlyingType":"COIN","quoteAsset":"USDT","marginAsset":"USDT","baseAsset":"BTC","status":"TRADING","filters":[{"filterType":"MARKET_LOT_SIZE","stepSize":"0.001","minQty":"0.001","maxQty":"100"},{"filterType":"MIN_NOTIONAL","notional":"5"}]}]}"""),
+            ("/bookTicker", $$"""{"symbol":"BTCUSDT","bidPrice":"59999","askPrice":"60001","time":{{Now}}}"""),
+            ("/premiumIndex", """{"symbol":"BTCUSDT","markPrice":"60000"}"""),
+            ("/commissionRate", """{"symbol":"BTCUSDT","takerCommissionRate":"0.0004"}"""),
+            ("/positionSide/dual", """{"dualSidePosition":false}"""),
+            ("/positionRisk", """[{"symbol":"BTCUSDT","positionSide":"BOTH","positionAmt":"0"}]"""),
+            ("/fapi/v3/account", """{"canTrade":true}"""),
+            ("/fapi/v3/order", $$"""{"orderId":123,"clientOrderId":"{{cid}}","symbol":"BTCUSDT","side":"BUY","positionSide":"BOTH","status":"NEW"}"""),
+            ("/userTrades", $$"""[{"id":1,"orderId":123,"symbol":"BTCUSDT","side":"BUY","positionSide":"BOTH","price":"60010","qty":"0.01","commission":"0.24","commissionAsset":"USDT","realizedPnl":"0","time":{{Now}}}]"""));
+        IPerpetualTradingVenue venue = new AsterTradingVenue(user, agent.GetPrivateKey(), new HttpClient(recorder));
+
+        var snapshot = await venue.ReadTradingSnapshotAsync("BTCUSDT", default);
+        var receipt = await venue.SubmitMarketAsync("BTCUSDT", cid, true, false, 0.01m, snapshot.Book.Ask, default);
+
+        string form = recorder.Requests.Single(sent => sent.Request.Method == HttpMethod.Post).Body;
+        Assert.StartsWith($"symbol=BTCUSDT&side=BUY&positionSide=BOTH&type=MARKET&quantity=0.01&newClientOrderId={cid}&", form);
+        int cut = form.IndexOf("&signature=", StringComparison.Ordinal);
+        string typed = """{"types":{"EIP712Domain":[{"name":"name","type":"string"},{"name":"version","type":"string"},{"name":"chainId","type":"uint256"},{"name":"verifyingContract","type":"address"}],"Message":[{"name":"msg","type":"string"}]},"primaryType":"Message","domain":{"name":"AsterSignTransaction","version":"1","chainId":1666,"verifyingContract":"0x0000000000000000000000000000000000000000"},"message":{"msg":"""
+            + JsonSerializer.Serialize(form[..cut]) + "}}";
+        Assert.Equal(agent.GetPublicAddress(), new Eip712TypedDataSigner().RecoverFromSignatureV4(typed,
+            Uri.UnescapeDataString(form[(cut + 11)..])), ignoreCase: true);
+        Assert.Contains("&user=" + Uri.EscapeDataString(user) + "&signer=", form);
+
+        Assert.Equal("123", receipt.OrderId);
+        Assert.Equal(60010m, Assert.Single(await receipt.ReadFills(default)).Price);
+    }
+
+    [Fact]
     public void ParadexPedersenHashMatchesStarkwaresTestVector()
     {
         var pedersen = typeof(ParadexOrderSignature).GetMethod("Pedersen",
