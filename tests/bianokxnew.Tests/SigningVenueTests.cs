@@ -1,6 +1,10 @@
 using System.Buffers;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
 using System.Text.Json;
 using MessagePack;
@@ -158,6 +162,45 @@ public class SigningVenueTests
 
         Assert.Equal("123", receipt.OrderId);
         Assert.Equal(60010m, Assert.Single(await receipt.ReadFills(default)).Price);
+    }
+
+    [Fact]
+    public async Task OrderlyMarketOrderCarriesAnEd25519SignatureOfTheRequest()
+    {
+        var generator = new Ed25519KeyPairGenerator();
+        generator.Init(new Ed25519KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom()));
+        var keys = generator.GenerateKeyPair();
+        var secret = ((Ed25519PrivateKeyParameters)keys.Private).GetEncoded();
+        string account = "0x" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+        string cid = Guid.NewGuid().ToString("N");
+        string ok(string data) => $$"""{"success":true,"data":{{data}}}""";
+        var recorder = new RecordingHandler(
+            ("/public/info/", ok("""{"symbol":"PERP_BTC_USDC","base_min":0.00001,"base_tick":0.00001,"base_max":20,"min_notional":10,"quote_tick":0.1,"quote_min":0,"quote_max":100000,"price_range":0.03,"broker_id":null,"is_pretge":false,"status":"ACTIVE"}""")),
+            ("/public/futures/", ok("""{"symbol":"PERP_BTC_USDC","mark_price":60000}""")),
+            ("/positions", ok("""{"free_collateral":1000,"rows":[]}""")),
+            ("/orderbook/", ok($$"""{"asks":[{"price":60001,"quantity":1}],"bids":[{"price":59999,"quantity":1}],"timestamp":{{Now}}}""")),
+            ("/client/info", ok($$"""{"account_id":"{{account}}","futures_taker_fee_rate":5}""")),
+            ("/trades", ok($$"""{"rows":[{"id":5,"order_id":13,"symbol":"PERP_BTC_USDC","side":"BUY","fee_asset":"USDC","is_maker":0,"executed_price":60100,"executed_quantity":0.01,"executed_timestamp":{{Now}},"fee":0.3,"realized_pnl":0}]}""")),
+            ("/order", ok($$"""{"order_id":13,"client_order_id":"{{cid}}","order_type":"IOC","order_price":60301,"order_quantity":0.01}""")));
+        IPerpetualTradingVenue venue = new OrderlyTradingVenue(account, "ed25519:" + Ed25519Base58.Encode(secret),
+            new HttpClient(new ExchangeServer(recorder)));
+
+        var snapshot = await venue.ReadTradingSnapshotAsync("PERP_BTC_USDC", default);
+        var receipt = await venue.SubmitMarketAsync("PERP_BTC_USDC", cid, true, false, 0.01m, snapshot.Book.Ask, default);
+
+        var (request, body) = recorder.Requests.Single(sent => sent.Request.Method == HttpMethod.Post);
+        Assert.Contains("\"order_price\":60301", body);
+        string Header(string name) => request.Headers.GetValues(name).Single();
+        Assert.Equal(account, Header("orderly-account-id"));
+        var verifier = new Ed25519Signer();
+        verifier.Init(false, keys.Public);
+        var canonical = Encoding.UTF8.GetBytes(Header("orderly-timestamp") + "POST/v1/order" + body);
+        verifier.BlockUpdate(canonical, 0, canonical.Length);
+        Assert.True(verifier.VerifySignature(Convert.FromBase64String(
+            Header("orderly-signature").Replace('-', '+').Replace('_', '/').PadRight(88, '='))));
+
+        Assert.Equal("13", receipt.OrderId);
+        Assert.Equal(60100m, Assert.Single(await receipt.ReadFills(default)).Price);
     }
 
     [Fact]
