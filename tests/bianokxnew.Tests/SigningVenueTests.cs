@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
@@ -167,10 +166,8 @@ public class SigningVenueTests
     [Fact]
     public async Task OrderlyMarketOrderCarriesAnEd25519SignatureOfTheRequest()
     {
-        var generator = new Ed25519KeyPairGenerator();
-        generator.Init(new Ed25519KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom()));
-        var keys = generator.GenerateKeyPair();
-        var secret = ((Ed25519PrivateKeyParameters)keys.Private).GetEncoded();
+        var keys = NewEd25519();
+        var secret = keys.Private.GetEncoded();
         string account = "0x" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
         string cid = Guid.NewGuid().ToString("N");
         string ok(string data) => $$"""{"success":true,"data":{{data}}}""";
@@ -200,6 +197,42 @@ public class SigningVenueTests
             Header("orderly-signature").Replace('-', '+').Replace('_', '/').PadRight(88, '='))));
 
         Assert.Equal("13", receipt.OrderId);
+        Assert.Equal(60100m, Assert.Single(await receipt.ReadFills(default)).Price);
+    }
+
+    [Fact]
+    public async Task PacificaMarketOrderSignsTheSortedOrderPayload()
+    {
+        var agent = NewEd25519();
+        string account = Ed25519Base58.Encode(NewEd25519().Public.GetEncoded()), cid = Guid.NewGuid().ToString("N");
+        string ok(string data) => $$"""{"success":true,"data":{{data}}}""";
+        var recorder = new RecordingHandler(
+            ("/account?", ok("""{"taker_fee":"0.0004","available_to_spend":"1000","account_equity":"1000"}""")),
+            ("/positions?", ok("[]")),
+            ("/book?", ok($$"""{"s":"BTC","l":[[{"p":"59999","a":"1","n":1}],[{"p":"60001","a":"1","n":1}]],"t":{{Now}}}""")),
+            ("/orders/create", """{"order_id":12345}"""),
+            ("/trades/history", ok($$"""[{"history_id":19,"order_id":12345,"client_order_id":"{{Guid.Parse(cid)}}","symbol":"BTC","side":"open_long","event_type":"fulfill_taker","cause":"normal","amount":"0.001","price":"60100","created_at":{{Now}},"fee":"0.02","pnl":"0"}]""")),
+            ("/info", ok("""[{"symbol":"BTC","instrument_type":"perpetual","base_asset":"BTC","execution_modes":["orderbook"],"tick_size":"1","lot_size":"0.00001","min_order_size":"10","max_order_size":"1000000","min_tick":"0","max_tick":"1000000"}]""")));
+        IPerpetualTradingVenue venue = new PacificaTradingVenue(account,
+            Ed25519Base58.Encode([.. agent.Private.GetEncoded(), .. agent.Public.GetEncoded()]), new HttpClient(new ExchangeServer(recorder)));
+
+        var snapshot = await venue.ReadTradingSnapshotAsync("BTC", default);
+        var receipt = await venue.SubmitMarketAsync("BTC", cid, true, false, 0.001m, snapshot.Book.Ask, default);
+
+        var sent = JsonDocument.Parse(recorder.Requests.Single(request => request.Request.Method == HttpMethod.Post).Body).RootElement;
+        Assert.Equal(("60301", "0.001", account), (sent.GetProperty("price").GetString(), sent.GetProperty("amount").GetString(),
+            sent.GetProperty("account").GetString()));
+        // Pacifica verifies the order fields, sorted by key, under the signing header.
+        string[] unsigned = ["account", "agent_wallet", "expiry_window", "signature", "timestamp"];
+        var data = new SortedDictionary<string, JsonElement>(sent.EnumerateObject().Where(field => !unsigned.Contains(field.Name))
+            .ToDictionary(field => field.Name, field => field.Value), StringComparer.Ordinal);
+        var message = Encoding.UTF8.GetBytes($$"""{"data":{{JsonSerializer.Serialize(data)}},"expiry_window":5000,"timestamp":{{sent.GetProperty("timestamp")}},"type":"create_order"}""");
+        var verifier = new Ed25519Signer();
+        verifier.Init(false, agent.Public);
+        verifier.BlockUpdate(message, 0, message.Length);
+        Assert.True(verifier.VerifySignature(Ed25519Base58.Decode(sent.GetProperty("signature").GetString()!, 64)));
+
+        Assert.Equal("12345", receipt.OrderId);
         Assert.Equal(60100m, Assert.Single(await receipt.ReadFills(default)).Price);
     }
 
@@ -267,6 +300,12 @@ public class SigningVenueTests
         var w = s.ModInverse(n);
         var point = g.Multiply(hash.Multiply(w).Mod(n)).Add(g.Multiply(secret).Multiply(r.Multiply(w).Mod(n))).Normalize();
         return r.Equals(point.AffineXCoord.ToBigInteger());
+    }
+
+    static (Ed25519PrivateKeyParameters Private, Ed25519PublicKeyParameters Public) NewEd25519()
+    {
+        var key = new Ed25519PrivateKeyParameters(new Org.BouncyCastle.Security.SecureRandom());
+        return (key, key.GeneratePublicKey());
     }
 
     static Func<string, string?> ByType(params (string Type, string Json)[] routes) =>
