@@ -237,6 +237,62 @@ public class SigningVenueTests
     }
 
     [Fact]
+    public async Task BackpackMarketOrderSignsTheInstructionWithTheSortedBody()
+    {
+        var key = NewEd25519();
+        string apiKey = Convert.ToBase64String(key.Public.GetEncoded());
+        var recorder = new RecordingHandler(
+            ("/api/v1/markets", """[{"symbol":"BTC_USDC_PERP","baseSymbol":"BTC","quoteSymbol":"USDC","marketType":"PERP","rwaMarketType":null,"orderBookState":"Open","filters":{"price":{"tickSize":"0.1"},"quantity":{"stepSize":"0.0001","minQuantity":"0.0001","maxQuantity":"100"}}}]"""),
+            ("/api/v1/depth", $$"""{"asks":[["60001","1"]],"bids":[["59999","1"]],"lastUpdateId":"1","timestamp":{{Now * 1000}}}"""),
+            ("/api/v1/account", """{"futuresTakerFee":"0.0004","liquidating":false}"""),
+            ("/api/v1/position", "[]"),
+            ("/api/v1/order", """{"id":"1234","clientId":77,"symbol":"BTC_USDC_PERP","side":"Bid","quantity":"0.01","executedQuantity":"0.01","status":"Filled"}"""),
+            ("/wapi/v1/history/fills", $$"""[{"tradeId":"55","orderId":"1234","clientId":"77","symbol":"BTC_USDC_PERP","side":"Bid","isMaker":false,"feeSymbol":"USDC","price":"60100","quantity":"0.01","fee":"0.3","timestamp":"{{DateTime.UtcNow:O}}"}]"""));
+        IPerpetualTradingVenue venue = new BackpackTradingVenue(apiKey, Convert.ToBase64String(key.Private.GetEncoded()),
+            new HttpClient(new ExchangeServer(recorder)));
+
+        var snapshot = await venue.ReadTradingSnapshotAsync("BTC_USDC_PERP", default);
+        var receipt = await venue.SubmitMarketAsync("BTC_USDC_PERP", "77", true, false, 0.01m, snapshot.Book.Ask, default);
+
+        var (request, body) = recorder.Requests.Single(sent => sent.Request.Method == HttpMethod.Post);
+        var order = JsonDocument.Parse(body).RootElement;
+        Assert.Equal("60301", order.GetProperty("price").GetString());
+        string Header(string name) => request.Headers.GetValues(name).Single();
+        // Backpack signs the instruction, the body's fields sorted by name, then time and window.
+        string canonical = "instruction=orderExecute" + string.Concat(order.EnumerateObject().OrderBy(field => field.Name, StringComparer.Ordinal)
+            .Select(field => $"&{field.Name}={(field.Value.ValueKind == JsonValueKind.String ? field.Value.GetString() : field.Value.GetRawText())}"))
+            + $"&timestamp={Header("X-Timestamp")}&window={Header("X-Window")}";
+        var verifier = new Ed25519Signer();
+        verifier.Init(false, key.Public);
+        var bytes = Encoding.UTF8.GetBytes(canonical);
+        verifier.BlockUpdate(bytes, 0, bytes.Length);
+        Assert.True(verifier.VerifySignature(Convert.FromBase64String(Header("X-Signature"))));
+        Assert.Equal(apiKey, Header("X-API-Key"));
+
+        Assert.Equal("1234", receipt.OrderId);
+        Assert.Equal(60100m, Assert.Single(await receipt.ReadFills(default)).Price);
+    }
+
+    [Fact]
+    public void GrvtOrderSignatureRecoversToTheKeyOverScaledAmounts()
+    {
+        var key = EthECKey.GenerateKey();
+        long expiration = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeMilliseconds() * 1_000_000;
+        var order = GrvtOrderSignature.BuildIoc(key, 42, "BTC_USDT_Perp", "0x030501", 1_000_000_000m, 0.01m, 60301.5m,
+            true, false, 1UL << 63 | 5, 7, expiration).GetProperty("order");
+        var signature = order.GetProperty("signature");
+        // Size at the instrument's scale, price at 1e9: the exchange rebuilds the signed message
+        // from the body's size and price with these scales.
+        string typed = """{"types":{"EIP712Domain":[{"name":"name","type":"string"},{"name":"version","type":"string"},{"name":"chainId","type":"uint256"}],"Order":[{"name":"subAccountID","type":"uint64"},{"name":"isMarket","type":"bool"},{"name":"timeInForce","type":"uint8"},{"name":"postOnly","type":"bool"},{"name":"reduceOnly","type":"bool"},{"name":"legs","type":"OrderLeg[]"},{"name":"nonce","type":"uint32"},{"name":"expiration","type":"int64"}],"OrderLeg":[{"name":"assetID","type":"uint256"},{"name":"contractSize","type":"uint64"},{"name":"limitPrice","type":"uint64"},{"name":"isBuyingContract","type":"bool"}]},"primaryType":"Order","domain":{"name":"GRVT Exchange","version":"0","chainId":325},"message":{"subAccountID":42,"isMarket":false,"timeInForce":3,"postOnly":false,"reduceOnly":false,"legs":[{"assetID":"197889","contractSize":10000000,"limitPrice":60301500000000,"isBuyingContract":true}],"nonce":7,"expiration":"""
+            + expiration + "}}";
+        string rsv = signature.GetProperty("r").GetString() + signature.GetProperty("s").GetString()![2..]
+            + signature.GetProperty("v").GetInt32().ToString("x2");
+        Assert.Equal(key.GetPublicAddress(), new Eip712TypedDataSigner().RecoverFromSignatureV4(typed, rsv), ignoreCase: true);
+        Assert.Equal(("0.01", "60301.5"), (order.GetProperty("legs")[0].GetProperty("size").GetString(),
+            order.GetProperty("legs")[0].GetProperty("limit_price").GetString()));
+    }
+
+    [Fact]
     public void ParadexPedersenHashMatchesStarkwaresTestVector()
     {
         var pedersen = typeof(ParadexOrderSignature).GetMethod("Pedersen",
