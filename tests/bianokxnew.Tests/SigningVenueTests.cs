@@ -2,14 +2,14 @@ using System.Buffers;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
-using Org.BouncyCastle.Math;
 using System.Text.Json;
 using MessagePack;
 using Nethereum.Signer;
 using Nethereum.Signer.EIP712;
 using Nethereum.Util;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math;
 
 namespace bianokxnew.Tests;
 
@@ -104,14 +104,14 @@ public class SigningVenueTests
             if (!body.Contains("signature_timestamp")) return null;
             sentOrder = body;
             return JsonSerializer.Serialize(new
-        {
-            id = "o1", account, client_id = cid, market = symbol, side = "BUY", instruction = "IOC", type = "LIMIT",
-            size = "0.01", price = "60301", flags = Array.Empty<string>(), status = "NEW", created_at = Now,
-            timestamp = JsonDocument.Parse(body).RootElement.GetProperty("signature_timestamp").GetInt64()
-        });
+            {
+                id = "o1", account, client_id = cid, market = symbol, side = "BUY", instruction = "IOC", type = "LIMIT",
+                size = "0.01", price = "60301", flags = Array.Empty<string>(), status = "NEW", created_at = Now,
+                timestamp = JsonDocument.Parse(body).RootElement.GetProperty("signature_timestamp").GetInt64()
+            });
         }
-        var server = new ExchangeServer(recorder, AnswerOrder);
-        IPerpetualTradingVenue venue = new ParadexTradingVenue(account, "0x" + secret.ToString(16), transport: new HttpClient(server));
+        IPerpetualTradingVenue venue = new ParadexTradingVenue(account, "0x" + secret.ToString(16),
+            transport: new HttpClient(new ExchangeServer(recorder, AnswerOrder)));
 
         var snapshot = await venue.ReadTradingSnapshotAsync(symbol, default);
         var receipt = await venue.SubmitMarketAsync(symbol, cid, true, false, 0.01m, snapshot.Book.Ask, default);
