@@ -152,6 +152,4 @@ internal sealed class ClearOrderNotSubmittedException(string message, Exception 
 internal sealed class ClearOrderOutcomeUnknownException(string message, Exception innerException)
     : InvalidOperationException(message, innerException);
 
-internal sealed class ClearOrderTimestampException(string message) : InvalidOperationException(message);
-
 internal sealed class BinanceEquityException(string message) : InvalidOperationException(message);

@@ -24,7 +24,8 @@ internal sealed partial record PerpetualPairConfiguration
         ["LBank"] = ("", "USDT"), ["XT"] = ("", "_USDT"), ["Toobit"] = ("", "-SWAP-USDT"), ["CoinW"] = ("", "USDT"),
         ["OrangeX"] = ("", "-USDT-PERPETUAL"), ["CoinUp.io"] = ("E-", "-USDT"), ["Aster"] = ("", "USDT"),
         ["Bitget"] = ("", "USDT"), ["CoinEx"] = ("", "USDT"), ["Hyperliquid"] = ("", ""), ["GRVT"] = ("", "_USDT_Perp"),
-        ["Orderly"] = ("PERP_", "_USDC"), ["dYdX"] = ("", "-USD"), ["edgeX"] = ("", "USDC"), ["Lighter"] = ("", "")
+        ["Orderly"] = ("PERP_", "_USDC"), ["dYdX"] = ("", "-USD"), ["edgeX"] = ("", "USDC"), ["Lighter"] = ("", ""),
+        ["Paradex"] = ("", "-USD-PERP"), ["Extended"] = ("", "-USD"), ["Backpack"] = ("", "_USDC_PERP"), ["Pacifica"] = ("", "")
     };
 
     internal static bool Supports(PerpetualInstrument instrument) => instrument.Exchange switch
@@ -32,6 +33,12 @@ internal sealed partial record PerpetualPairConfiguration
         DydxTradingVenue.Name => DydxTradingVenue.IsSymbol(instrument.Symbol),
         LighterTradingVenue.Name => LighterTradingVenue.IsSymbol(instrument.Symbol),
         EdgeXMarketData.Name => EdgeXTradingVenue.IsSymbol(instrument.Symbol),
+        ParadexTradingVenue.Name => ParadexTradingVenue.IsSymbol(instrument.Symbol),
+        ExtendedTradingVenue.Name => ExtendedTradingVenue.IsSymbol(instrument.Symbol),
+        PacificaTradingVenue.Name => PacificaTradingVenue.IsSymbol(instrument.Symbol),
+        BackpackTradingVenue.Name => BackpackTradingVenue.IsSymbol(instrument.Symbol),
+        OrderlyTradingVenue.Name => OrderlyTradingVenue.IsSymbol(instrument.Symbol),
+        "GRVT" => GrvtAccount.IsSymbol(instrument.Symbol),
         _ => Find(instrument.Exchange, instrument.Symbol) != null
     };
 
