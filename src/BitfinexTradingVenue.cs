@@ -117,7 +117,7 @@ internal sealed class BitfinexTradingVenue : IRecoverableAccountCloseVenue, IPer
         return target;
     }
 
-    public async Task<(string OrderId, decimal Remaining)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         var result = await VerifyClearAsync(attempt, isLong, token);

@@ -121,7 +121,7 @@ internal sealed class BitrueTradingVenue : IPositionScopedAccountCloseVenue, IRe
             _ => null
         };
     }
-    public async Task<(string OrderId, decimal ClearedContracts)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         ClosePositionBefore? original = null;
         // Recovery is attempted only in clear mode, for this exchange, with a well-formed client

@@ -294,7 +294,6 @@ namespace bianokxnew
                     $"endTime={to.ToUnixTimeMilliseconds()}", "limit=100" };
                 if (endId is not null) terms.Add("endId=" + endId.Value);
                 var result = await ReadTradePageAsync(string.Join("&", terms), token);
-                var attributes = new[] { "clientId", "code", "contractName", "createTime", "id", "openOrClose", "orderId", "orderSide", "price", "quoteAmt", "realized", "time", "tradeFee", "tradeFeeSide", "volume" };
                 static string positionKey(JsonElement row)
                     => $"{Text(row, "orderSide")}|{Text(row, "quoteAmt")}|{Text(row, "price")}|{Text(row, "volume")}|{Text(row, "openOrClose")}";
                 var tenantRows = result.EnumerateArray().Where(row => PositionIdClose.ParsePositionKey(positionKey(row)) is not null).ToArray();
@@ -303,21 +302,17 @@ namespace bianokxnew
                 // compares the kept count against the raw page length to decide whether paging can
                 // continue. A failure on the very first page returns the pagination flag with no
                 // fills; a failure on any later page throws with the fills already collected.
-                if (tenantRows.Length < Math.Min(100, tenantRows.Length + 100 - result.GetArrayLength()))
+                if (tenantRows.Length < Math.Min(100, result.GetArrayLength()))
                 { if (savedFills.Count == 0 && endId is null) return ([], true); throw new HistoryPaginationException(savedFills.Values.OrderBy(fill => fill.Time).ToArray()); }
                 foreach (var row in tenantRows)
                 {
                     // Rows without a parsable trade id or position key are skipped.
                     var identifier = Text(row, "id"); var parsed = PositionIdClose.ParseId(identifier); if (parsed is not { } tradeId || PositionIdClose.ParsePositionKey(positionKey(row)) is not { } storedPosition) continue;
-                    var record = new JsonObject();
-                    // Only string and numeric attributes are copied into the stored record.
-                    foreach (var attribute in attributes) { var value = row.GetProperty(attribute); if (value.ValueKind is JsonValueKind.String or JsonValueKind.Number) record[attribute] = value.ValueKind == JsonValueKind.Number ? value.GetDecimal() : value.GetString(); }
                     // Fills are keyed by trade id, so a trade seen on two pages is stored only
-                    // once.
-                    savedFills[tradeId] = new(symbol, record.ToJsonString(), Text(row, "orderId"), storedPosition, Text(row, "orderSide") == "BUY",
-                        Number(row, "volume")!.Value, Number(row, "price")!.Value, Number(row, "quoteAmt")!.Value, Number(row, "tradeFee") ?? 0,
-                        Text(row, "tradeFeeSide") == "OPEN" ? PositionMarginBasis.Opening : PositionMarginBasis.Closing,
-                        DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(Text(row, "time"), NumberStyles.Integer, CultureInfo.InvariantCulture)));
+                    // once. The fee is reported as a positive cost.
+                    savedFills[tradeId] = new(DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(Text(row, "time"), NumberStyles.Integer, CultureInfo.InvariantCulture)),
+                        Name, symbol, Text(row, "orderSide") == "BUY" ? "买" : "卖", storedPosition, Number(row, "price")!.Value, Number(row, "volume")!.Value, "张",
+                        -(Number(row, "tradeFee") ?? 0), "USDT", Number(row, "realized"), Text(row, "orderId"), identifier);
                 }
                 if (tenantRows.Length < 100) return ([.. savedFills.Values.OrderBy(fill => fill.Time)], false);
                 // The next endId is the smallest trade id on this page. It must be strictly below

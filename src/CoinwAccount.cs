@@ -263,6 +263,38 @@ internal sealed partial class CoinwAccount
         return (orders, complete, matched);
     }
 
+    /// <summary>
+    /// Reads newest-first pages of 100 rows, pausing the given milliseconds between requests,
+    /// until a short page or a row older than from. Complete is false when 50 pages end first.
+    /// Rows that parse to null are skipped; a record seen twice must be identical.
+    /// </summary>
+    private async Task<(CoinwTradeOrder[] Orders, bool Complete)> ReadTradeOrderPagesAsync(
+        string path, DateTimeOffset from, DateTimeOffset to, int pauseMilliseconds,
+        Func<JsonElement, CoinwTradeOrder?> parse, CancellationToken token)
+    {
+        var orders = new Dictionary<string, CoinwTradeOrder>(StringComparer.Ordinal);
+        for (int page = 1; page <= 50; page++)
+        {
+            if (page > 1)
+                await Task.Delay(pauseMilliseconds, token);
+            JsonElement rows = (await SendAsync(HttpMethod.Get,
+                path + FormattableString.Invariant($"page={page}&pageSize=100"), null, token)).GetProperty("rows");
+            bool older = false;
+            foreach (JsonElement row in rows.EnumerateArray())
+            {
+                if (parse(row) is not { } order)
+                    continue;
+                older |= order.Time < from;
+                if (order.Time >= from && order.Time <= to &&
+                    !orders.TryAdd(order.RecordId, order) && orders[order.RecordId] != order)
+                    throw new InvalidDataException("CoinW 返回了相互冲突的订单记录。");
+            }
+            if (older || rows.GetArrayLength() < 100)
+                return ([.. orders.Values.OrderByDescending(order => order.Time)], true);
+        }
+        return ([.. orders.Values.OrderByDescending(order => order.Time)], false);
+    }
+
     private static bool TryMergeOrderDetails(
         CoinwTradeOrder order,
         CoinwTradeOrder detail,

@@ -112,7 +112,7 @@ internal sealed partial class CryptoComTradingVenue(
     /// id and the quantity still open, or null when the attempt cannot be proven from exchange
     /// records.
     /// </summary>
-    public async Task<(string Id, decimal Filled)?> RecoverClearAsync(PerpetualOrderAttempt attempt,
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt,
         bool isLong, CancellationToken token)
         => await VerifyClearAsync(attempt, isLong, token) is { } value
             ? (value.Order.Id, value.Place) : null;
@@ -223,6 +223,35 @@ internal sealed partial class CryptoComTradingVenue(
         var sizeRejected = Text(row, "status") == "REJECTED" &&
                            Text(row, "reason") is "314" or "EXCEEDS_MAX_ORDER_SIZE";
         return new(id, filled, created, createdNs, sizeRejected);
+    }
+
+    /// <summary>
+    /// Looks the attempt up by its client id in the order history, from one minute before it was
+    /// sent until now. A client id on two orders gives null rather than a guess.
+    /// </summary>
+    private async Task<ClearOrder?> ReadTerminalClearAsync(PerpetualOrderAttempt attempt, string side, long now,
+        CancellationToken token)
+    {
+        var rows = await ReadHistoryRowsAsync("private/get-order-history", attempt.Symbol, "create_time", "create_time_ns",
+            DateTimeOffset.FromUnixTimeMilliseconds(attempt.SubmittedAtMilliseconds.GetValueOrDefault() - 60000),
+            DateTimeOffset.FromUnixTimeMilliseconds(now), token);
+        var matches = rows.Where(row => Text(row, "client_oid") == attempt.ClientOrderId)
+            .DistinctBy(row => Text(row, "order_id")).ToArray();
+        return matches.Length == 1 ? ParseTerminal(matches[0], attempt, side) : null;
+    }
+
+    /// <summary>
+    /// Realised PnL of each trade from the TRADING journal. A trade listed with two different
+    /// amounts gets none.
+    /// </summary>
+    private async Task<Dictionary<(string Contract, string Order, string Trade), decimal?>> ReadHistoryRealizedAsync(
+        string? symbol, DateTimeOffset from, DateTimeOffset to, CancellationToken token)
+    {
+        var rows = await ReadHistoryRowsAsync("private/get-transactions", symbol, "event_timestamp_ms",
+            "event_timestamp_ns", from, to, token, true);
+        return rows.Where(row => Text(row, "journal_type") == "TRADING" && Text(row, "trade_id").Length > 0)
+            .GroupBy(TradeKey).Where(group => group.Select(row => Number(row, "realized_pnl")).Distinct().Count() == 1)
+            .ToDictionary(group => group.Key, group => Number(group.First(), "realized_pnl"));
     }
 
     /// <summary>
@@ -381,7 +410,7 @@ internal sealed partial class CryptoComTradingVenue(
         // taken for the symbol.
         if (accountClear)
             _clearSnapshots[symbol] = (target, clearRule, tradable);
-        var setup = new PerpetualQuantityRule(baseCurrency, 1, clearRule);
+        var setup = new PerpetualQuantityRule(baseCurrency, 1, clearRule, 0m);
         var book2 = new PositionBook(bid, ask);
         var observation = observed;
         var takerFee = fee;

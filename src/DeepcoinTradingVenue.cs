@@ -304,7 +304,7 @@ internal sealed class DeepcoinTradingVenue : IPositionScopedAccountCloseVenue, I
     }
 
     /// <summary>按委托号核对清仓委托的最终成交，并与交易所剩余持仓对账。</summary>
-    public async Task<(string OrderId, decimal FilledUnits)?>
+    public async Task<(string OrderId, decimal RemainingUnits)?>
         RecoverClearAsync(
             PerpetualOrderAttempt attempt,
             bool isLong,
@@ -583,8 +583,7 @@ internal sealed class DeepcoinTradingVenue : IPositionScopedAccountCloseVenue, I
             };
         }
         return new(rule, new PositionBook(bid, ask), observedAt, rate,
-            sizes.GetValueOrDefault("long"), sizes.GetValueOrDefault("short"),
-            AccountWide: true);
+            sizes.GetValueOrDefault("long"), sizes.GetValueOrDefault("short"));
     }
     private static PerpetualQuantityRule ReadQuantity(JsonElement row)
     {

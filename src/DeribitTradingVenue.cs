@@ -79,7 +79,7 @@ internal sealed class DeribitTradingVenue(string key, string secret, HttpClient?
         return target;
     }
 
-    public async Task<(string OrderId, decimal Filled)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong,
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong,
                                                                            CancellationToken token) {
         var closed = await VerifyClearAsync(attempt, isLong, token);
         return closed == null ? null : (closed.Value.Order.Id, closed.Value.Remaining);

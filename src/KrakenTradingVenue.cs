@@ -130,7 +130,7 @@ internal sealed class KrakenTradingVenue : IRecoverableAccountCloseVenue, IPerpe
         return position;
     }
 
-    public async Task<(string Id, decimal RemainingUnits)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
     {
         if (await VerifyClearAsync(attempt, isLong, token) is var (order, remainingUnits))
@@ -671,7 +671,7 @@ internal sealed class KrakenTradingVenue : IRecoverableAccountCloseVenue, IPerpe
         }
 
         return new PerpetualTradingSnapshot(
-            new PerpetualQuantityRule(baseCurrency, contractSize, quantityRule),
+            new PerpetualQuantityRule(baseCurrency, contractSize, quantityRule, 0m),
             new PositionBook(Amount(ticker, "bid"), Amount(ticker, "ask")),
             requested,
             StandardTakerFee,

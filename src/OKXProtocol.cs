@@ -33,11 +33,28 @@ internal interface IPositionIdCloseVenue
 internal static class PositionIdClose
 {
     /// <summary>
+    /// ClosePositionBefore.OpenType and Mode of a position closed by its id: 1 isolated, 2 cross;
+    /// 1 for a merged position (one per side and margin mode), 2 for a split one.
+    /// </summary>
+    internal const int IsolatedOpenType = 1, CrossOpenType = 2, MergeMode = 1, SplitMode = 2;
+
+    /// <summary>
     /// Accepts only unsigned decimal digits greater than zero, so "0", "-5" and "+5" give null.
     /// </summary>
-    internal static long? ParseId(string value) =>
+    internal static long? ParseId(this string value) =>
         long.TryParse(value, System.Globalization.NumberStyles.None,
             System.Globalization.CultureInfo.InvariantCulture, out var id) && id > 0 ? id : null;
+
+    /// <summary>
+    /// Reads a trade's "side|quote amount|price|volume|OPEN or CLOSE" key as the side of the
+    /// position it traded, or null when a field is unknown or not a positive number.
+    /// </summary>
+    internal static string? ParsePositionKey(string key) =>
+        key.Split('|') is [var side and ("BUY" or "SELL"), var quote, var price, var volume, var action and ("OPEN" or "CLOSE")] &&
+        new[] { quote, price, volume }.All(value => decimal.TryParse(value, System.Globalization.NumberStyles.Float,
+            System.Globalization.CultureInfo.InvariantCulture, out var number) && number > 0)
+            ? (side == "BUY") == (action == "OPEN") ? "多仓" : "空仓"
+            : null;
 
     internal static async Task<int> VerifyMissingClosesAsync(
         string exchange, IPositionIdCloseVenue venue, IReadOnlyList<PositionCloseTarget> positions,

@@ -121,8 +121,8 @@ internal sealed class OrangexAccount(
             token,
             clientId,
             (attempt, isLong, ct) => IsTerminalOneWayCloseAsync(attempt, isLong, access, ct),
-            reusesPositionIdAcrossSides: ReusesPositionIdAcrossSides,
-            attemptInfersLongSide: positionId == 0,
+            usesContractAndSide: ReusesPositionIdAcrossSides,
+            reusesPositionSlot: positionId == 0,
             reportIssue: reportIssue);
     }
 
@@ -199,7 +199,7 @@ internal sealed class OrangexAccount(
             || reduceOnly.ValueKind != JsonValueKind.True
             || Number(order, "amount") != attempt.OrderUnits
             || Number(order, "filled_amount") is not { } filled
-            || filled is < 0 or > attempt.OrderUnits)
+            || filled < 0 || filled > attempt.OrderUnits)
         {
             return false;
         }
@@ -280,12 +280,12 @@ internal sealed class OrangexAccount(
                     instrument,
                     new VenuePositionDisplay(
                         IsLong: direction == "buy",
-                        Size: Math.Abs(quantity),
-                        SizeUnit: "币",
-                        AverageOpenPrice: Number(row, "average_price"),
-                        UnrealizedProfit: Number(row, "floating_profit_loss"),
-                        FloatingProfitCurrency: "USDT",
-                        MarginMode: margin))));
+                        Quantity: Math.Abs(quantity),
+                        Unit: "币",
+                        EntryPrice: Number(row, "average_price"),
+                        UnrealizedPnl: Number(row, "floating_profit_loss"),
+                        PnlAsset: "USDT",
+                        Margin: margin))));
         }
         return [.. holdings];
     }

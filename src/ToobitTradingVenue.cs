@@ -353,7 +353,7 @@ namespace bianokxnew
                 ? holding.Describe()
                 : throw new InvalidOperationException("Toobit 尚未确认清仓目标。");
 
-        public async Task<(string ExchangeOrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
+        public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
         {
             // Recovery applies only to this venue in clearing mode with a well-formed client id
             // and an order no larger than the position it was closing.

@@ -148,7 +148,7 @@ namespace bianokxnew
                 _ => null
             };
         }
-        public async Task<(string OrderId, decimal Units)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
+        public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(PerpetualOrderAttempt attempt, bool isLong, CancellationToken token)
         {
             // Recovery applies only to this exchange in clear mode, with a 32-hex-digit client id
             // and a recorded position of a known margin type. The recorded side must match isLong,
