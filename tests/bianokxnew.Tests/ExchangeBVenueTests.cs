@@ -13,7 +13,6 @@ namespace bianokxnew.Tests;
 public class ExchangeBVenueTests
 {
     private const string Cid = "0123456789abcdef0123456789abcdef";
-    private static readonly long Now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     private static long Fresh => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 300;
 
     private static string Hex(byte[] hash) => Convert.ToHexString(hash).ToLowerInvariant();
@@ -339,5 +338,75 @@ public class ExchangeBVenueTests
         Assert.Equal(Hmac(Header(request, "X-CH-TS") + "POST/fapi/v1/order" + body), Header(request, "X-CH-SIGN"));
         Assert.Contains("clientOrderId=" + sent.RootElement.GetProperty("clientId").GetString(), after.Requests[^1].Request.RequestUri!.Query);
         Assert.Contains("复查确认该持仓已平。交易所单号 456", result);
+    }
+
+    [Fact]
+    public async Task DeepcoinRecoveryOfAPartlyFilledCloseLeavesTheRemainderOnTheSameSide()
+    {
+        const string row = """{"instType":"SWAP","instId":"BTC-USDT-SWAP","ccy":"USDT","posId":"5001","posSide":"long","mgnMode":"cross","mrgPosition":"merge","cTime":"1700000000000","avgPx":"65000",""";
+        const string order = """{"code":"0","data":[{"ordId":"777","clOrdId":"abc123","instId":"BTC-USDT-SWAP","instType":"SWAP","tdMode":"cross","mrgPosition":"merge","side":"sell","posSide":"long","ordType":"market","reduceOnly":true,"sz":"10","accFillSz":"4","state":"canceled"}]}""";
+        const string instruments = """{"code":"0","data":[{"instType":"SWAP","instId":"BTC-USDT-SWAP","baseCcy":"BTC","ctType":"linear","settleCcy":"USDT","quoteCcy":"USDT","productGroup":"SwapU","assetType":"crypto","state":"live","ctValCcy":"BTC","ctVal":"0.001","lotSz":"1","minSz":"1","maxMktSz":"100000"}]}""";
+        var before = new RecordingHandler(("/market/instruments", instruments),
+            ("/account/positions", $$"""{"code":"0","data":[{{row}}"pos":"10","uTime":"1700000001000"}]}"""),
+            ("/market/tickers", $$$"""{"code":"0","data":[{"instType":"SWAP","instId":"BTC-USDT-SWAP","bidPx":"65000","askPx":"65001","ts":"{{{Fresh}}}"}]}"""),
+            ("/market/time", $$$"""{"code":"0","data":{"ts":"{{{Fresh}}}"}}"""),
+            ("/trade/order", order));
+        var after = new RecordingHandler(("/trade/order", order), ("/account/positions", $$"""{"code":"0","data":[{{row}}"pos":"6","uTime":"1700000009000"}]}"""),
+            ("/trade/fills", """{"code":"0","data":[{"tradeId":"31","billId":"41","ordId":"777","instId":"BTC-USDT-SWAP","instType":"SWAP","side":"sell","posSide":"long","fillSz":"4","fillPx":"65000","fee":"0.1","feeCcy":"usdt","ts":"1700000009000"}]}"""));
+        var venue = new DeepcoinTradingVenue("key", "secret", "phrase", new StagedHandler(before, after, "/trade/order").Client())
+            { AccountClearOnly = true, ClosePositionId = 5001 };
+
+        await venue.ReadTradingSnapshotAsync("BTC-USDT-SWAP", default);
+        var attempt = new PerpetualOrderAttempt("Deepcoin", "BTC-USDT-SWAP", "abc123", 10m)
+            { ExchangeOrderId = "777", PositionBeforeClose = venue.DescribeClosePosition("BTC-USDT-SWAP", true) };
+
+        Assert.Null(await venue.RecoverClearAsync(attempt, false, default));
+        Assert.Equal(("777", 6m), await venue.RecoverClearAsync(attempt, true, default));
+    }
+
+    [Fact]
+    public async Task CryptoComRecoveryFindsTheLostCloseInTheOrderHistory()
+    {
+        var submitted = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 2000;
+        var handler = new RecordingHandler(
+            ("/private/get-order-history", $$$"""{"code":0,"result":{"data":[{"order_id":"111","client_oid":"{{{Cid}}}","instrument_name":"BTCUSD-PERP","order_type":"MARKET","side":"SELL","exec_inst":["REDUCE_ONLY"],"quantity":"0.5","status":"FILLED","cumulative_quantity":"0.5","create_time":{{{submitted + 100}}}}]}}"""),
+            ("/private/get-trades", $$$"""{"code":0,"result":{"data":[{"trade_id":"t1","order_id":"111","client_oid":"{{{Cid}}}","instrument_name":"BTCUSD-PERP","side":"SELL","traded_quantity":"0.5","create_time":{{{submitted + 150}}}}]}}"""),
+            ("/private/get-positions", """{"code":0,"result":{"data":[]}}"""));
+        var venue = new CryptoComTradingVenue("key", "secret", handler.Client()) { AccountClearOnly = true };
+        var attempt = new PerpetualOrderAttempt("Crypto.com", "BTCUSD-PERP", Cid, 0.5m) { SubmittedAtMilliseconds = submitted };
+
+        Assert.Equal(("111", 0m), await venue.RecoverClearAsync(attempt, true, default));
+        using var query = JsonDocument.Parse(Sent(handler, "/private/get-order-history").Body);
+        Assert.Equal(((submitted - 60000) * 1000000).ToString(), query.RootElement.GetProperty("params").GetProperty("start_time").GetString());
+    }
+
+    [Fact]
+    public async Task CoinupHistoryGroupsByContractAndReadsAShortPageAsComplete()
+    {
+        var handler = new RecordingHandler(("/fapi/v1/myTrades", """[{"id":"9","orderId":"81","contractName":"E-BTC-USDT","orderSide":"SELL","openOrClose":"CLOSE","price":"66000","volume":"5","quoteAmt":"33","tradeFee":"0.02","realized":"10","time":1700000060000},{"id":"8","orderId":"80","contractName":"E-BTC-USDT","orderSide":"BUY","openOrClose":"OPEN","price":"65000","volume":"5","quoteAmt":"32.5","tradeFee":"0.02","realized":"0","time":1700000000000}]"""));
+        var account = new CoinupAccount(handler.Client(), "key", "secret");
+
+        var (fills, _, _, _, retried) = await account.ReadAllTradeHistoryAsync(["E-BTC-USDT"],
+            DateTimeOffset.FromUnixTimeMilliseconds(1699999999000), DateTimeOffset.FromUnixTimeMilliseconds(1700000099000), default);
+
+        Assert.False(retried);
+        Assert.Equal([("买", "多仓", 65000m, -0.02m, 0m, "8"), ("卖", "多仓", 66000m, -0.02m, 10m, "9")],
+            fills.Select(fill => (fill.Side, fill.PositionSide, fill.Price, fill.Fee!.Value, fill.RealizedPnl!.Value, fill.TradeId)));
+        Assert.StartsWith("?contractName=E-BTC-USDT&", handler.Requests.Single().Request.RequestUri!.Query);
+    }
+
+    [Fact]
+    public async Task CoinwOrderPagesStopAtTheFirstRowOlderThanTheRange()
+    {
+        static string Order(string id, string time) => $$$"""{"id":"{{{id}}}","orderId":"1{{{id}}}","updatedDate":"{{{time}}}","instrument":"btc","status":"close","direction":"long","orderStatus":"finish","closePrice":"66000","closedPiece":"3","fee":"0.5","netProfit":"3"}""";
+        var handler = new RecordingHandler(("/orders/deals/history", $$$"""{"code":0,"data":{"rows":[{{{Order("2", "1700000060000")}}},{{{Order("1", "1600000000000")}}}]}}"""));
+        var account = new CoinwAccount(handler.Client(), "key", "secret");
+
+        var (orders, complete) = await account.ReadTradeOrdersAsync("BTCUSDT",
+            DateTimeOffset.FromUnixTimeMilliseconds(1700000000000), DateTimeOffset.FromUnixTimeMilliseconds(1700000099000), default);
+
+        Assert.True(complete);
+        Assert.Equal(("12", "平多", 3m, 3m), (orders.Single().OrderId, orders[0].Action, orders[0].Contracts, orders[0].NetProfit));
+        Assert.EndsWith("?instrument=BTC&page=1&pageSize=100", handler.Requests.Single().Request.RequestUri!.PathAndQuery);
     }
 }
