@@ -90,12 +90,6 @@ internal enum PerpetualOrderMargin
     Manual
 }
 
-internal enum PositionMarginBasis
-{
-    Opening,
-    Closing
-}
-
 internal enum PerpetualCloseCheckCondition
 {
     OnSpreadArrivalAmountChange,

@@ -19,7 +19,7 @@ internal sealed partial record PerpetualPairConfiguration
         ["Gate"] = ("", "_USDT"), ["MEXC"] = ("", "_USDT"), ["BYDFi"] = ("", "_USDT"), ["BingX"] = ("", "-USDT"),
         ["KuCoin"] = ("", "USDTM"), ["HTX"] = ("", "-USDT"), ["BitMart"] = ("", "USDT"), ["Phemex"] = ("", "USDT"),
         ["WhiteBIT"] = ("", "_PERP"), ["Bitunix"] = ("", "USDT"), ["WEEX"] = ("", "USDT"),
-        ["Bitfinex"] = ("t", "F0:USTF0"), ["Deribit"] = ("", "_USDC-PERPETUAL"), ["Kraken"] = ("PF_", "USD"),
+        ["Bitfinex"] = ("", "F0:USTF0"), ["Deribit"] = ("", "_USDC-PERPETUAL"), ["Kraken"] = ("PF_", "USD"),
         ["Crypto.com"] = ("", "USD-PERP"), ["Bitrue"] = ("E-", "-USDT"), ["Deepcoin"] = ("", "-USDT-SWAP"),
         ["LBank"] = ("", "USDT"), ["XT"] = ("", "_USDT"), ["Toobit"] = ("", "-SWAP-USDT"), ["CoinW"] = ("", "USDT"),
         ["OrangeX"] = ("", "-USDT-PERPETUAL"), ["CoinUp.io"] = ("E-", "-USDT"), ["Aster"] = ("", "USDT"),
