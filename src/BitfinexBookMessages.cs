@@ -22,7 +22,7 @@ internal sealed class BitfinexBookMessages
         _offset = handshakeOffset;
     }
 
-    internal (string Instrument, MarketBookSnapshot Book)? Read(JsonElement root, DateTimeOffset now)
+    internal (string Symbol, MarketBookSnapshot Snapshot)? Read(JsonElement root, DateTimeOffset now)
     {
         if (root.ValueKind == JsonValueKind.Object)
         {

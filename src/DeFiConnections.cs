@@ -48,6 +48,14 @@ sealed record PerpetualQuoteConversion(
         && (Asset == "USDT" ? Bid == 1m && Ask == 1m
             : ObservedAt is { } observedAt && observedAt >= now.AddSeconds(-3)
                 && observedAt <= now.AddMilliseconds(500));
+    internal bool Usable => IsFresh(DateTimeOffset.UtcNow);
+
+    /// <summary>
+    /// A scan pair needs an asset's rate unless it is USDT or both venues quote in it.
+    /// </summary>
+    internal static bool NeedsConversion(string asset, string first, string second) => asset != "USDT" &&
+        !(RankedMarketVenues.QuoteAsset(new PerpetualInstrument(first, "")) == asset &&
+          RankedMarketVenues.QuoteAsset(new PerpetualInstrument(second, "")) == asset);
     internal static async Task<PerpetualQuoteConversion> ReadAsync(string asset, CancellationToken token)
     {
         if (asset == "USDT") return Usdt;

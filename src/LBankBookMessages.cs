@@ -20,6 +20,9 @@ internal sealed class LBankBookMessages {
 		_offset = offset;
 		}
 
+	// The reply to a ping.
+	internal static bool IsPong (JsonElement root) => Text(root,"action") == "pong";
+
 	internal void ObservePong (JsonElement root,DateTimeOffset now) {
 		//  只有最近一次 ping 的同一配对回显才校时
 		if (_last.Count == 0

@@ -147,6 +147,12 @@ internal static partial class LinearMarketBookStream
         internal static bool IsWhitebitPong(JsonElement root) =>
             Text(root, "id") == "0" && Text(root, "result") == "pong";
 
+        /// <summary>
+        /// Toobit answers the {"ping": time} heartbeat with {"pong": time}.
+        /// </summary>
+        internal static bool IsToobitPong(JsonElement root) =>
+            long.TryParse(Text(root, "pong"), out var stamp) && stamp > 0;
+
         internal static bool IsLighterPing(JsonElement root) => Text(root, "type") == "ping";
 
         internal static bool IsOrderlyPing(JsonElement root) => Text(root, "event") == "ping";

@@ -34,6 +34,20 @@ internal sealed record MarketScanQuote(
     public decimal? DisplayTurnover => HasComparableTurnover ? Turnover : null;
 
     public decimal? DisplayLast => Last > 0m ? Last : null;
+
+    /// <summary>
+    /// A rolling 24-hour quote from a public futures row: no open, turnover converted to USDT by
+    /// the rate of the row's quote asset; without a rate the turnover is not comparable.
+    /// </summary>
+    internal static MarketScanQuote Rolling(string asset, PublicFuturesRow row, IReadOnlyDictionary<string, decimal?> rates)
+    {
+        var rate = rates.GetValueOrDefault(RankedMarketVenues.QuoteAsset(row.Instrument));
+        return new(row.Symbol, null, row.High, row.Low, row.Last, row.Turnover * (rate ?? 1m))
+        {
+            BaseAsset = asset,
+            HasComparableTurnover = row.HasComparableTurnover && rate is > 0m
+        };
+    }
 }
 
 internal sealed record MarketScanRow(

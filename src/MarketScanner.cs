@@ -21,6 +21,12 @@ internal sealed record MarketCandidate(
     /// <summary>
     /// Book time is shown in the scanner's Beijing offset as hours, minutes and seconds only.
     /// </summary>
+    internal bool HasQuotes => FirstLongGap != null && FirstShortGap != null;
+    /// <summary>
+    /// The quote assets of an exchange's books, each once.
+    /// </summary>
+    internal static IEnumerable<string> Assets(string exchange, IReadOnlyDictionary<string, MarketBookSnapshot> books)
+        => books.Keys.Select(symbol => RankedMarketVenues.QuoteAsset(new PerpetualInstrument(exchange, symbol))).Distinct();
     public string? BookTime => BookObservedAt?.ToOffset(MarketScanner.BeijingOffset).ToString("HH:mm:ss");
     /// <summary>
     /// Shared turnover is the smaller of the two sides, and null if either side lacks turnover;

@@ -61,7 +61,7 @@ internal sealed record PublicFuturesProbe(string Exchange,
                                           PublicFuturesRow[] Rows,
                                           long ElapsedMilliseconds,
                                           string Status,
-                                          string Failure)
+                                          string? Failure)
 {
     /// <summary>
     /// Equals the number of rows returned by this probe.
