@@ -38,7 +38,6 @@ internal sealed partial record PerpetualPairConfiguration
         PacificaTradingVenue.Name => PacificaTradingVenue.IsSymbol(instrument.Symbol),
         BackpackTradingVenue.Name => BackpackTradingVenue.IsSymbol(instrument.Symbol),
         OrderlyTradingVenue.Name => OrderlyTradingVenue.IsSymbol(instrument.Symbol),
-        "GRVT" => GrvtAccount.IsSymbol(instrument.Symbol),
         _ => Find(instrument.Exchange, instrument.Symbol) != null
     };
 
