@@ -36,12 +36,12 @@ internal sealed class BinanceTradingVenue :
         CancellationToken token)
     {
         var ruleTask = ibinance.GetMarketRuleAsync(symbol);
-        var feeTask = ibinance.GetTakerFeeAsync(symbol, token, accountClearOnly: true);
+        var feeTask = ibinance.GetTakerFeeAsync(symbol, token, reportFailure: true);
         var markTask = ibinance.GetMarkPriceAsync(symbol);
         // The book is read after the other tasks finish, which keeps its timestamp as late as
         // possible.
         await Task.WhenAll(ruleTask, feeTask, markTask).WaitAsync(token).ConfigureAwait(false);
-        var book = await ibinance.ReadTradeBookAsync(symbol, token, accountClearOnly: true)
+        var book = await ibinance.ReadTradeBookAsync(symbol, token, reportFailure: true)
             .ConfigureAwait(false);
         var rule = ruleTask.Result;
         // The fee may be zero but not missing or negative. The mark price is required only when a
@@ -59,8 +59,8 @@ internal sealed class BinanceTradingVenue :
             0m,
             0m,
             markTask.Result,
-            RequiresInitialMargin: true,
-            CostSufficient: true);
+            OpeningAllowed: true,
+            ClosingAllowed: true);
     }
 
     public async Task<PerpetualTradingSnapshot> ReadTradingSnapshotAsync(
@@ -78,7 +78,7 @@ internal sealed class BinanceTradingVenue :
         // closing.
         var feeTask = AccountClearOnly
             ? Task.FromResult<decimal?>(0m)
-            : ibinance.GetTakerFeeAsync(symbol, cancellationToken, accountClearOnly: false);
+            : ibinance.GetTakerFeeAsync(symbol, cancellationToken, reportFailure: false);
         var modeTask = ibinance.GetHedgeModeAsync();
         var markTask = AccountClearOnly
             ? Task.FromResult<decimal?>(null)
@@ -89,7 +89,7 @@ internal sealed class BinanceTradingVenue :
         var book = await ibinance.ReadTradeBookAsync(
             symbol,
             cancellationToken,
-            accountClearOnly: false).ConfigureAwait(false);
+            reportFailure: false).ConfigureAwait(false);
         var rule = ruleTask.Result;
         // positions is null in clear-only mode, so that check is skipped there. The mark price is
         // required only outside clear-only mode, and only when a minimum notional applies.
@@ -132,8 +132,8 @@ internal sealed class BinanceTradingVenue :
             longUnits,
             shortUnits,
             markTask.Result,
-            RequiresInitialMargin: !AccountClearOnly,
-            CostSufficient: true)
+            OpeningAllowed: !AccountClearOnly,
+            ClosingAllowed: true)
         {
             AllowsCloseInBatches = AccountClearOnly
         };
@@ -265,7 +265,7 @@ internal sealed class BinanceTradingVenue :
             position.EntryPrice);
     }
 
-    public async Task<(string ExchangeOrderId, decimal UnknownUnits)?> RecoverClearAsync(
+    public async Task<(string OrderId, decimal RemainingUnits)?> RecoverClearAsync(
         PerpetualOrderAttempt attempt,
         bool isLong,
         CancellationToken token)

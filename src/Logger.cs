@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -37,6 +38,24 @@ namespace bianokxnew
             }
         }
 
+        /// <summary>
+        /// The tests run without the WPF assemblies, where asking for the application throws
+        /// instead of giving null. WPF is named only in ApplicationRuns and Show, so Log and
+        /// LogInterval still run there.
+        /// </summary>
+        private static bool HasApplication()
+        {
+            try { return ApplicationRuns(); }
+            catch (FileNotFoundException) { return false; }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static bool ApplicationRuns() => Application.Current != null;
+
+        // Collections bound to the UI must be changed on the dispatcher thread; Invoke blocks
+        // the caller until the add completes.
+        private static void Show(Action add) => Application.Current.Dispatcher.Invoke(add);
+
         public static void Log(string message)
         {
             string log = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} - {message}";
@@ -44,10 +63,8 @@ namespace bianokxnew
             WriteFile(ResponseLogPath, log);
             // Without a WPF application, such as during shutdown or in tests, entries still reach
             // the console and file but skip the on-screen lists.
-            if (Application.Current == null) return;
-            // Collections bound to the UI must be changed on the dispatcher thread; Invoke blocks
-            // the caller until the add completes.
-            Application.Current.Dispatcher.Invoke(() =>
+            if (!HasApplication()) return;
+            Show(() =>
             {
                 Logs.Add(log);
                 // Newest first; trimming the tail keeps at most 40 entries, so the 41st insert
@@ -62,8 +79,8 @@ namespace bianokxnew
         {
             string log = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} - {message}";
             WriteFile(IntervalLogPath, log);
-            if (Application.Current == null) return;
-            Application.Current.Dispatcher.Invoke(() =>
+            if (!HasApplication()) return;
+            Show(() =>
             {
                 IntervalLogs.Add(log);
             });

@@ -110,7 +110,7 @@ namespace bianokxnew
                 // Binance leg goes first and the OKX leg is sent only if Binance accepted it, so a
                 // Binance rejection never leaves a lone OKX position.
                 var accepted = await ibinance.SubmitMarketFutureAsync(symbol, binanceSide, baseQuantity, false, binanceMode.Result,
-                    journal, errorHandler: code => binanceError = code);
+                    journal, reportErrorCode: code => binanceError = code);
                 var firstAccepted = accepted;
                 if (accepted) accepted = await iokxorder.SubmitMarketOrderAsync(row.币种B, "USDT", okxSide, contracts, false,
                     okxMode.Result, journal);

@@ -170,11 +170,11 @@ public partial class MainWindow
                             ? await ibinance.GetAllTradeFillsAsync(
                                 binanceSymbols, from, to, timeout.Token)
                             : await ibinance.GetTradeFillsAsync(leg.Symbol, from, to, timeout.Token,
-                                soleSourceWithoutHistory: true);
+                                retainOnCancellation: true);
                     case "OKX":
                         ReadOkxTradingVenue();
                         return await iokxorder.GetTradeFillsAsync(all ? null : leg.Symbol, from, to,
-                            timeout.Token, soleSourceWithoutHistory: true);
+                            timeout.Token, retainOnCancellation: true);
                     case "HTX":
                         return await ReadHtxTradingVenue().ReadTradeHistoryAsync(all ? null : leg.Symbol, from, to, timeout.Token);
                     case "Bitget":

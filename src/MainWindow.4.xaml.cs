@@ -284,13 +284,13 @@ namespace bianokxnew
                 // The OKX read is started before the Binance loop and runs alongside it. It is one
                 // call for all instruments, while Binance is queried per symbol.
                 var readOkx = ReadHistoryAsync("OKX", "累计盈亏",
-                    () => iokxorder.GetTradeFillsAsync(null, from, to, timeout.Token, closedOnly: false));
+                    () => iokxorder.GetTradeFillsAsync(null, from, to, timeout.Token, retainOnCancellation: false));
                 var binanceFills = new Dictionary<string, IReadOnlyList<TradeFill>>(StringComparer.Ordinal);
                 foreach (string symbol in requested.Values.Select(key => key.Binance).Distinct(StringComparer.Ordinal))
                 {
                     if (timeout.IsCancellationRequested) break;
                     (IReadOnlyList<TradeFill> fills, _, bool binanceFailed) = await ReadHistoryAsync("币安", symbol,
-                        () => ibinance.GetTradeFillsAsync(symbol, from, to, timeout.Token, closedOnly: false));
+                        () => ibinance.GetTradeFillsAsync(symbol, from, to, timeout.Token, retainOnCancellation: false));
                     // A failed or empty Binance symbol is left out of the map. Its rows then fall
                     // into the incomplete branch instead of showing a misleading zero.
                     if (!binanceFailed && symbol.Length > 0)
