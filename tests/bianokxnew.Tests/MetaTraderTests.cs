@@ -7,6 +7,17 @@ namespace bianokxnew.Tests;
 public class MetaTraderTests
 {
     [Fact]
+    public void ProfileRulesRejectWhatTheBrokerCannotTake()
+    {
+        string[] Fields(string login, string mapping) => [login, "secret", "mt.example.com", "443", "2.5", mapping];
+        var profile = MetaTraderProfile.Parse("MT5", Fields("3000000000", "btc=BTCUSD.a\nETH=ETHUSD"));
+        Assert.Equal(0.00025m, profile.FeeRate);
+        Assert.Equal("BTCUSD.a", profile.Contracts["BTC"]);
+        Assert.Throws<ArgumentException>(() => MetaTraderProfile.Parse("MT4", Fields("3000000000", "BTC=BTCUSD")));
+        Assert.Throws<ArgumentException>(() => MetaTraderProfile.Parse("MT5", Fields("1", "BTC=X\nETH=x")));
+    }
+
+    [Fact]
     public async Task DirectorySearchKeepsOnlyConnectableServers()
     {
         using var listener = new HttpListener();
@@ -42,6 +53,16 @@ public class MetaTraderTests
         var closed = new MetaTraderServer("Demo", "Closed", "127.0.0.1", FreePort());
         var probe = await MetaTraderBrokerDirectory.ProbeAsync(closed, CancellationToken.None);
         Assert.Equal(new MetaTraderServerProbe(null, null, null), probe);
+    }
+
+    [Fact]
+    public async Task VenueReportsALoginFailureWhenNoBrokerAnswers()
+    {
+        var profile = MetaTraderProfile.Parse("MT5", ["1001", "secret", "127.0.0.1", FreePort().ToString(), "0", "BTC=BTCUSD"]);
+        var venue = new MetaTraderVenue("MT5", profile);
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => venue.ReadListedContractsAsync(CancellationToken.None));
+        Assert.Equal("MT5 券商登录失败，请核对账号、服务器地址、端口和密码。", error.Message);
+        venue.Stop();
     }
 
     private static int FreePort()
