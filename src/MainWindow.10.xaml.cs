@@ -300,7 +300,7 @@ namespace bianokxnew
                 if (venueName == "Hyperliquid") _ = new HyperliquidTradingVenue(credentials.Key, credentials.Secret);
                 // The store is written before the credentials are applied in memory. A failed save
                 // therefore leaves the running configuration unchanged.
-                store.Save(new() { [venueName] = credentials });
+                store.Save(new Dictionary<string, PerpetualVenueCredentials> { [venueName] = credentials });
                 ApplyPerpetualVenueCredentials(venueName, credentials);
                 // Once saved, the pending edit is dropped so later refreshes read the stored
                 // values.

@@ -449,7 +449,7 @@ public partial class MainWindow : Window
                 fields.Key,
                 fields.Secret,
                 fields.Passphrase,
-                fields.Version,
+                fields.Extra,
                 venue == "edgeX" ? txtPairEdgeXSigner : null
             }.OfType<FrameworkElement>())
             {

@@ -135,16 +135,30 @@ public partial class MainWindow : Window
                 overrides[prefix + item.Key] = item.Box.Text.Trim();
         }
 
+        void AddValidatedSetting(string key, TextBox input, bool allowZero) =>
+            new SettingsUpdate { values = overrides }.SetPositive(key, input, allowZero);
+
         add("binance_", ("APIkey", txtBinanceKey), ("APIsecret", txtBinanceSecret));
         add("okx_", ("APIkey", txtOKXKey), ("APIsecret", txtOKXSecret), ("passphrase", txtOKXPassphrase));
-        AddValidatedSetting("", txtOpInterval, true);
-        AddValidatedSetting("", txtOKXCloseMultiplier, false);
+        AddValidatedSetting("操作间隔秒", txtOpInterval, true);
+        AddValidatedSetting("okx平仓倍数", txtOKXCloseMultiplier, false);
         var ratios = ReadFeeMultipliers();
         var validLoss = TryReadAccountLossLimits(out var limits, false);
         RewriteConfig(lines => BuildUpdatedConfig(lines, overrides, ratios, validLoss ? limits : null));
         if (validLoss)
             _savedAccountLossLimits = limits;
     }
+
+    /// <summary>
+    /// The general settings written over config.txt: each key once, then the fee multipliers and
+    /// loss limits when given.
+    /// </summary>
+    private static IEnumerable<string> BuildUpdatedConfig(IEnumerable<string> lines,
+        Dictionary<string, string> values, FeeMultipliers? ratios, AccountLossLimits? limits) =>
+        new SettingsUpdate
+        {
+            values = values, ratios = ratios, validLoss = limits.HasValue, limits = limits.GetValueOrDefault()
+        }.ApplyTo(lines);
 
     private void MarkCredentialChanged(string venue)
     {

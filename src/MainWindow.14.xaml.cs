@@ -225,7 +225,7 @@ public partial class MainWindow : Window
                     ReportAutoTradeStatus("启动失败：请先勾选至少一行「允许交易」。");
                     return;
                 }
-                if (!TryReadAccountLossLimits(out var limits, validateBaseValues: true))
+                if (!TryReadAccountLossLimits(out var limits, reportError: true))
                 {
                     ReportAutoTradeStatus("启动失败：" + lblAccountLoss.Text);
                     return;
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
                 foreach (var row in PriceRows.Where(row => row.允许交易))
                 {
                     try { ReadMarketAutoParameters(row); viable++; }
-                    catch (ArgumentException error) { FlagOpeningValidation(row, error.Message, clearOthers: false); }
+                    catch (ArgumentException error) { FlagOpeningValidation(row, error.Message, retryAutomatically: false); }
                 }
                 if (viable == 0)
                 {

@@ -153,9 +153,7 @@ public partial class MainWindow
                 return (Array.Empty<TradeFill>(), $"CoinW {coinwScope} 查询失败 · " + ex.Message, true, Array.Empty<CoinwTradeOrder>());
             }
         }
-        // This is initialised true and never changed in this method, so the final return always
-        // takes the first branch.
-        bool historyComplete = true;
+        var coinup = new apm { lso = new LegHistoryScope { lsa = this, from = from, to = to, timeout = timeout }, leg = leg };
         (IReadOnlyList<TradeFill> historyFills, string historyStatus, bool incomplete) =
             await ReadHistoryAsync(leg.Exchange, all ? "全部品种" : leg.Symbol,
             async () =>
@@ -218,16 +216,13 @@ public partial class MainWindow
                             all ? null : leg.Symbol, from, to, timeout.Token);
                     case "Backpack":
                         return await ReadBackpackTradingVenue().ReadTradeHistoryAsync(
-                            all ? null : leg.Symbol, from, to, timeout.Token,
-                            soleSourceWithoutHistory: true);
+                            all ? null : leg.Symbol, from, to, timeout.Token);
                     case "Orderly":
                         return await ReadOrderlyTradingVenue().ReadTradeHistoryAsync(
-                            all ? null : leg.Symbol, from, to, timeout.Token,
-                            soleSourceWithoutHistory: true);
+                            all ? null : leg.Symbol, from, to, timeout.Token);
                     case "Bitfinex":
                         return await ReadBitfinexTradingVenue().ReadTradeHistoryAsync(
-                            all ? null : leg.Symbol, from, to, timeout.Token,
-                            soleSourceWithoutHistory: true);
+                            all ? null : leg.Symbol, from, to, timeout.Token);
                     case "dYdX":
                         return await ReadDydxTradingVenue().ReadTradeHistoryAsync(
                             all ? null : leg.Symbol, from, to, timeout.Token);
@@ -286,7 +281,7 @@ public partial class MainWindow
                     // CoinUp.io reaches this only for a single contract, because all-contract
                     // CoinUp.io returned earlier.
                     case "CoinUp.io":
-                        return await ReadCoinupTradeHistoryAsync();
+                        return await coinup.ReadCoinupTradeHistoryAsync();
                     case "KuCoin":
                         return await ReadKucoinTradingVenue().ReadTradeHistoryAsync(
                             all ? null : leg.Symbol, from, to, timeout.Token);
@@ -316,7 +311,7 @@ public partial class MainWindow
             if (missingScope is not null)
                 return (historyFills, historyStatus + " · 合约来自" + missingScope, false, Array.Empty<CoinwTradeOrder>());
         }
-        return historyComplete
+        return coinup.complete
             ? (historyFills, historyStatus, incomplete, Array.Empty<CoinwTradeOrder>())
             : (historyFills, historyStatus + " · 较早的成交未能查全", true, Array.Empty<CoinwTradeOrder>());
 
@@ -331,6 +326,37 @@ public partial class MainWindow
             // its previous one. The label joins every venue's entry into one line.
             sweepProgress[exchange] = exchange + " " + status;
             lblHistoryStatus.Text = "正在查询 " + scope + "… · " + string.Join(" · ", sweepProgress.Values);
+        }
+    }
+
+    private static (IReadOnlyList<TradeFill> Fills, string? Problem, bool Incomplete, CoinwTradeOrder[] CoinwSearchedOrders)
+        SweepCancellationResult(PerpetualInstrument leg) =>
+        (Array.Empty<TradeFill>(), leg.Exchange + " 查询已取消", true, Array.Empty<CoinwTradeOrder>());
+
+    /// <summary>
+    /// Runs one venue's history read and returns its fills, a status line and whether the list may
+    /// be missing fills. A paging limit keeps the fills read before it.
+    /// </summary>
+    private static async Task<(IReadOnlyList<TradeFill> Fills, string Status, bool Incomplete)> ReadHistoryAsync(
+        string exchange, string scope, Func<Task<IReadOnlyList<TradeFill>>> read, CancellationToken stopped = default)
+    {
+        try
+        {
+            var fills = await read();
+            return (fills, $"{exchange} {scope} {fills.Count} 笔成交", false);
+        }
+        catch (HistoryPaginationException ex)
+        {
+            return (ex.PartialFills, $"{exchange} {scope} {ex.PartialFills.Length} 笔成交 · {ex.Message}", true);
+        }
+        catch (OperationCanceledException) when (stopped.IsCancellationRequested)
+        {
+            return (Array.Empty<TradeFill>(), $"{exchange} {scope} 查询已取消", true);
+        }
+        catch (Exception ex)
+        {
+            Logger.Log($"{exchange} {scope} 成交历史查询失败：{ex.Message}");
+            return (Array.Empty<TradeFill>(), $"{exchange} {scope} 查询失败 · {ex.Message}", true);
         }
     }
 }

@@ -318,6 +318,20 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// One line of the single-leg quote card; a book past the quote age shows as stale, not as a
+    /// price.
+    /// </summary>
+    private static string FormatMarketQuote(MarketBookSnapshot? book, PerpetualInstrument? instrument,
+        string label, DateTimeOffset now, TimeSpan age)
+    {
+        if (instrument is null) return label + " · 请选择同一标的的两个平台";
+        if (book is null) return $"{label} · {instrument} · 等待盘口";
+        if (!IsSingleLegBookFresh(book, now, age)) return $"{label} · {instrument} · 盘口已过期";
+        return $"{label} · {instrument} · 买一 {QuantityRule.Format(book.Book.Bid)} / 卖一 " +
+            $"{QuantityRule.Format(book.Book.Ask)} {RankedMarketVenues.QuoteAsset(instrument)}";
+    }
+
+    /// <summary>
     /// Both books must be fresh, observed within the same age window of each other, and convertible
     /// to USDT; returns null otherwise, so the spread is never built from mismatched times or
     /// assumed parity.

@@ -53,9 +53,9 @@ namespace bianokxnew
             }
             return $"{instruments.Key} {updated}/{instruments.Count()}";
         }
-        private async void BtnStartPerpetualMulti_Click(object sender, RoutedEventArgs e)
+        private async void AutoPerpetualPair_Click(object sender, RoutedEventArgs e)
         {
-            if (!CanStartMultiPair(requireFilter: false, requireDenominated: true)) return;
+            if (!CanStartMultiPair(closing: false, allowConcurrent: true)) return;
             _startingMultiPair = true; PerpetualAutoPlan reserved = null; SetPairButtons(false);
             try
             {
@@ -71,17 +71,20 @@ namespace bianokxnew
                     || !decimal.TryParse(txtPerpetualOpenSpread.Text, out var openSpread) || openSpread < 0)
                     throw new ArgumentException("请输入有效的开仓币数和开仓价差。");
                 var exits = ReadPerpetualExits(out var closeSpread);
-                if (!TryReadAccountLossLimits(out var accountLimits, reportErrors: true))
+                if (!TryReadAccountLossLimits(out var accountLimits, reportError: true))
                     throw new ArgumentException("请先在行情监控页设置账户亏损保护。");
                 bool firstLong = cmbPerpetualDirection.SelectedIndex == 0;
                 string direction = referenceTwoLeg ? "B 腿自动判断做多或做空" : (firstLong ? "第一腿多 / 第二腿空" : "第一腿空 / 第二腿多");
                 // The operation interval never goes below 3 seconds. For example, a 操作间隔秒 of 1
                 // gives 3 seconds.
                 PerpetualAutoPlan requested = new(first, second, firstLong, maxCoins, openSpread, closeSpread, accountLimits,
-                    TimeSpan.FromSeconds((double)Math.Max(3m, gvar.操作间隔秒))) { ExitRules = exits };
-                requested.BookMaximumAge = referenceTwoLeg
-                    ? (ReadAutoQuoteAge() is { } age ? age : throw new ArgumentException(AutoQuoteAgeRange))
-                    : null;
+                    TimeSpan.FromSeconds((double)Math.Max(3m, gvar.操作间隔秒)))
+                {
+                    ExitRules = exits,
+                    BookMaximumAge = referenceTwoLeg
+                        ? (ReadAutoQuoteAge() is { } age ? age : throw new ArgumentException(AutoQuoteAgeRange))
+                        : null
+                };
                 // A contract may be watched by only one automated session at a time.
                 if (_multiPairSessions.Any(session => session.Plan.Overlaps(requested))) throw new InvalidOperationException("有合约已由另一组自动交易监控。请先停止重叠组合。");
                 if (MessageBox.Show(this, $"{first.Instrument} / {second.Instrument}\n{direction} · 开仓币数上限 {QuantityRule.Format(maxCoins)}" + "\n" +
@@ -149,8 +152,8 @@ namespace bianokxnew
                 if (自动交易 && exchanges.Any(exchange => exchange is "币安" or "OKX"))
                     SetAutoTrade(false);
                 var activeSessions = _multiPairSessions.Where(session =>
-                    exchanges.Contains(session.Plan.FirstLeg.Exchange, StringComparer.OrdinalIgnoreCase)
-                    || exchanges.Contains(session.Plan.SecondLeg.Exchange, StringComparer.OrdinalIgnoreCase)).ToArray();
+                    exchanges.Contains(session.Plan.First.Venue.Exchange, StringComparer.OrdinalIgnoreCase)
+                    || exchanges.Contains(session.Plan.Second.Venue.Exchange, StringComparer.OrdinalIgnoreCase)).ToArray();
                 // Sessions touching either exchange are stopped before any close orders go out, so
                 // they cannot reopen positions being cleared.
                 foreach (var session in activeSessions)
@@ -181,7 +184,7 @@ namespace bianokxnew
             if (clearingStarted && !_marketVenueStop.IsCancellationRequested)
             {
                 CancelPositionPairRead();
-                await RefreshPositionPairViewAsync(authoritative: true);
+                await RefreshPositionPairViewAsync(force: true);
             }
             if (report != null)
             {

@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<MarketBookSnapshot> ReadTradeBookAsync(PerpetualInstrument instrument, CancellationToken token)
+    private async Task<MarketBookSnapshot> ReadSingleLegBookAsync(PerpetualInstrument instrument, CancellationToken token)
     {
         instrument.Deconstruct(out string venue, out string symbol);
         if (MetaTraderAccounts.IsMetaTrader(venue))
@@ -141,13 +141,7 @@ public partial class MainWindow : Window
             if (marketBookSnapshot == null)
             {
                 PublicFuturesRow[] rows = await ReadRankedOverviewAsync(venue, token);
-                marketBookSnapshot = rows.FirstOrDefault((PublicFuturesRow x) =>
-                {
-                    PerpetualInstrument rowInstrument = new PerpetualInstrument(x.Venue, x.PrimarySymbol);
-                    // Match either the row's primary symbol or its secondary symbol, on the same
-                    // venue.
-                    return rowInstrument == instrument || (rowInstrument.Venue, x.SecondarySymbol) == (instrument.Venue, symbol);
-                })?.Book;
+                marketBookSnapshot = rows.FirstOrDefault((PublicFuturesRow x) => x.Instrument == instrument)?.Book;
             }
         }
 

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
                 (item.Contract.First, item.Contract),
                 (item.Contract.Second, item.Contract)
             })
-            .ToLookup(item => item.First, item => item.Item2);
+            .ToLookup(item => item.Item1, item => item.Contract);
         dgMarketScan.ItemsSource = MarketScanner.Rank(_marketScanQuotes, null,
                 cmbMarketScanRank.SelectedIndex == 2)
             .Select(row => row with

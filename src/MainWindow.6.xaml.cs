@@ -153,7 +153,7 @@ namespace bianokxnew
                         timeout.Token, () => _marketVenueAction == row)
                     : await _perpetualExecution.OpenManuallyAsync(first, second, direction, size,
                         timeout.Token, () => _marketVenueAction == row);
-                ShowPairExecution(first, second, closing, result, isAutomatic: false);
+                ShowPairExecution(first, second, closing, result, automated: false);
                 UpdateMarketVenuePosition(row, closing, direction, result);
                 ReportMarketVenueOperation(row, result.Message);
             }
@@ -215,7 +215,7 @@ namespace bianokxnew
                 ReportAutoTradeStatus("启动失败：表格编辑尚未完成。");
                 return;
             }
-            if (!TryReadAccountLossLimits(out var accountLossLimits, showErrors: true))
+            if (!TryReadAccountLossLimits(out var accountLossLimits, reportError: true))
             {
                 ReportAutoTradeStatus("启动失败：" + lblAccountLoss.Text);
                 return;

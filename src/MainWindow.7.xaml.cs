@@ -334,6 +334,31 @@ namespace bianokxnew
         }
     }
 
+    void SavePerpetualVenueCredentials_Click(object sender, RoutedEventArgs e)
+    {
+        string[] venues = SelectedPerpetualCredentialVenues();
+        if (venues.Length == 0)
+        {
+            lblPerpetualCredentialStatus.Text = "币安和 OKX 的密钥请在设置页管理。";
+            return;
+        }
+        foreach (string venue in venues)
+            _editedVenueCredentials[venue] = ReadVenueCredentialInputs(venue);
+        try
+        {
+            SaveEditedVenueCredentials();
+            // An edit that could not be saved, incomplete or on a venue in use, stays pending.
+            string[] unsaved = venues.Where(_editedVenueCredentials.ContainsKey).ToArray();
+            lblPerpetualCredentialStatus.Text = unsaved.Length == 0
+                ? string.Join("、", venues) + " 密钥已在本机加密保存。"
+                : "未保存 " + string.Join("、", unsaved) + " 的密钥。请检查字段是否完整，或先结束使用该交易所的组合。";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException)
+        {
+            lblPerpetualCredentialStatus.Text = "无法保存本机密钥。请检查 Windows 用户及文件权限。";
+        }
+    }
+
     void ClearPerpetualVenueCredentials_Click(object sender, RoutedEventArgs e)
     {
         string[] venues = SelectedPerpetualCredentialVenues();

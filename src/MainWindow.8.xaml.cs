@@ -367,94 +367,27 @@ namespace bianokxnew
                 accountLossSettings.IsEnabled = false;
                 chkAllowPerpetualTrade.IsChecked = false;
                 txtPerpetualPairDetails.Text = session.Pair + " 已加入运行列表。";
-                string? lastWaitingReason = null;
-                DateTimeOffset lastWaitingLog = DateTimeOffset.MinValue;
+                var callbacks = new AutoSessionCallbacks
+                {
+                    window = this, session = session, plan = plan, reportStatus = reportStatus,
+                    reportExecution = reportExecution, sharedEquity = sharedEquity, batchWaitingLog = batchWaitingLog
+                };
                 try
                 {
                     await new PerpetualAutoPair(_perpetualExecution).RunAsync(
                     plan,
                     EnsureAuthorized,
-                    status =>
-                    {
-                        session.SetStatus(status);
-                        Dispatcher.Invoke(() =>
-                        {
-                            // Status text is shown only while the panel is in the same mode as the
-                            // session: B-only or paired.
-                            if (TradeOnlySecondLeg == plan.SecondOnly)
-                            {
-                                txtPerpetualPairDetails.Text = session.Pair + Environment.NewLine + status;
-                                string batchWaiting = string.Join(" · ", _multiPairSessions
-                                    .Where(active => active.Plan.BatchName == plan.BatchName)
-                                    .Select(active => active.Waiting).Where(label => label != "无需等待"));
-                                lblMultiPairEquity.Text = string.IsNullOrWhiteSpace(batchWaiting)
-                                    ? (plan.SecondOnly
-                                        ? "B 腿参考 · " + session.Status
-                                        : "独立批次 · " + session.Status)
-                                    : (plan.SecondOnly
-                                        ? "B 腿 · " + batchWaiting + " · " + session.Status
-                                        : "批次 · " + plan.BatchName + " · 等待" + batchWaiting + " · " + session.Status);
-                            }
-                            RefreshMultiPairAutoDisplay();
-                        });
-                        reportStatus?.Invoke(status);
-                    },
-                    (openingOrClosing, result) =>
-                    {
-                        session.SetStatus(
-                            (openingOrClosing ? "开仓：" : "平仓：")
-                            + result.State + " · " + result.Message
-                            + (result.OrderAttempts.Count == 0
-                                ? "" : " · 真实委托已记录"));
-                        Dispatcher.Invoke(() =>
-                        {
-                            if (TradeOnlySecondLeg == plan.SecondOnly)
-                                ShowPairExecution(plan.First, plan.Second,
-                                    !openingOrClosing, result, true);
-                        });
-                        reportExecution?.Invoke(openingOrClosing, result);
-                    },
+                    callbacks.ReportStatus,
+                    callbacks.ReportExecution,
                     session.StopToken,
-                    equity =>
-                    {
-                        session.SetEquity(equity);
-                        Dispatcher.Invoke(() =>
-                        {
-                            if (TradeOnlySecondLeg == plan.SecondOnly)
-                                ShowPerpetualEquity(plan, equity);
-                        });
-                    },
-                    () => !_accountLossTripped,
+                    callbacks.ReportEquity,
+                    callbacks.CanOpen,
                     plan.EvaluateBothDirections ? null : 检查操作间隔,
                     sharedEquity,
-                    plan.EvaluateBothDirections ? () => PerpetualPairInspection.PairRule(
-                        OpeningSpread, plan.MinimumOpenSpread, plan.GrossChange,
-                        plan.MinimumNetOpen, plan.SecondOnly, plan.DeferSpread).Status
-                        : null,
-                    plan.EvaluateBothDirections
-                        ? session.WaitForOpeningSignalAsync : null,
-                    (reason, status) =>
-                    {
-                        session.SetWaiting(reason);
-                        var now = DateTimeOffset.UtcNow;
-                        if (batchWaitingLog != null)
-                            batchWaitingLog(reason, status, now);
-                        else if (status != lastWaitingReason || now - lastWaitingLog >= TimeSpan.FromMinutes(1))
-                        {
-                            Logger.Log($"【多所自动交易】{plan.First.Venue.Exchange}/{plan.Second.Venue.Exchange} " +
-                                $"{plan.First.Instrument} {plan.Direction}，{status}");
-                            lastWaitingReason = status;
-                            lastWaitingLog = now;
-                        }
-                    },
-                    plan.SecondOnly
-                        ? () => plan.CloseCheckCondition switch
-                        {
-                            PerpetualCloseCheckCondition.OnSpreadArrivalAmountChange when batchWaitingLog != null => true,
-                            PerpetualCloseCheckCondition.OnSpreadArrivalAmountChange => false,
-                            PerpetualCloseCheckCondition.OnAmountChange => false,
-                            _ => null,
-                        } : null,
+                    plan.EvaluateBothDirections ? callbacks.ReadOpeningSignal : null,
+                    plan.EvaluateBothDirections ? session.WaitForOpeningSignalAsync : null,
+                    callbacks.LogWaitingReason,
+                    plan.SecondOnly ? callbacks.ReadExitSignal : null,
                     plan.SecondOnly ? session.WaitForExitSignalAsync : null);
                 }
                 catch (Exception executionError)
@@ -472,7 +405,7 @@ namespace bianokxnew
                     _multiPairSessions.Remove(session);
                     if (plan.SecondOnly)
                     {
-                        if (!_multiPairSessions.Any(active => ReferenceEquals(active.Plan.Second.Venue, plan.Second.Venue)))
+                        if (!_multiPairSessions.Any(callbacks.SharesSecondVenue))
                             _singleLegEquities.Remove(plan.Second.Venue.Exchange);
                         RefreshMarketVenueSubscriptions();
                     }

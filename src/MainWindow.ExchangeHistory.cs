@@ -125,13 +125,13 @@ public partial class MainWindow
   var sweepProgress = new Dictionary<string, string>(StringComparer.Ordinal);
   try
   {
-   var legs = await Task.WhenAll(
-    FetchCancellable(request.First), FetchCancellable(request.Second));
+   var legs = await Task.WhenAll(new[] { request.First, request.Second }.Select(leg => ReadPerpetualLegHistoryAsync(leg,
+    from, to, request.All, timeout, binanceSymbols, stopped, historyRead, contextVersion, sweepProgress, scope)));
    // Results are thrown away if the venues were stopped, a newer read replaced this one, or the
    // history context changed while awaiting, so stale fills never overwrite the grid.
    if (_marketVenueStop.IsCancellationRequested || !ReferenceEquals(_historyRead, historyRead) || _historyContextVersion != contextVersion) return;
    var fills = legs.SelectMany(result => result.Fills).OrderByDescending(fill => fill.Time).ToArray();
-   var coinwOrders = legs.SelectMany(result => result.CoinwOrders).ToArray();
+   var coinwOrders = legs.SelectMany(result => result.CoinwSearchedOrders).ToArray();
    bool cancelled = historyRead.IsCancellationRequested;
    // A cancel that produced nothing leaves the previous grids untouched and reports the last
    // successful scope instead of clearing the view.
@@ -144,9 +144,9 @@ public partial class MainWindow
    }
    // A cancelled read counts as failed, so partial fills are listed but never matched into closed
    // pairs.
-   bool failed = cancelled || legs.Any(result => result.Failed);
+   bool failed = cancelled || legs.Any(result => result.Incomplete);
    ShowHistoryResults(request, configured, fills, coinwOrders, failed,
-    cancelled, string.Join(" · ", legs.Select(result => result.Status).OfType<string>()));
+    cancelled, string.Join(" · ", legs.Select(result => result.Problem).OfType<string>()));
   }
   finally
   {
@@ -325,12 +325,14 @@ public partial class MainWindow
   _positionPairQuery = timeout;
   try
   {
-   var first = new PositionLegResult(null, "查询中…", null, true);
-   var second = first;
+   var query = new PositionPairQuery { window = this, timeout = timeout, all = allSymbols, target = target, pairs = pairs };
+   // Each leg shows "querying" until its own read lands.
+   var display = new PositionPairDisplay { first = new PositionLegResult(null, "查询中…", null, true), query = query };
+   display.second = display.first;
 
    await Task.WhenAll(
-    FetchLegAsync(target.First, pairs.Select(pair => pair.First.Symbol), true),
-    FetchLegAsync(target.Second, pairs.Select(pair => pair.Second.Symbol), false));
+    display.RefreshLegAsync(target.First, pairs.Select(pair => pair.First.Symbol), true),
+    display.RefreshLegAsync(target.Second, pairs.Select(pair => pair.Second.Symbol), false));
   }
   finally
   {

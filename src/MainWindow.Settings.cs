@@ -265,7 +265,7 @@ public partial class MainWindow : Window
             "Lighter" => ReadLighterTradingVenue(),
             "Paradex" => ReadParadexTradingVenue(),
             "edgeX" => ReadEdgeXTradingVenue(),
-            "GRVT" => ReadGrvtAccount(readOnly: true),
+            "GRVT" => ReadGrvtAccount(),
             "Extended" => ReadExtendedTradingVenue(),
             "Pacifica" => ReadPacificaTradingVenue(),
             "Backpack" => ReadBackpackTradingVenue(),

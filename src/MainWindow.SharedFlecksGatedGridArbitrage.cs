@@ -11,10 +11,47 @@ namespace bianokxnew
 {
     public partial class MainWindow
     {
+        /// <summary>
+        /// What a single-contract history read captures from ReadPerpetualLegHistoryAsync.
+        /// </summary>
+        private sealed class LegHistoryScope
+        {
+            public MainWindow lsa;
+            public System.DateTimeOffset from;
+            public System.DateTimeOffset to;
+            public System.Threading.CancellationTokenSource timeout;
+        }
+
+        /// <summary>
+        /// The CoinUp.io single-contract history read; complete stays true for every other venue.
+        /// </summary>
         private sealed partial class apm
         {
+            public LegHistoryScope lso;
+            public PerpetualInstrument leg;
+            public bool complete = true;
+
+            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(apn))]
+            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<TradeFill>> ReadCoinupTradeHistoryAsync()
+            {
+                apn stateMachine = default(apn);
+                stateMachine.lsu = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>>.Create();
+                stateMachine.lsv = this;
+                stateMachine.lst = -1;
+                stateMachine.lsu.Start(ref stateMachine);
+                return stateMachine.lsu.Task;
+            }
+
             internal partial struct apn : System.Runtime.CompilerServices.IAsyncStateMachine
             {
+                public int lst;
+
+                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>> lsu;
+
+                public apm lsv;
+
+                private System.Runtime.CompilerServices.TaskAwaiter<System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool>> lsw;
+
                 void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
                 {
                     int state = lst;
@@ -45,9 +82,10 @@ namespace bianokxnew
                             lst = -1;
                         }
                         System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool> result2 = awaiter.GetResult();
-                        // The second tuple item reports whether the history read was complete; it
-                        // is stored on the shared scope before the fill list is returned.
-                        scope.complete = result2.Item2;
+                        // The second tuple item reports that paging stopped early, so the read is
+                        // complete only without it; this is stored on the shared scope before the
+                        // fill list is returned.
+                        scope.complete = !result2.Item2;
                         result = result2.Item1;
                     }
                     catch (System.Exception exception)
@@ -336,6 +374,21 @@ namespace bianokxnew
             }
         }
 
+        /// <summary>
+        /// SettingsUpdate's cached lambda: a setting back as its "key=value" config line.
+        /// </summary>
+        private sealed class alv
+        {
+            public static readonly alv kqv = new alv();
+
+            public static Func<KeyValuePair<string, string>, string> kxh;
+
+            internal string lfo(KeyValuePair<string, string> setting)
+            {
+                return setting.Key + "=" + setting.Value;
+            }
+        }
+
         private sealed partial class aqh
         {
             public MainWindow luy;
@@ -436,6 +489,69 @@ namespace bianokxnew
                 private System.Runtime.CompilerServices.TaskAwaiter<PublicFuturesProbe> lvs;
 
                 private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> lvt;
+            }
+        }
+        private sealed partial class aqh
+        {
+            /// <summary>
+            /// One venue's quotes for the scan: the rolling 24-hour ranking or the day since start.
+            /// </summary>
+            internal partial struct aqi
+            {
+                void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
+                {
+                    int state = lvh;
+                    aqh scope = lvj;
+                    System.Collections.Generic.IReadOnlyList<MarketScanQuote> result;
+                    try
+                    {
+                        System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> awaiter;
+                        // State 0 means resuming after the read completed asynchronously; any
+                        // other state starts it.
+                        if (state != 0)
+                        {
+                            awaiter = (scope.rolling
+                                ? scope.luy.ReadRankedMarketScanQuotesAsync(venue, scope.now, scope.cancellation.Token)
+                                : scope.luy.ReadMarketScanQuotesAsync(venue, scope.start, scope.now, scope.cancellation.Token)).GetAwaiter();
+                            if (!awaiter.IsCompleted)
+                            {
+                                lvh = 0;
+                                lvt = awaiter;
+                                lvi.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            awaiter = lvt;
+                            lvt = default(System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<MarketScanQuote>>);
+                            lvh = -1;
+                        }
+                        result = awaiter.GetResult();
+                    }
+                    catch (System.Exception exception)
+                    {
+                        lvh = -2;
+                        lvi.SetException(exception);
+                        return;
+                    }
+                    lvh = -2;
+                    lvi.SetResult(result);
+                }
+
+                [System.Diagnostics.DebuggerHidden]
+                void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
+                {
+                    lvi.SetStateMachine(stateMachine);
+                }
+            }
+
+            private sealed class aqk
+            {
+            }
+
+            private sealed class aql
+            {
             }
         }
     }

@@ -53,6 +53,7 @@ public partial class MainWindow
         var scope = rolling ? "滚动 24 小时" : $"{start:yyyy-MM-dd}（北京时间）";
         var status = venues.Select(venue => venue + " 正在读取行情").ToArray();
         lblMarketScanStatus.Text = $"{scope} · " + string.Join(" · ", status);
+        var scan = new aqh { luy = this, rolling = rolling, cancellation = cancellation, start = start, now = now };
         try
         {
             // Each venue catches its own failures and returns an empty array, so one venue failing
@@ -61,9 +62,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    var quotes = await (rolling
-                        ? ReadRankedMarketScanQuotesAsync(venue, now, cancellation.Token)
-                        : ReadMarketScanQuotesAsync(venue, start, now, cancellation.Token));
+                    var quotes = await scan.lva(venue, index);
                     status[index] = $"{venue} {quotes.Count} 个";
                     return quotes;
                 }

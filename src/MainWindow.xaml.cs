@@ -13,6 +13,12 @@ namespace bianokxnew
         /// <summary>默认亏损百分比</summary>
         internal const decimal DefaultPercent = 10m;
 
+        /// <summary>
+        /// A percent-only limit; a percent outside (0, 100] becomes DefaultPercent.
+        /// </summary>
+        internal static AccountLossLimits Normalize(decimal percent) =>
+            new(percent is > 0m and <= 100m ? percent : DefaultPercent, null);
+
         internal bool IsValid =>
             (Percent is not null || Amount is not null) &&
             (Percent is null or (> 0m and <= 100m)) &&

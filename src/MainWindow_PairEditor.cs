@@ -431,16 +431,16 @@ public partial class MainWindow : Window
                 || openSpreadRate < 0)
                 throw new ArgumentException("请输入有效的币数和开仓价差。");
             PerpetualExitRules exits = ReadPerpetualExits(out decimal bridgeApyRate);
-            // HTX isolated margin counts only when a leg is on HTX and the second margin option is
-            // chosen.
-            bool htxIsolated = (first.Exchange == "HTX" || second.Exchange == "HTX")
-                && cmbPairHtxMargin.SelectedIndex == 1;
+            // HTX margin is read only when a leg trades on HTX, otherwise left null; index 1 is
+            // cross margin.
+            bool? htxCross = first.Exchange == "HTX" || second.Exchange == "HTX"
+                ? cmbPairHtxMargin.SelectedIndex == 1 : null;
             // KuCoin leverage is read only when a leg trades on KuCoin, otherwise left null.
             int? kucoinLeverage = first.Exchange == "KuCoin" || second.Exchange == "KuCoin"
                 ? ReadKucoinIsolatedLeverage() : null;
             var configuration = new PerpetualPairConfiguration(first, second,
                 cmbPerpetualDirection.SelectedIndex == 0, quantity, openSpreadRate, bridgeApyRate,
-                htxIsolated, kucoinLeverage) { ExitRules = exits, SecondOnly = TradeOnlySecondLeg };
+                htxCross, kucoinLeverage) { ExitRules = exits, SecondOnly = TradeOnlySecondLeg };
             var saved = PerpetualPairConfigurationStore.ForCurrentUser.Save(configuration);
             ShowSavedPerpetualPairs(saved, configuration);
             // The store returns configurations of both modes, so the count covers only the current

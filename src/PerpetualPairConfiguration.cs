@@ -8,8 +8,32 @@ internal sealed record PerpetualPairMapping(string Asset, string RestRequest);
 
 internal sealed record PerpetualListedSymbol(PerpetualInstrument Instrument, PerpetualPairMapping Mapping);
 
-internal sealed partial record PerpetualPairConfiguration
+/// <summary>
+/// A pair saved from the pair editor; HtxCross and KucoinIsolatedLeverage are null when no leg
+/// trades on that venue.
+/// </summary>
+internal sealed partial record PerpetualPairConfiguration(
+    PerpetualInstrument First,
+    PerpetualInstrument Second,
+    bool FirstLong,
+    decimal BaseAmount,
+    decimal OpenSpread,
+    decimal CloseSpread,
+    bool? HtxCross,
+    int? KucoinIsolatedLeverage)
 {
+    public PerpetualExitRules ExitRules { get; init; } = PerpetualExitRules.SpreadOnly;
+    public bool SecondOnly { get; init; }
+
+    public string Label => $"{First} / {Second} · " + (SecondOnly ? "B 腿双向" : FirstLong ? "第一腿多" : "第一腿空")
+        + $" · {QuantityRule.Format(BaseAmount)} 币";
+
+    /// <summary>
+    /// Same legs in the same mode: saving such a pair replaces the stored one.
+    /// </summary>
+    internal bool SameStrategy(PerpetualPairConfiguration other) =>
+        First == other.First && Second == other.Second && SecondOnly == other.SecondOnly;
+
     /// <summary>
     /// Each venue's USDT (or its own settlement) perpetual symbol: prefix, base asset, suffix.
     /// </summary>

@@ -87,4 +87,10 @@ namespace bianokxnew
         private static string QuoteField(string field) =>
             !field.Contains(',') && !field.Contains('"') ? field : "\"" + field.Replace("\"", "\"\"") + "\"";
     }
+
+    /// <summary>
+    /// A market-monitor row of two venues other than Binance/OKX, as saved between runs.
+    /// </summary>
+    internal sealed record SavedMarketVenuePair(PerpetualInstrument First, PerpetualInstrument Second,
+        SymbolConfiguration Values);
 }

@@ -350,6 +350,44 @@ public partial class MainWindow
             ? null
             : "请填写有效的邮箱（最多 40 个字符）。";
 
+    /// <summary>
+    /// A one-line text dialog; null when cancelled. validate returns the message to show, or null
+    /// to accept the trimmed text.
+    /// </summary>
+    private string? Prompt(string title, string message, string initial, Func<string, string?>? validate, string okButton)
+    {
+        var input = new TextBox { Text = initial, Margin = new Thickness(0, 8, 0, 0) };
+        var error = new TextBlock { Foreground = System.Windows.Media.Brushes.IndianRed, TextWrapping = TextWrapping.Wrap };
+        var ok = new Button { Content = okButton, IsDefault = true, MinWidth = 80, Margin = new Thickness(0, 0, 8, 0) };
+        var dialog = new Window
+        {
+            Title = title, Owner = this, Width = 380, SizeToContent = SizeToContent.Height,
+            ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = new StackPanel
+            {
+                Margin = new Thickness(16),
+                Children =
+                {
+                    new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap }, input, error,
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
+                        Margin = new Thickness(0, 12, 0, 0),
+                        Children = { ok, new Button { Content = "取消", IsCancel = true, MinWidth = 80 } }
+                    }
+                }
+            }
+        };
+        // A rejected text keeps the dialog open with the reason under the box.
+        ok.Click += (_, _) =>
+        {
+            error.Text = validate?.Invoke(input.Text.Trim()) ?? "";
+            if (error.Text.Length == 0) dialog.DialogResult = true;
+        };
+        dialog.Loaded += (_, _) => input.Focus();
+        return dialog.ShowDialog() == true ? input.Text.Trim() : null;
+    }
+
     private async void RenewLicense_Click(object sender, RoutedEventArgs e)
     {
         var email = txtLicenseEmail.Text.Trim();
