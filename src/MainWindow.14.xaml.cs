@@ -63,7 +63,7 @@ public partial class MainWindow : Window
             else { var multipliers = ReadFeeMultipliers(); var result = OpeningFeePreview.Calculate(
                         requested, size.Target, ruleA.BaseAsset, size.Actual, ruleB.ContractValue,
                         quoteA.Result, quoteB.Result, feeA.Result, feeB.Result, multipliers);
-                row.开仓手续费说明 = result.Message;
+                row.开仓手续费说明 = result.Text;
                 if (multipliers is null) row.开仓手续费说明 += "\n请在行情监控页将三个手续费填充倍数填为正数。";
                 // Thresholds are only stored when the Binance minimum notional can be checked,
                 // either because it needs a mark price or because there is no minimum. Otherwise

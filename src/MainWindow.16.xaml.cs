@@ -187,7 +187,7 @@ namespace bianokxnew
                         retryAutomatically: true);
                     return null;
                 }
-                var notional = plan.Quantity * mark.Value;
+                var notional = plan.BinanceQuantity * mark.Value;
                 if (notional < binance.MinimumNotional)
                 {
                     FlagOpeningValidation(row, $"币安名义金额约 {notional:F4} USDT，低于最低 {

@@ -119,7 +119,7 @@ public partial class MainWindow
     private readonly HashSet<string> _dirtyBooks = new(StringComparer.Ordinal);
     private readonly ObservableCollection<PairedPositionDisplay> _pairedPositions = [];
     private readonly Dictionary<(string Symbol, string CloseSide), (decimal? Ask, decimal? Bid, DateTimeOffset ReceivedAt)> _closePricing = [];
-    private readonly Dictionary<string, (OkxMarketRule Rule, DateTimeOffset RefreshedAt)> _positionRules = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (OkxMarketRule Rule, DateTimeOffset Expires)> _positionRules = new(StringComparer.Ordinal);
     private readonly Dictionary<(bool Swap, string Symbol), DateTimeOffset> _positionSubscriptions = [];
     private readonly HashSet<PriceRowData> _minimumPending = [];
     private readonly HashSet<PriceRowData> _pendingTrades = [];
