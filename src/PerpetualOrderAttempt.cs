@@ -89,9 +89,3 @@ internal enum PerpetualOrderMargin
     Automatic,
     Manual
 }
-
-internal enum PerpetualCloseCheckCondition
-{
-    OnSpreadArrivalAmountChange,
-    OnAmountChange
-}
