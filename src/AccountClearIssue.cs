@@ -20,5 +20,12 @@ namespace bianokxnew
     /// <summary>
     /// Pairs a position that could not be cleared with the reason shown for it.
     /// </summary>
-    internal sealed record AccountClearIssue(VenueContractPosition Position, string Reason);
+    internal sealed record AccountClearIssue(VenueContractPosition Position, string Reason)
+    {
+        /// <summary>
+        /// True for a position that got no order this time: one refused before sending, or one
+        /// held back while an earlier close is still unchecked.
+        /// </summary>
+        internal static bool IsSkippedOrUntested(string reason) => reason.Contains("未发单") || reason.Contains("上笔");
+    }
 }

@@ -352,7 +352,7 @@ public partial class MainWindow : Window
         string feeGroup)
     {
         var cached = _closePricing.GetValueOrDefault(key);
-        if (cached.FetchedAt > DateTimeOffset.UtcNow)
+        if (cached.Expires > DateTimeOffset.UtcNow)
             return (cached.Binance, cached.Okx);
 
         decimal? feeA = null;
@@ -394,7 +394,7 @@ public partial class MainWindow : Window
     private decimal? GetRoundTripNet(PairedPositionPnl pair, PairedTradeBook book)
     {
         var fees = _closePricing.GetValueOrDefault((pair.Binance, pair.Okx));
-        return fees.FetchedAt > DateTimeOffset.UtcNow
+        return fees.Expires > DateTimeOffset.UtcNow
             ? PositionPnl.EstimateRoundTripNet(
                 pair,
                 book.Binance,

@@ -529,7 +529,7 @@ public partial class MainWindow : Window
         string quantity = row.交易量;
         row.手续费填充阈值 = null;
         row.开仓手续费说明 = "正在查询手续费…";
-        try { await UpdateOrderPreviewAsync(row, quantity); }
+        try { await PopulateOrderPreviewRowAsync(row, quantity); }
         finally { _minimumPending.Remove(row); }
     }
 }

@@ -63,7 +63,7 @@ public partial class MainWindow : Window
             else { var multipliers = ReadFeeMultipliers(); var result = OpeningFeePreview.Calculate(
                         requested, size.Target, ruleA.BaseAsset, size.Actual, ruleB.ContractValue,
                         quoteA.Result, quoteB.Result, feeA.Result, feeB.Result, multipliers);
-                row.开仓手续费说明 = result.Message;
+                row.开仓手续费说明 = result.Text;
                 if (multipliers is null) row.开仓手续费说明 += "\n请在行情监控页将三个手续费填充倍数填为正数。";
                 // Thresholds are only stored when the Binance minimum notional can be checked,
                 // either because it needs a mark price or because there is no minimum. Otherwise
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
                 foreach (var row in PriceRows.Where(row => row.允许交易))
                 {
                     try { ReadMarketAutoParameters(row); viable++; }
-                    catch (ArgumentException error) { FlagOpeningValidation(row, error.Message, clearOthers: false); }
+                    catch (ArgumentException error) { FlagOpeningValidation(row, error.Message); }
                 }
                 if (viable == 0)
                 {
@@ -613,6 +613,8 @@ public partial class MainWindow : Window
                 button.IsEnabled = true;
             }
         }
+
+        private bool CurrentEquitySelectionMatches(int selection) => selection == _marketEquitySelectionVersion;
 
         private async void btnQueryTotalEquity_Click(object sender, RoutedEventArgs e)
         {

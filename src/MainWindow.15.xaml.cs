@@ -70,6 +70,28 @@ namespace bianokxnew
             return sample;
         }
 
+        /// <summary>
+        /// A failed or timed-out leg yields its message instead of an exception, so the other leg
+        /// is still shown.
+        /// </summary>
+        private static async Task<(decimal? Amount, string? Failure)> ReadEquityLegAsync(
+            Func<CancellationToken, Task<decimal?>> read, CancellationToken token)
+        {
+            try { return (await read(token), null); }
+            catch (Exception ex) { return (null, ex is OperationCanceledException ? "净值查询超时。" : ex.Message); }
+        }
+
+        /// <summary>
+        /// Like ShowMarketAccountLeg: a failure is logged on every manual query, otherwise once per
+        /// distinct message.
+        /// </summary>
+        private static void RecordMarketEquityFailure(string exchange, string? failure, ref string? previous, bool manual)
+        {
+            if (failure != null && (manual || failure != previous))
+                Logger.Log($"{exchange} 净值查询失败：{failure}");
+            previous = failure;
+        }
+
         private void ShowLegacyMarketEquity(
             int selection,
             (decimal? amount, string scope) binance,
@@ -120,11 +142,11 @@ namespace bianokxnew
 
         private void ExpirePendingTradeEquities(DateTimeOffset now)
         {
-            // Pending entries older than 15 seconds since opening are dropped; if the dropped
-            // entry is the most recently reported close, the label shows that both legs were not
-            // confirmed closed in time.
+            // Pending entries whose close was accepted more than 15 seconds ago are dropped; if the
+            // dropped entry is the most recently reported close, the label shows that both legs
+            // were not confirmed closed in time.
             var oldest = now.AddSeconds(-15);
-            foreach (var (key, equity) in _tradeEquities.Where(x => x.Value.Opened < oldest).ToArray())
+            foreach (var (key, equity) in _tradeEquities.Where(x => x.Value.CloseAcceptedAt < oldest).ToArray())
             {
                 _tradeEquities.Remove(key);
                 if (equity.CloseAcceptedAt == _lastReportedClose)
@@ -305,6 +327,56 @@ namespace bianokxnew
                 _pricingRefresh = RefreshPositionPricingAsync();
         }
 
+        /// <summary>
+        /// A failed read shows one failure line. Opponent-price PnL uses only quotes newer than
+        /// oldest; OKX sizes are contracts and count in coins through the cached contract value.
+        /// </summary>
+        private void ShowPositions(System.Collections.ObjectModel.ObservableCollection<string> display, DerivativesPosition[]? positions,
+            bool isBinance, DateTimeOffset oldest)
+        {
+            string[] lines = positions is null ? [(isBinance ? "币安" : "OKX") + " 持仓查询失败"]
+                : positions.Length == 0 ? ["无持仓"]
+                : positions.Select(position => position.Describe(isBinance ? "币" : "张", PositionPnl.OpponentPnl(
+                    position.IsLong, position.EntryPrice, isBinance ? position.Quantity
+                        : position.Quantity * _positionRules.GetValueOrDefault(position.Symbol).Rule?.ContractValue,
+                    GetPositionBook(position.Symbol, isBinance, oldest)))).ToArray();
+            if (display.SequenceEqual(lines)) return;
+            display.Clear();
+            foreach (var line in lines) display.Add(line);
+        }
+
+        private static bool UsesPnlExit(PriceRowData row) => row.启用止盈 || row.启用止损;
+
+        /// <summary>
+        /// A row with a PnL exit opens only on a position snapshot as fresh as exit evaluation
+        /// needs (6 seconds) that shows neither leg already holding a position.
+        /// </summary>
+        private bool PositionSnapshotAllowsOpen(PriceRowData row) =>
+            _positionSnapshot is { } snapshot && DateTimeOffset.UtcNow - snapshot.Time <= TimeSpan.FromSeconds(6)
+            && !snapshot.Binance.Any(position => position.Symbol == row.币种A)
+            && !snapshot.Okx.Any(position => position.Symbol == row.币种B);
+
+        /// <summary>
+        /// Closes a row's pair once its take-profit or stop-loss is reached. _pnlExitPending keeps
+        /// one exit per row until the pair is gone or the close was skipped before sending.
+        /// </summary>
+        private void EvaluatePnlExits(IReadOnlyList<PairedPositionPnl> pairs)
+        {
+            foreach (var row in PriceRows.Where(UsesPnlExit).ToArray())
+            {
+                if (!row.允许交易 || row.IsOrderPaused || _pnlExitPending.Contains(row)) continue;
+                foreach (var pair in pairs.Where(pair => pair.Binance == row.币种A && pair.Okx == row.币种B))
+                {
+                    var (reason, value, detail, spread) = ReadPnlExit(row, pair);
+                    if (reason is null) continue;
+                    _pnlExitPending.Add(row);
+                    Logger.Log($"{row.币种A} / {row.币种B} {reason}｜{detail} {PositionPnl.Format(value)} USDT｜平仓价差 {PositionPnl.Format(spread)}");
+                    _ = ClosePairedPositionAsync(pair.BinanceQuantity, row, true, pair);
+                    break;
+                }
+            }
+        }
+
         private void UpdatePairedPositionDisplay(
             IReadOnlyList<PairedPositionPnl> pairs)
         {
@@ -421,8 +493,8 @@ namespace bianokxnew
                 item.UpdateEstimate(PositionPnl.EstimateClose(pair,
                     GetPositionBook(pair.Binance, true, oldest),
                     GetPositionBook(pair.Okx, false, oldest),
-                    rule?.ContractValue, pricing.TakerFeeRate,
-                    pricing.MakerFeeRate));
+                    rule?.ContractValue, pricing.Binance,
+                    pricing.Okx));
             }
             if (_pairedPositions.Count == 0)
             {

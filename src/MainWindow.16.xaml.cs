@@ -110,7 +110,7 @@ namespace bianokxnew
                 // Binance leg goes first and the OKX leg is sent only if Binance accepted it, so a
                 // Binance rejection never leaves a lone OKX position.
                 var accepted = await ibinance.SubmitMarketFutureAsync(symbol, binanceSide, baseQuantity, false, binanceMode.Result,
-                    journal, errorHandler: code => binanceError = code);
+                    journal, reportErrorCode: code => binanceError = code);
                 var firstAccepted = accepted;
                 if (accepted) accepted = await iokxorder.SubmitMarketOrderAsync(row.币种B, "USDT", okxSide, contracts, false,
                     okxMode.Result, journal);
@@ -187,7 +187,7 @@ namespace bianokxnew
                         retryAutomatically: true);
                     return null;
                 }
-                var notional = plan.Quantity * mark.Value;
+                var notional = plan.BinanceQuantity * mark.Value;
                 if (notional < binance.MinimumNotional)
                 {
                     FlagOpeningValidation(row, $"币安名义金额约 {notional:F4} USDT，低于最低 {
@@ -375,7 +375,7 @@ namespace bianokxnew
                             var thresholdGate = bullish != reverse ? "≥" : "≤";
                             Logger.Log($"[第{i + 1}行] {(reverse ? "反向价差" : "价差")} 平{状态}｜币安−OKX {
                                 spread} {thresholdGate} {storedThreshold}");
-                            _ = 平仓(row, 数量, true);
+                            _ = ClosePairedPositionAsync(数量, row, true, null);
                         }
                     }
 

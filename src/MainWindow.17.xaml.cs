@@ -7,7 +7,19 @@ namespace bianokxnew
 {
     public partial class MainWindow : Window
     {
-        private sealed partial record PositionPairTarget;
+        private sealed partial record PositionPairTarget(PerpetualInstrument First, PerpetualInstrument Second)
+        {
+            internal static readonly PositionPairTarget Empty = new(new PerpetualInstrument("", ""), new PerpetualInstrument("", ""));
+        }
+
+        /// <summary>
+        /// The last equity shown on a market-venue card; a failed read keeps Value and ObservedAt
+        /// and only replaces Failure.
+        /// </summary>
+        private record struct MarketEquityDisplay(decimal? Value, DateTimeOffset? ObservedAt, string? Failure)
+        {
+            internal static MarketEquityDisplay Unsupported() => new(null, null, null);
+        }
 
         /// <summary>
         /// Failed and Note are optional and may be null, so readers of a leg result must handle

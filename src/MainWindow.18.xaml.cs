@@ -61,12 +61,12 @@ public partial class MainWindow : Window
             if (isFirst)
             {
                 ShowMarketAccountLeg(txtMarketVenueEquityA, exchange, result, observedAt,
-                    ref _marketEquityDisplayA, manual, clearPairTotals: true);
+                    ref _marketEquityDisplayA, manual, logFailure: true);
             }
             else
             {
                 ShowMarketAccountLeg(txtMarketVenueEquityB, exchange, result, observedAt,
-                    ref _marketEquityDisplayB, manual, clearPairTotals: true);
+                    ref _marketEquityDisplayB, manual, logFailure: true);
             }
             if (!ShowsMarketAvailableBalance(first) && !ShowsMarketAvailableBalance(second))
             {

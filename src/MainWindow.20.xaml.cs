@@ -20,6 +20,60 @@ namespace bianokxnew
 {
     public partial class MainWindow : Window
     {
+        private async void SetMaxLeverageForAll_Click(object sender, RoutedEventArgs e)
+        {
+            if (_settingMaxLeverage || _closingAll || _multiPairWorking || !EnsureAuthorized()) return;
+            var groups = DisplayedMarketRows
+                .SelectMany(row => new[]
+                {
+                    row.CanSetMarketLeverageA ? MarketInstrumentA(row) : null,
+                    row.CanSetMarketLeverageB ? MarketInstrumentB(row) : null
+                })
+                .OfType<PerpetualInstrument>().Distinct().GroupBy(instrument => instrument.Exchange).ToArray();
+            if (groups.Length == 0)
+            {
+                lblSymbolSaveStatus.Text = "表格中没有可设置杠杆的合约。";
+                return;
+            }
+            // _settingMaxLeverage holds back new opens and clears until every exchange is done.
+            _settingMaxLeverage = true;
+            btnMaxLeverage.IsEnabled = false;
+            try
+            {
+                var results = await Task.WhenAll(groups.Select(ApplyInstrumentLeveragesAsync));
+                lblSymbolSaveStatus.Text = "最大杠杆设置完成：" + string.Join("，", results);
+                Logger.Log(lblSymbolSaveStatus.Text);
+            }
+            finally
+            {
+                _settingMaxLeverage = false;
+                btnMaxLeverage.IsEnabled = true;
+            }
+        }
+
+        private MarketLeverageAccess ReadMarketLeverageAccess(string exchange)
+        {
+            if (exchange == "币安")
+                return new("", async symbol => [await bianokxnenw.ibinance.GetMaxLeverageAsync(symbol)],
+                    bianokxnenw.ibinance.SetLeverageAsync,
+                    async symbol => await bianokxnenw.ibinance.GetCurrentLeverageAsync(symbol) + "x");
+            if (exchange != "HTX") throw new InvalidOperationException("此交易所暂不支持一键设置杠杆。");
+            var htx = ReadHtxTradingVenue();
+            var token = _marketVenueStop.Token;
+            return new(cmbPairHtxMargin.SelectedIndex == 1 ? "全仓" : "逐仓",
+                symbol => htx.GetAvailableLeverageAsync(symbol, token),
+                (symbol, leverage) => htx.SetLeverageAsync(symbol, leverage, token),
+                symbol => htx.GetCurrentLeverageAsync(symbol, token));
+        }
+
+        /// <summary>
+        /// Where the venue can read the leverage back, the write counts only once the read shows it.
+        /// </summary>
+        private static async Task<bool> ApplyMarketLeverageAsync(MarketLeverageAccess access,
+            PerpetualInstrument instrument, int leverage) =>
+            await access.Set(instrument.Symbol, leverage)
+            && (access.ReadCurrent is null || await access.ReadCurrent(instrument.Symbol) == leverage + "x");
+
         private async Task<string> ApplyInstrumentLeveragesAsync(IGrouping<string, PerpetualInstrument> instruments)
         {
             int updated = 0;
@@ -95,12 +149,32 @@ namespace bianokxnew
             // _startingMultiPair is cleared before the long-running loop begins.
             if (reserved != null) await RunMultiPairSessionAsync(reserved);
         }
+        /// <summary>
+        /// Waits for the stopped sessions on this exchange to finish, clears its positions, then
+        /// adds the closes still waiting for a check.
+        /// </summary>
+        private async Task<string> ClearSingleVenueAsync(string exchange, string[] symbols, Func<bool> authorized,
+            CancellationToken token)
+        {
+            var recovery = ReadAccountClearRecovery(exchange);
+            var scope = new anz
+            {
+                sessions = _multiPairSessions.Where(new PositionClearRun { exchanges = [exchange] }.Touches).ToArray(),
+                lor = new anu { lmq = new PositionClearRun { lmn = this }, clearToken = token }
+            };
+            var result = await RunAccountClearAsync(exchange, scope.sessions.Select(session => session.Completion),
+                () => authorized() ? scope.lor.ClearExchangePositionsAsync(exchange, symbols, recovery)
+                    : Task.FromResult(exchange + " · 授权状态已变化，本次未发单。"),
+                token, TimeSpan.FromSeconds(15));
+            return AppendPendingClearSummary(result, exchange, recovery);
+        }
+
         private async Task ClearAccountsAsync(string first, string second)
         {
             void ShowClearMessage(string message) => MessageBox.Show(this, message, "一键清仓");
             if (!CanStartMultiPair(true, true, true, ShowClearMessage, true)) return;
             var exchanges = new[] { first, second };
-            var clearableRows = DisplayedMarketRows.Where(row => exchanges.Contains(row.交易所, StringComparer.OrdinalIgnoreCase)).ToArray();
+            var clearableRows = DisplayedMarketRows.Where(new PositionClearScope { window = this, first = first, second = second }.MatchesPair).ToArray();
             // The first exchange is queried with the 币种A bases and the second with the 币种B bases
             // from the displayed rows. Exchanges that cannot close positions are dropped here and
             // reported through unavailable instead.
@@ -148,9 +222,7 @@ namespace bianokxnew
                 // 币安 or OKX.
                 if (自动交易 && exchanges.Any(exchange => exchange is "币安" or "OKX"))
                     SetAutoTrade(false);
-                var activeSessions = _multiPairSessions.Where(session =>
-                    exchanges.Contains(session.Plan.FirstLeg.Exchange, StringComparer.OrdinalIgnoreCase)
-                    || exchanges.Contains(session.Plan.SecondLeg.Exchange, StringComparer.OrdinalIgnoreCase)).ToArray();
+                var activeSessions = _multiPairSessions.Where(new PositionClearRun { exchanges = exchanges }.Touches).ToArray();
                 // Sessions touching either exchange are stopped before any close orders go out, so
                 // they cannot reopen positions being cleared.
                 foreach (var session in activeSessions)
@@ -181,7 +253,7 @@ namespace bianokxnew
             if (clearingStarted && !_marketVenueStop.IsCancellationRequested)
             {
                 CancelPositionPairRead();
-                await RefreshPositionPairViewAsync(authoritative: true);
+                await RefreshPositionPairViewAsync(force: true);
             }
             if (report != null)
             {

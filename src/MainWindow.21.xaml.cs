@@ -100,6 +100,23 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Streams CoinW books into latest; ready completes with the first book and progress counts
+    /// the contracts received so far. The stream keeps its own 18-second idle deadline, so
+    /// heartbeatMilliseconds is not used on this path.
+    /// </summary>
+    private static Task ReadCoinWScanBooksAsync(CancellationToken token, string[] symbols,
+        ConcurrentDictionary<string, MarketBookSnapshot> latest, TaskCompletionSource ready, IProgress<int> progress,
+        int heartbeatMilliseconds)
+    {
+        return CoinwMarketStream.ReadBooksAsync(symbols, (symbol, book) =>
+        {
+            latest[symbol] = book;
+            progress.Report(latest.Count);
+            ready.TrySetResult();
+        }, token);
+    }
+
     private async Task<MarketBookSnapshot> ReadTradeBookAsync(PerpetualInstrument instrument, CancellationToken token)
     {
         instrument.Deconstruct(out string venue, out string symbol);

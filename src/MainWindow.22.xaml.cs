@@ -107,7 +107,7 @@ namespace bianokxnew
                     // Every position must be a whole multiple of the quantity step and within the
                     // market-order maximum, so a single market order can close each one.
                     if (rule == null || closing.Any(p =>
-                            p.Quantity % rule.QuantityStep != 0m || p.Quantity > rule.MaxMarketQuantity))
+                            p.Quantity % rule.Quantity.Step != 0m || p.Quantity > rule.Quantity.Maximum))
                     {
                         PauseLegacyPair(row, "币安 " + row.币种A + " 的该侧持仓无法按当前数量和市价规则一次平完，本次未发送配对平仓订单。");
                         return;

@@ -90,9 +90,19 @@ namespace bianokxnew
         /// </summary>
         private DateTimeOffset _nextMarketVenueBooks;
         /// <summary>
+        /// Market-venue legs without a live feed are polled every three seconds, and a polled
+        /// price is shown for eight.
+        /// </summary>
+        private static readonly TimeSpan MarketVenueBookInterval = TimeSpan.FromSeconds(3);
+        private const int MarketVenuePriceSeconds = 8;
+        /// <summary>
         /// Ten seconds between equity reads, shared by all windows.
         /// </summary>
         private static readonly TimeSpan MarketEquityInterval = TimeSpan.FromSeconds(10);
+        /// <summary>
+        /// The same ten seconds that a manual equity query may take.
+        /// </summary>
+        private static readonly TimeSpan MarketVenueEquityReadTimeout = TimeSpan.FromSeconds(10);
         /// <summary>
         /// Default value makes the first equity read due immediately.
         /// </summary>
@@ -127,6 +137,16 @@ namespace bianokxnew
         /// </summary>
         private static readonly HttpClient ZoomexPairHttp = CreateZoomexPairHttp();
         private readonly PerpetualPairExecution _perpetualExecution = new();
+
+        private static HttpClient CreatePairVenueHttp() => new(new HttpClientHandler
+        {
+            AllowAutoRedirect = false,
+            AutomaticDecompression = System.Net.DecompressionMethods.All
+        }) { Timeout = TimeSpan.FromSeconds(8) };
+
+        private static HttpClient CreateZoomexPairHttp() => CreatePairVenueHttp();
+
+        private static HttpClient CreateExchangeLatencyClient() => CreatePairVenueHttp();
         private bool _multiPairManualWorking;
         private bool _startingMultiPair;
         private int _legacySingleOrders;

@@ -450,13 +450,7 @@ namespace bianokxnew
                             : MetaTraderConnector.SupportsStandardSymbolProbe(exchange!)
                                 ? MetaTraderConnector.StandardSymbolProbeUri(exchange!, "BTC")
                                 : new Uri(ExchangeRestEndpoints.Get(exchange!).LatencyProbeUrl);
-                        // The badge shows the first character of the venue name, or a dot when
-                        // nothing is selected.
-                        badge.Text = exchange is null or "行情无对应" ? "•" : exchange[..1];
-                        badge.Foreground = (Brush)WpfApplication.Current.FindResource(
-                            exchange is null or "行情无对应" ? "TextSecondaryBrush" : "TextPrimaryBrush");
-                        label.Text = "--";
-                        label.Foreground = (Brush)WpfApplication.Current.FindResource("TextSecondaryBrush");
+                        UpdateVenueBadge(badge, label, exchange);
                     }
 
                     // With no venue selected, the loop polls the selection once a second.
@@ -481,6 +475,17 @@ namespace bianokxnew
             catch (OperationCanceledException)
             {
             }
+        }
+
+        private static void UpdateVenueBadge(TextBlock badge, TextBlock label, string? exchange)
+        {
+            // The badge shows the first character of the venue name, or a dot when nothing is
+            // selected.
+            badge.Text = exchange is null or "行情无对应" ? "•" : exchange[..1];
+            badge.Foreground = (Brush)WpfApplication.Current.FindResource(
+                exchange is null or "行情无对应" ? "TextSecondaryBrush" : "TextPrimaryBrush");
+            label.Text = "--";
+            label.Foreground = (Brush)WpfApplication.Current.FindResource("TextSecondaryBrush");
         }
 
         private static bool IsLatencyResponse(string exchange, JsonElement json)
@@ -565,7 +570,7 @@ namespace bianokxnew
             _ = await Task.WhenAll(scans);
         }
 
-        private (string Binance, string OKX)? ReadScanVenues()
+        private (string A, string B)? ReadScanVenues()
         {
             if (cmbMarketScanVenueA is null || cmbMarketScanVenueB is null) return null;
             string? venueA = SelectedPerpetualVenue(cmbMarketScanVenueA);

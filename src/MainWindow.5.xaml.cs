@@ -69,7 +69,7 @@ public partial class MainWindow : Window
                 (item.Contract.First, item.Contract),
                 (item.Contract.Second, item.Contract)
             })
-            .ToLookup(item => item.First, item => item.Item2);
+            .ToLookup(item => item.Item1, item => item.Item2);
         dgMarketScan.ItemsSource = MarketScanner.Rank(_marketScanQuotes, null,
                 cmbMarketScanRank.SelectedIndex == 2)
             .Select(row => row with
@@ -470,6 +470,16 @@ public partial class MainWindow : Window
         return (await PublicFuturesMarkets.ReadBitrueContractSymbolsAsync(token))
             .Select(symbol => new ListedContract(
                 symbol["E-".Length..^"-USDT".Length], symbol)).ToArray();
+    }
+
+    private static Task<IReadOnlyList<ListedContract>> ReadCoinupListedContractsAsync(CancellationToken token)
+    {
+        return CoinupMarketData.ReadContractsAsync(PairVenueHttp, token);
+    }
+
+    private static Task<IReadOnlyList<ListedContract>> ReadTapbitListedContractsAsync(CancellationToken token)
+    {
+        return PublicFuturesMarkets.ReadReportedContractsAsync("Tapbit", token);
     }
 
     private static async Task<IReadOnlyList<ListedContract>> ReadKcexListedContractsAsync(

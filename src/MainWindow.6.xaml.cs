@@ -27,6 +27,12 @@ namespace bianokxnew
         private static DisplayedMarketPrice MarketDisplayedMidpoint(decimal bid, decimal ask) => new(
             bid > 0 && ask >= bid ? (bid + ask) / 2 : 0, DisplayedPriceSource.BookMidpoint, 0, null);
 
+        /// <summary>
+        /// The same midpoint from a live feed, tagged with the connection that delivered it.
+        /// </summary>
+        private static DisplayedMarketPrice MarketDisplayedMidpoint(decimal bid, decimal ask, long connection) =>
+            MarketDisplayedMidpoint(bid, ask) with { Source = DisplayedPriceSource.LiveBookMidpoint, Connection = connection };
+
         void ApplyMarketVenueFeePreset(PriceRowData row, PerpetualPairInspection inspection, FeeMultipliers ratios)
         {
             // Both books must be fresher than the configured quote age, and the conversion rate
@@ -104,7 +110,7 @@ namespace bianokxnew
             var closing = firstLong == null;
             // Manual orders are refused while any automatic session trades this pair, so the two
             // cannot place conflicting orders.
-            if (_multiPairSessions.Any(session => session.Instruments.Any(row.MatchesPair)))
+            if (_multiPairSessions.Any(new MarketRowAction { row = row }.UsesRow))
             {
                 ReportMarketVenueOperation(row, "请先停止使用此合约的自动组合，再手动操作。");
                 return;
@@ -153,7 +159,7 @@ namespace bianokxnew
                         timeout.Token, () => _marketVenueAction == row)
                     : await _perpetualExecution.OpenManuallyAsync(first, second, direction, size,
                         timeout.Token, () => _marketVenueAction == row);
-                ShowPairExecution(first, second, closing, result, isAutomatic: false);
+                ShowPairExecution(first, second, closing, result, automated: false);
                 UpdateMarketVenuePosition(row, closing, direction, result);
                 ReportMarketVenueOperation(row, result.Message);
             }
@@ -329,6 +335,27 @@ namespace bianokxnew
             {
                 equityLifetime.Cancel();
             }
+        }
+
+        /// <summary>
+        /// Runs one row's plan as its own session. With checkRow the row must still allow trading
+        /// and still be listed; with useLatestSelection it must also still belong to the A and B
+        /// exchanges selected now.
+        /// </summary>
+        Task StartMultiPairAutoAsync(PerpetualAutoPlan plan, bool checkRow, PriceRowData row,
+            bool useLatestSelection, PerpetualAutoEquityCache sharedEquity, PerpetualAutoBatchWaitingLog waitingLog)
+        {
+            var start = new PairBatchStart
+            {
+                window = this, scope = ReadMarketToolbarPair(), sharedEquity = sharedEquity, waitingLog = waitingLog
+            };
+            if (checkRow && !start.IsStillTradable((row, plan))
+                || useLatestSelection && (start.scope is null || !start.MatchesScope(row)))
+            {
+                start.ReportStartFailure($"{row.MarketContractA} / {row.MarketContractB} 已不在当前可交易的组合中。");
+                return Task.CompletedTask;
+            }
+            return start.RunAsync((row, plan));
         }
 
         static (decimal Size, decimal Enter, decimal Close, PerpetualExitRules ExitRules)

@@ -596,5 +596,10 @@ namespace bianokxnew
             else return true;
             return false;
         }
+
+        /// <summary>
+        /// True once gvar.操作间隔秒 seconds have passed since the last close or clear.
+        /// </summary>
+        private bool 检查操作间隔() => (DateTime.Now - 上次操作时间).TotalSeconds >= (double)gvar.操作间隔秒;
     }
 }

@@ -199,7 +199,7 @@ public partial class MainWindow : Window
     private async void AccountClear_Click(object sender, RoutedEventArgs e)
     {
         if (ReadAccountClearSelection() is { } selection)
-            await ClearAccountPositionsAsync(selection.first, selection.second);
+            await ClearAccountsAsync(selection.first, selection.second);
     }
     private (string first, string second)? ReadAccountClearSelection()
     {
@@ -389,6 +389,16 @@ public partial class MainWindow : Window
             $"{(string.IsNullOrEmpty(issue.Position.Position.Margin) ? "" : issue.Position.Position.Margin + " ")}" +
             issue.Reason.TrimEnd('。'));
         return summary + " " + string.Join("；", shown) + (attempted.Length > 3 ? "，其余见日志。" : "。");
+    }
+
+    /// <summary>
+    /// Lists up to three positions and counts the rest; a non-empty label goes in front.
+    /// </summary>
+    private static string Position(VenueContractPosition[] positions, string label)
+    {
+        var shown = string.Join("；", positions.Take(3).Select(row => row.Symbol + " " + row.Position.Describe()));
+        if (positions.Length > 3) shown += $" 等 {positions.Length} 笔";
+        return label.Length == 0 ? shown : label + "：" + shown;
     }
 
     internal static string AppendPendingClearSummary(string summary, string exchange, PerpetualOrderRecovery recovery,

@@ -510,5 +510,54 @@ namespace bianokxnew
                     || exchanges.Contains(session.Plan.Second.Venue.Exchange);
             }
         }
+    
+        private sealed partial class MarketPriceRefresh
+        {
+            /// <summary>
+            /// Prices for this exchange's legs that have no live price: Bitrue by its last trade,
+            /// the others by their public rows, where a fresh native book goes before the row's
+            /// own book. A failed read gives no prices, so the legs expire as usual.
+            /// </summary>
+            internal async Task<IReadOnlyDictionary<string, DisplayedMarketPrice>> ReadExchangePricesAsync(string exchange)
+            {
+                var missing = new MissingLivePriceFilter { exchange = exchange, refresh = this };
+                var symbols = activeRows.SelectMany(row => new[] { MarketInstrumentA(row), MarketInstrumentB(row) })
+                    .Where(missing.Matches).Select(leg => leg.Symbol).ToHashSet(StringComparer.Ordinal);
+                var prices = new Dictionary<string, DisplayedMarketPrice>(StringComparer.Ordinal);
+                if (symbols.Count == 0)
+                    return prices;
+                try
+                {
+                    if (exchange == "Bitrue")
+                    {
+                        foreach (var (symbol, last, readAt) in await Task.WhenAll(symbols.Select(readBitrueLast)))
+                            if (last is { } value)
+                                prices[symbol] = new(value, DisplayedPriceSource.LastTrade, 0L,
+                                    readAt.AddSeconds(MarketVenuePriceSeconds));
+                        return prices;
+                    }
+                    var fresh = new FreshBookFilter { observed = DateTimeOffset.UtcNow };
+                    IReadOnlyDictionary<string, MarketBookSnapshot>? books = null;
+                    // A venue without a native book reader is priced from its public rows alone.
+                    try { books = await ReadMarketVenueBooksAsync(exchange, timeout.Token); }
+                    catch (ArgumentException) { }
+                    var projection = new BookPriceProjection
+                    {
+                        nativeBooks = books?.Where(fresh.IsFresh).ToDictionary(item => item.Key, item => item.Value),
+                        received = fresh.observed,
+                        maximumAge = MarketVenuePriceSeconds,
+                        bydfi = exchange == "BYDFi"
+                    };
+                    foreach (var row in await ReadRankedOverviewAsync(exchange, timeout.Token))
+                        if (symbols.Contains(row.Symbol))
+                            prices[row.Symbol] = projection.ToDisplayedPrice(row);
+                }
+                catch (Exception ex) when (!timeout.IsCancellationRequested)
+                {
+                    Logger.LogInterval($"{exchange} 行情刷新失败：{ex.Message}");
+                }
+                return prices;
+            }
+        }
     }
 }

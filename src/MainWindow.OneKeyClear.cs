@@ -279,4 +279,208 @@ public partial class MainWindow
             return await lmu(a.exchange, symbols, a.issues) + verifiedNativeMessage;
         }
     }
+
+    private sealed partial class anu
+    {
+        public PositionClearRun lmq;
+        public System.Threading.CancellationToken clearToken;
+    }
+
+    private sealed partial class PositionClearRun
+    {
+        public MainWindow lmn;
+    }
+
+    private sealed class aoe
+    {
+        public anu lph;
+        public string exchange;
+        public IPositionIdCloseVenue account;
+        public List<AccountClearIssue> issues;
+
+        /// <summary>
+        /// Re-reads the positions left after the closes under the same 25-second budget as the
+        /// first read; a failed read counts as one problem.
+        /// </summary>
+        internal async Task<(VenueContractPosition[], int)> lpi()
+        {
+            try
+            {
+                using var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(lph.clearToken);
+                timeout.CancelAfter(TimeSpan.FromSeconds(25));
+                return ((await account.ReadCloseTargetsAsync(timeout.Token)).Select(target => target.Holding).ToArray(), 0);
+            }
+            catch (Exception ex) when (!lph.clearToken.IsCancellationRequested)
+            {
+                Logger.Log("【一键清仓】" + exchange + " 持仓复查未完成 · " + ex.Message);
+                return (Array.Empty<VenueContractPosition>(), 1);
+            }
+        }
+    }
+
+    private sealed class aog
+    {
+        public aoe lpo;
+        public VenueContractPosition holding;
+
+        internal void lpp(string reason) => lpo.issues.Add(new AccountClearIssue(holding, reason));
+    }
+
+    private sealed class aoh
+    {
+        public anu lpq;
+        public string exchange;
+        public string[] symbols;
+
+        internal Task<(VenueContractPosition[], int)> lpr() => lpq.lmv(exchange, symbols);
+    }
+
+    private sealed class aoi
+    {
+        public string symbol;
+
+        internal VenueContractPosition lps(VenuePositionDisplay position) => new(symbol, position);
+    }
+
+    private sealed class aoc
+    {
+        public anu lpb;
+        public string exchange;
+        public IRecoverableAccountCloseVenue? clearVenue;
+        public List<AccountClearIssue> issues;
+
+        /// <summary>
+        /// The exchange's venue in account-clear mode, built once per clear so that the closes and
+        /// the checks share what it has read; HTX gets one per margin mode.
+        /// </summary>
+        internal IRecoverableAccountCloseVenue lpc(string? margin)
+        {
+            MainWindow window = lpb.lmq.lmn;
+            if (exchange == "HTX")
+                return window.ReadHtxTradingVenue(margin is null ? null : margin == "cross", true);
+            return clearVenue ??= exchange switch
+            {
+                "币安" => window.ReadBinanceTradingVenue(true),
+                "Bybit" => window.ReadBybitTradingVenue(true),
+                "Zoomex" => window.ReadZoomexTradingVenue(true),
+                "Bitget" => window.ReadBitgetTradingVenue(true),
+                "Gate" => window.ReadGateTradingVenue(true),
+                "MEXC" => window.ReadMexcTradingVenue(false, true),
+                "BYDFi" => window.ReadMexcTradingVenue(true, true),
+                "KuCoin" => window.ReadKucoinTradingVenue(false, true),
+                "Hyperliquid" => window.ReadHyperliquidTradingVenue(true),
+                "Lighter" => window.ReadLighterTradingVenue(false, true),
+                "edgeX" => window.ReadEdgeXTradingVenue(false, true),
+                "Paradex" => window.ReadParadexTradingVenue(false, true),
+                "Extended" => window.ReadExtendedTradingVenue(false, true),
+                "Pacifica" => window.ReadPacificaTradingVenue(false, true),
+                "dYdX" => window.ReadDydxTradingVenue(false, true),
+                "GRVT" => window.ReadGrvtAccount(accountClearOnly: true),
+                "Bitfinex" => window.ReadBitfinexTradingVenue(true),
+                "Deribit" => window.ReadDeribitTradingVenue(true),
+                "Orderly" => window.ReadOrderlyTradingVenue(true),
+                "Backpack" => window.ReadBackpackTradingVenue(true),
+                "Kraken" => window.ReadKrakenTradingVenue(true),
+                "Crypto.com" => window.ReadCryptoComTradingVenue(true),
+                "Bitrue" => window.ReadBitrueTradingVenue(true),
+                "Deepcoin" => window.ReadDeepcoinTradingVenue(true),
+                "LBank" => window.ReadLBankTradingVenue(true),
+                "XT" => window.ReadXtTradingVenue(true),
+                "Toobit" => window.ReadToobitTradingVenue(true),
+                "WEEX" => window.ReadWeexTradingVenue(true),
+                "Aster" => window.ReadAsterTradingVenue(true),
+                "Bitunix" => window.ReadBitunixTradingVenue(true),
+                "WhiteBIT" => window.ReadWhitebitTradingVenue(true),
+                "Phemex" => window.ReadPhemexTradingVenue(true),
+                "BitMart" => window.ReadBitmartTradingVenue(true),
+                _ => throw new ClearOrderNotSubmittedException(exchange + " 暂不支持一键清仓，本笔未发单。")
+            };
+        }
+
+        internal IPositionScopedAccountCloseVenue lpd(long positionId) => exchange switch
+        {
+            "Bitrue" => lpb.lmq.lmn.ReadBitrueTradingVenue(true, positionId),
+            "Deepcoin" => lpb.lmq.lmn.ReadDeepcoinTradingVenue(true, positionId),
+            _ => lpb.lmq.lmn.ReadCryptoComTradingVenue(true, positionId)
+        };
+    }
+
+    private sealed class aod
+    {
+        public aoc lpe;
+        public VenueContractPosition row;
+
+        internal void lpf(string reason) => lpe.issues.Add(new AccountClearIssue(row, reason));
+
+        internal void lpg(string reason) => lpf(reason);
+    }
+
+    /// <summary>
+    /// Closes one direction of a contract with reduce-only market orders, in batches where the
+    /// venue caps a market order and only while the position stays the one read first. Each order
+    /// is journalled before it is sent; one whose effect the re-read does not show stays
+    /// journalled for the next clear to settle through RecoverClearAsync.
+    /// </summary>
+    private static async Task<string> CloseCurrentPositionAsync(PerpetualTradeLeg leg, bool isLong,
+        PerpetualOrderRecovery recovery, Func<bool> authorized, System.Threading.CancellationToken token,
+        Action<string> reportIssue)
+    {
+        string Report(string reason)
+        {
+            reportIssue(reason);
+            return reason;
+        }
+
+        var instrument = leg.Instrument;
+        using var lease = recovery.TryAcquirePair(instrument, instrument)
+            ?? throw new ClearOrderNotSubmittedException("该合约有另一笔订单正在处理，本笔未发单。");
+        if (recovery.FindUnconfirmedPairLeg(instrument) is { } pairPending)
+            return Report($"该合约的配对委托仍待核对，本笔未发单。{pairPending.DescribeIdentifiers()}。");
+        if (recovery.FindUnconfirmedClose(instrument, isLong) is not null)
+            return Report("该合约同方向的上笔清仓待核对。");
+        var venue = (IRecoverableAccountCloseVenue)leg.Venue;
+        var snapshot = await venue.ReadTradingSnapshotAsync(leg.Symbol, token);
+        if (snapshot.Position(isLong) <= 0) return "复查确认该持仓已不存在。";
+        var first = venue.DescribeClosePosition(leg.Symbol, isLong);
+        string orderId = "";
+        while (snapshot.Position(isLong) is var units and > 0)
+        {
+            if (!snapshot.ClosingAllowed) return Report("交易所当前禁止 API 平仓，本笔未发单。");
+            var size = snapshot.AllowsCloseInBatches && snapshot.MarketOpenMaximum is { } cap ? Math.Min(units, cap) : units;
+            token.ThrowIfCancellationRequested();
+            if (!authorized()) throw new ClearOrderNotSubmittedException("授权状态已变化，未提交清仓委托。");
+            var operationId = Guid.NewGuid();
+            var attempt = new PerpetualOrderAttempt(instrument.Exchange, leg.Symbol, venue.NewClientOrderId(), size)
+            {
+                PositionBeforeClose = venue.DescribeClosePosition(leg.Symbol, isLong),
+                SubmittedAtMilliseconds = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+            };
+            var record = new PerpetualPendingOperation(DateTimeOffset.UtcNow, instrument, instrument, isLong, true,
+                [attempt]);
+            recovery.Save(operationId, record);
+            OrderReceipt receipt;
+            try
+            {
+                receipt = await venue.SubmitMarketAsync(leg.Symbol, attempt.ClientOrderId, !isLong, true, size,
+                    isLong ? snapshot.Book.Bid : snapshot.Book.Ask, token);
+            }
+            catch (Exception ex) when (ex is ClearOrderNotSubmittedException or ClearOrderSizeRejectedException)
+            {
+                recovery.Clear(operationId);
+                if (ex is ClearOrderSizeRejectedException) return Report("交易所拒绝了本笔清仓数量，本笔未成交。");
+                throw;
+            }
+            orderId = receipt.OrderId;
+            recovery.Save(operationId, record with { Attempts = [attempt.WithReceipt(receipt)] });
+            await Task.Delay(350, token);
+            snapshot = await venue.ReadTradingSnapshotAsync(leg.Symbol, token);
+            if (snapshot.Position(isLong) != units - size)
+                return Report($"交易所已受理，仍有 {QuantityRule.Format(snapshot.Position(isLong))} 委托单位待核对。交易所单号 {orderId}。");
+            recovery.Clear(operationId);
+            if (snapshot.Position(isLong) > 0
+                && !CanContinueClosing(instrument.Exchange, first, venue.DescribeClosePosition(leg.Symbol, isLong)))
+                return Report($"复查发现持仓身份已变化，余下部分未继续平仓。交易所单号 {orderId}。");
+        }
+        return $"复查确认该持仓已平。交易所单号 {orderId}。";
+    }
 }

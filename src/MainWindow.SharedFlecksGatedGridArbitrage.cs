@@ -336,6 +336,17 @@ namespace bianokxnew
             }
         }
 
+        /// <summary>
+        /// The cached setting-line projection that SettingsUpdate.ApplyTo appends.
+        /// </summary>
+        private sealed class alv
+        {
+            public static readonly alv kqv = new();
+            public static Func<KeyValuePair<string, string>, string> kxh;
+
+            internal string lfo(KeyValuePair<string, string> setting) => setting.Key + "=" + setting.Value;
+        }
+
         private sealed partial class aqh
         {
             public MainWindow luy;

@@ -91,6 +91,48 @@ public partial class MainWindow : Window
         }
     }
 
+    async Task<ListedContract?> FindMarketVenueContractAsync(PerpetualInstrument instrument, CancellationToken token)
+        => (await ReadMarketVenueContractsAsync(instrument.Exchange, token)).FirstOrDefault(contract =>
+            string.Equals(contract.Symbol, instrument.Symbol, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Polls the legs of the shown venue rows that have no live price, refreshes the rates of
+    /// non-USDT quotes and shows both; one refresh runs at a time.
+    /// </summary>
+    async Task RefreshMarketVenueBooksAsync()
+    {
+        if (_readingMarketVenueBooks || _marketVenueStop.IsCancellationRequested)
+            return;
+        _nextMarketVenueBooks = DateTimeOffset.UtcNow + MarketVenueBookInterval;
+        var activeRows = ReadActiveMarketVenueRows().ToArray();
+        if (activeRows.Length == 0)
+            return;
+        _readingMarketVenueBooks = true;
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_marketVenueStop.Token);
+        timeout.CancelAfter(TimeSpan.FromSeconds(MarketVenuePriceSeconds));
+        var refresh = new MarketPriceRefresh { window = this, timeout = timeout, activeRows = activeRows };
+        refresh.readBitrueLast = refresh.ReadBitrueLastAsync;
+        try
+        {
+            var legs = activeRows.SelectMany(row => new[] { MarketInstrumentA(row), MarketInstrumentB(row) })
+                .Distinct().ToArray();
+            var markets = await Task.WhenAll(legs.Select(leg => leg.Exchange).Distinct().Select(refresh.ReadExchangeAsync));
+            var rates = await Task.WhenAll(legs.Select(RankedMarketVenues.QuoteAsset).Where(asset => asset != "USDT")
+                .Distinct().Select(refresh.ReadConversionAsync));
+            _marketQuoteRates = rates.Where(rate => rate.Item2 is not null).ToDictionary(rate => rate.Item1, rate => rate.Item2);
+            var prices = markets.ToDictionary(market => market.Item1, market => market.Item2);
+            var now = DateTimeOffset.UtcNow;
+            foreach (var row in activeRows)
+                if (row.UpdateDisplayedPrice(true, refresh.ReadLegPrice(MarketInstrumentA(row), now, prices))
+                    | row.UpdateDisplayedPrice(false, refresh.ReadLegPrice(MarketInstrumentB(row), now, prices)))
+                    UpdateMarketVenueSpread(row);
+        }
+        finally
+        {
+            _readingMarketVenueBooks = false;
+        }
+    }
+
     PriceRowData? AddVenueMarketRow(SavedMarketVenuePair saved)
     {
         var (first, second, saved_values) = saved;
@@ -355,6 +397,26 @@ public partial class MainWindow : Window
         btnQueryMarketVenueEquity.IsEnabled = false;
         try
         {
+            // Each leg is shown on its card as soon as it is read, unless a newer read has taken
+            // over in the meantime.
+            async Task<(decimal? Balance, string? Error)> EquityAsync(string exchange, bool isFirst)
+            {
+                if (UnappliedLegacyCredentialHint(exchange) is { } hint)
+                    return (null, hint);
+                (decimal? Balance, string? Error) result;
+                try { result = await ReadMarketVenueAccountAsync(exchange); }
+                catch (OperationCanceledException) { result = (null, $"{exchange} · {MarketAccountMetric(exchange)}查询超时。"); }
+                if (!ReferenceEquals(_marketVenueEquityRead, timeout))
+                    return result;
+                if (isFirst)
+                    ShowMarketAccountLeg(txtMarketVenueEquityA, exchange, result, DateTimeOffset.Now,
+                        ref _marketEquityDisplayA, manual, true);
+                else
+                    ShowMarketAccountLeg(txtMarketVenueEquityB, exchange, result, DateTimeOffset.Now,
+                        ref _marketEquityDisplayB, manual, true);
+                return result;
+            }
+
             Task<(decimal? Balance, string? Error)> equityA = EquityAsync(first, true);
             Task<(decimal? Balance, string? Error)> equityB = EquityAsync(second, false);
             await Task.WhenAll(equityA, equityB);
@@ -374,6 +436,25 @@ public partial class MainWindow : Window
                 btnQueryMarketVenueEquity.IsEnabled = true;
             }
         }
+    }
+
+    /// <summary>
+    /// Reads under the token source of the running equity read, which the caller stores in
+    /// _marketVenueEquityRead before it starts.
+    /// </summary>
+    Task<(decimal?, string)> ReadMarketVenueAccountAsync(string exchange)
+        => new VenueEquityQuery { lhv = this, timeout = _marketVenueEquityRead! }.ReadEquityAsync(exchange);
+
+    sealed partial class VenueEquityQuery
+    {
+        public MainWindow lhv;
+        public CancellationTokenSource timeout;
+    }
+
+    bool FirstTwoMarketVenues(out string first, out string second)
+    {
+        (first, second) = ReadAccountClearSelection() ?? default;
+        return first != null;
     }
 
     static bool ShowsMarketAvailableBalance(string exchange)
@@ -485,6 +566,12 @@ public partial class MainWindow : Window
             // calls are pending can be detected and the stale preset refused.
             var previous = GetSymbolConfiguration(row);
             bool htxCross = cmbPairHtxMargin.SelectedIndex == 1;
+            var legOptions = new HtxLegOptions { htxCross = htxCross };
+            PerpetualTradeLeg OpenLeg(PerpetualInstrument instrument) => legOptions.ReadLeg(instrument, this);
+            Task<PerpetualTradingSnapshot> ReadPresetTradingSnapshotAsync(PerpetualTradeLeg leg, CancellationToken token)
+                => legOptions.ReadCostPreviewAsync(leg, token);
+            Task<MarketBookSnapshot> PreparePresetLeg(PerpetualTradeLeg leg, CancellationToken token)
+                => ReadTradeBookAsync(leg.Instrument, token);
             var first = OpenLeg(MarketInstrumentA(row));
             var second = OpenLeg(MarketInstrumentB(row));
             ReportMarketVenueOperation(row, "正在读取合约规则、吃单费率和盘口…");

@@ -107,6 +107,24 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Today's quotes of every listed contract, read through the venue's day candle; only 币安, OKX
+    /// and Bitget have one (SupportsTodayScan).
+    /// </summary>
+    private Task<IReadOnlyList<MarketScanQuote>> ReadMarketScanQuotesAsync(
+        string venue, DateTimeOffset start, DateTimeOffset now, CancellationToken token)
+    {
+        var scan = new aqh { luy = this, start = start, now = now };
+        return MarketScanner.ScanExchangeAsync(ct => ReadMarketVenueContractsAsync(venue, ct),
+            venue switch { "币安" => scan.lvd, "OKX" => scan.lve, _ => scan.lvg }, (_, _, _) => { }, token);
+    }
+
+    private static async Task<IReadOnlyList<MarketScanQuote>> ReadRankedMarketScanQuotesAsync(
+        string venue, DateTimeOffset now, CancellationToken token)
+    {
+        return await BuildRollingScanQuotesAsync(await ReadRankedOverviewAsync(venue, token), token);
+    }
+
     private static async Task<MarketScanQuote[]> BuildRollingScanQuotesAsync(
         PublicFuturesRow[] rows, CancellationToken token)
     {
@@ -148,6 +166,11 @@ public partial class MainWindow
             .Select(item => MarketScanQuote.Rolling(item.Asset, item.Row, rateByAsset))
             .ToArray();
     }
+
+    /// <summary>
+    /// Each venue reads its own funding rate, so one read serves all of that venue's contracts.
+    /// </summary>
+    private static string FundingVenue(string exchange) => exchange;
 
     private async void RefreshScanBooks_Click(object sender, RoutedEventArgs e)
     {
@@ -210,7 +233,7 @@ public partial class MainWindow
             if (a == "CoinW" || b == "CoinW")
             {
                 var opposite = a == "CoinW" ? b : a;
-                var (coinw, other) = await ReadCoinwPairedScanBooksAsync(opposite, cancellation);
+                var (coinw, other) = await ScanTradeBooksAsync(opposite, cancellation);
                 pair = a == "CoinW" ? new[] { coinw, other } : new[] { other, coinw };
             }
             else
@@ -398,4 +421,47 @@ public partial class MainWindow
     }
 
     private void MarketScanSelectionChanged(object sender, SelectionChangedEventArgs e) => UpdateMarketScanRanking();
+
+    private sealed partial class aqh
+    {
+        private sealed class aqk;
+
+        private sealed class aql;
+
+        internal partial struct aqi
+        {
+            /// <summary>
+            /// One venue's scan: the rolling or today read, as ScanSelectedMarketsAsync runs it.
+            /// </summary>
+            public void MoveNext()
+            {
+                try
+                {
+                    if (lvh != 0)
+                    {
+                        lvt = (lvj.rolling
+                            ? ReadRankedMarketScanQuotesAsync(venue, lvj.now, lvj.cancellation.Token)
+                            : lvj.luy.ReadMarketScanQuotesAsync(venue, lvj.start, lvj.now, lvj.cancellation.Token))
+                            .GetAwaiter();
+                        if (!lvt.IsCompleted)
+                        {
+                            lvh = 0;
+                            lvi.AwaitUnsafeOnCompleted(ref lvt, ref this);
+                            return;
+                        }
+                    }
+                    lvh = -2;
+                    lvi.SetResult(lvt.GetResult());
+                }
+                catch (Exception ex)
+                {
+                    lvh = -2;
+                    lvi.SetException(ex);
+                }
+            }
+
+            public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
+                => lvi.SetStateMachine(stateMachine);
+        }
+    }
 }

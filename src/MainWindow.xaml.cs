@@ -13,6 +13,13 @@ namespace bianokxnew
         /// <summary>默认亏损百分比</summary>
         internal const decimal DefaultPercent = 10m;
 
+        /// <summary>
+        /// A percent outside 1 to 100, such as 0, falls back to DefaultPercent, so the result is
+        /// always valid.
+        /// </summary>
+        internal static AccountLossLimits Normalize(int percent) =>
+            new(percent is > 0 and <= 100 ? percent : DefaultPercent, null);
+
         internal bool IsValid =>
             (Percent is not null || Amount is not null) &&
             (Percent is null or (> 0m and <= 100m)) &&

@@ -28,7 +28,7 @@ public partial class MainWindow
 {
     public ObservableCollection<PriceRowData> DisplayedMarketRows { get; } = [];
     private readonly List<PriceRowData> _venueMarketRows = [];
-    private (string Error, MarketScanQuote Quote)[] _marketScanQuotes = [];
+    private (string Exchange, MarketScanQuote Quote)[] _marketScanQuotes = [];
     private MarketCandidate[] _marketCandidates = [];
     private readonly HashSet<MarketScanPair> _marketAdds = [];
     private readonly CancellationTokenSource _marketVenueStop = new();
@@ -113,13 +113,13 @@ public partial class MainWindow
     public ObservableCollection<string> OKXPositions { get; } = [];
     #endregion
     private DateTime _lastLeverageRefresh = DateTime.MinValue;
-    private readonly Dictionary<(string BuySymbol, string SellSymbol, bool SpotAndSwap), TradeEquity> _tradeEquities = [];
+    private readonly Dictionary<(string Binance, string Okx, bool BinanceLong), TradeEquity> _tradeEquities = [];
     private readonly HashSet<int> _已警告无效量行 = [];
     private readonly HashSet<string> _dirtySymbols = new(StringComparer.Ordinal);
     private readonly HashSet<string> _dirtyBooks = new(StringComparer.Ordinal);
     private readonly ObservableCollection<PairedPositionDisplay> _pairedPositions = [];
-    private readonly Dictionary<(string Symbol, string CloseSide), (decimal? Ask, decimal? Bid, DateTimeOffset ReceivedAt)> _closePricing = [];
-    private readonly Dictionary<string, (OkxMarketRule Rule, DateTimeOffset RefreshedAt)> _positionRules = new(StringComparer.Ordinal);
+    private readonly Dictionary<(string Binance, string Okx), (decimal? Binance, decimal? Okx, DateTimeOffset Expires)> _closePricing = [];
+    private readonly Dictionary<string, (OkxMarketRule Rule, DateTimeOffset Expires)> _positionRules = new(StringComparer.Ordinal);
     private readonly Dictionary<(bool Swap, string Symbol), DateTimeOffset> _positionSubscriptions = [];
     private readonly HashSet<PriceRowData> _minimumPending = [];
     private readonly HashSet<PriceRowData> _pendingTrades = [];
@@ -264,6 +264,14 @@ public partial class MainWindow
         // overlap.
         if (marketTab.IsSelected && legacy && PriceRows.Count > 0 && HasPositionCredentials &&
             now >= _nextCumulativeRefresh && _cumulativePnlRead is null && _historyRead is null) RefreshCumulativePnlAsync();
+    }
+    private void MainTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Selectors inside the tabs bubble their SelectionChanged up to here; only a tab switch
+        // counts. The timer reads what the shown tab needs, so a switch only makes its next tick
+        // read at once instead of after the usual interval.
+        if (e.OriginalSource != mainTabs) return;
+        _nextMarketVenueBooks = _nextMarketEquity = _nextPositionPoll = default;
     }
     private static bool HasBinancePositionCredentials =>
         !string.IsNullOrWhiteSpace(gvar.binance_APIkey) && !string.IsNullOrWhiteSpace(gvar.binance_APIsecret);

@@ -30,4 +30,11 @@ public class AccountLossLimitsTests
         Assert.False(limits.IsReached(1000m, 900.01m));
         Assert.True(limits.IsReached(1000m, 900m));
     }
+
+    [Theory]
+    [InlineData(0, 100)]
+    [InlineData(101, 100)]
+    [InlineData(20, 200)]
+    public void NormalizeFallsBackToTheDefaultPercent(int percent, int limit) =>
+        Assert.Equal((decimal)limit, AccountLossLimits.Normalize(percent).GetLimit(1000m));
 }
