@@ -119,7 +119,7 @@ public partial class MainWindow
             venue switch { "币安" => scan.lvd, "OKX" => scan.lve, _ => scan.lvg }, (_, _, _) => { }, token);
     }
 
-    private static async Task<IReadOnlyList<MarketScanQuote>> ReadRankedMarketScanQuotesAsync(
+    private async Task<IReadOnlyList<MarketScanQuote>> ReadRankedMarketScanQuotesAsync(
         string venue, DateTimeOffset now, CancellationToken token)
     {
         return await BuildRollingScanQuotesAsync(await ReadRankedOverviewAsync(venue, token), token);
@@ -440,7 +440,7 @@ public partial class MainWindow
                     if (lvh != 0)
                     {
                         lvt = (lvj.rolling
-                            ? ReadRankedMarketScanQuotesAsync(venue, lvj.now, lvj.cancellation.Token)
+                            ? lvj.luy.ReadRankedMarketScanQuotesAsync(venue, lvj.now, lvj.cancellation.Token)
                             : lvj.luy.ReadMarketScanQuotesAsync(venue, lvj.start, lvj.now, lvj.cancellation.Token))
                             .GetAwaiter();
                         if (!lvt.IsCompleted)

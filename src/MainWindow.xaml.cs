@@ -17,8 +17,8 @@ namespace bianokxnew
         /// A percent outside 1 to 100, such as 0, falls back to DefaultPercent, so the result is
         /// always valid.
         /// </summary>
-        internal static AccountLossLimits Normalize(int percent) =>
-            new(percent is > 0 and <= 100 ? percent : DefaultPercent, null);
+        internal static AccountLossLimits Normalize(decimal percent) =>
+            new(percent is > 0m and <= 100m ? percent : DefaultPercent, null);
 
         internal bool IsValid =>
             (Percent is not null || Amount is not null) &&

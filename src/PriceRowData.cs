@@ -192,6 +192,28 @@ public partial class PriceRowData : INotifyPropertyChanged
     internal bool UpdateDisplayedPrice(bool firstLeg, DisplayedMarketPrice quote) =>
         UpdateDisplayedPrice(
             firstLeg, quote.Value, quote.Source, quote.Connection, quote.ValidUntil);
+    /// <summary>
+    /// Shows one leg's price with its source, connection and deadline, and returns whether the
+    /// price changed. A change between two positive prices flashes the cell for half a second, red
+    /// when it rose and green when it fell, as DiffToBrushConverter colours differences.
+    /// </summary>
+    internal bool UpdateDisplayedPrice(bool firstLeg, decimal value, DisplayedPriceSource source, long connection,
+        DateTimeOffset? validUntil = null)
+    {
+        decimal previous = firstLeg ? 最新价A : 最新价B;
+        if (firstLeg) { _priceSourceA = source; _priceConnectionA = connection; _priceValidUntilA = validUntil; 最新价A = value; }
+        else { _priceSourceB = source; _priceConnectionB = connection; _priceValidUntilB = validUntil; 最新价B = value; }
+        if (previous == value) return false;
+        if (previous > 0m && value > 0m)
+        {
+            var flash = new SolidColorBrush(value > previous ? Color.FromRgb(255, 77, 79) : Color.FromRgb(0, 200, 83));
+            bool pending = (firstLeg ? _flashUntilA : _flashUntilB) != 0;
+            if (firstLeg) { LastAFlash = flash; _flashUntilA = Environment.TickCount64 + 500; }
+            else { LastBFlash = flash; _flashUntilB = Environment.TickCount64 + 500; }
+            if (!pending) _ = ClearPriceFlashAsync(firstLeg);
+        }
+        return true;
+    }
     private async Task ClearPriceFlashAsync(bool firstLeg)
     {
         long remaining;
