@@ -614,6 +614,8 @@ public partial class MainWindow : Window
             }
         }
 
+        private bool CurrentEquitySelectionMatches(int selection) => selection == _marketEquitySelectionVersion;
+
         private async void btnQueryTotalEquity_Click(object sender, RoutedEventArgs e)
         {
             // Pushing back the next scheduled equity read stops the timer from duplicating this

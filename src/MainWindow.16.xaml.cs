@@ -375,7 +375,7 @@ namespace bianokxnew
                             var thresholdGate = bullish != reverse ? "≥" : "≤";
                             Logger.Log($"[第{i + 1}行] {(reverse ? "反向价差" : "价差")} 平{状态}｜币安−OKX {
                                 spread} {thresholdGate} {storedThreshold}");
-                            _ = 平仓(row, 数量, true);
+                            _ = ClosePairedPositionAsync(数量, row, true, null);
                         }
                     }
 
