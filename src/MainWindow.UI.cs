@@ -571,7 +571,7 @@ public partial class MainWindow : Window
             Task<PerpetualTradingSnapshot> ReadPresetTradingSnapshotAsync(PerpetualTradeLeg leg, CancellationToken token)
                 => legOptions.ReadCostPreviewAsync(leg, token);
             Task<MarketBookSnapshot> PreparePresetLeg(PerpetualTradeLeg leg, CancellationToken token)
-                => ReadTradeBookAsync(leg.Instrument, token);
+                => ReadSingleLegBookAsync(leg.Instrument, token);
             var first = OpenLeg(MarketInstrumentA(row));
             var second = OpenLeg(MarketInstrumentB(row));
             ReportMarketVenueOperation(row, "正在读取合约规则、吃单费率和盘口…");
