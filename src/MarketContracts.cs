@@ -37,11 +37,11 @@ internal sealed record MarketScanQuote(
 
     /// <summary>
     /// A rolling 24-hour quote from a public futures row: no open, turnover converted to USDT by
-    /// the rate of the row's quote asset; without a rate the turnover is not comparable.
+    /// the rate read for the row's venue; without a rate the turnover is not comparable.
     /// </summary>
     internal static MarketScanQuote Rolling(string asset, PublicFuturesRow row, IReadOnlyDictionary<string, decimal?> rates)
     {
-        var rate = rates.GetValueOrDefault(RankedMarketVenues.QuoteAsset(row.Instrument));
+        var rate = rates.GetValueOrDefault(row.Exchange);
         return new(row.Symbol, null, row.High, row.Low, row.Last, row.Turnover * (rate ?? 1m))
         {
             BaseAsset = asset,

@@ -343,10 +343,10 @@ internal static class PublicFuturesMarkets
     }
 
     /// <summary>
-    /// The turnover conversion of a scan: the USDT value of one unit of the given quote asset.
+    /// The turnover conversion of a scan: the USDT value of one unit of the venue's quote asset.
     /// </summary>
-    internal static async Task<decimal?> ReadScanFundingAsync(string asset, CancellationToken token) =>
-        (await PerpetualQuoteConversion.ReadAsync(asset, token)).Midpoint;
+    internal static async Task<decimal?> ReadScanFundingAsync(string exchange, CancellationToken token) =>
+        (await PerpetualQuoteConversion.ReadAsync(RankedMarketVenues.QuoteAsset(new PerpetualInstrument(exchange, "")), token)).Midpoint;
 
     private static async Task<PublicFuturesRow[]> ReadLBankAsync(HttpClient http, CancellationToken token)
     {
