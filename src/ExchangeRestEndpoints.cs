@@ -92,6 +92,14 @@ internal sealed class TimeOnlyProbeSocket : IDisposable
     {
         try
         {
+            // A MetaTrader broker server speaks no HTTP: its round trip is the TCP connect.
+            if (address.Scheme == "tcp")
+            {
+                using var socket = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+                var connecting = Stopwatch.GetTimestamp();
+                await socket.ConnectAsync(address.DnsSafeHost, address.Port, token);
+                return (int)Stopwatch.GetElapsedTime(connecting).TotalMilliseconds;
+            }
             using var request = new HttpRequestMessage(HttpMethod.Get, address);
             request.Headers.UserAgent.ParseAdd("Bianokx/1.0");
             request.Headers.CacheControl = new() { NoCache = true, NoStore = true };
@@ -102,7 +110,8 @@ internal sealed class TimeOnlyProbeSocket : IDisposable
             // Any reply, whatever its status, completes the round trip being timed.
             return (int)Stopwatch.GetElapsedTime(started).TotalMilliseconds;
         }
-        catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException)
+        catch (Exception exception) when (exception is HttpRequestException or System.Net.Sockets.SocketException
+            or OperationCanceledException)
         {
             return -1;
         }

@@ -167,7 +167,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Each venue reads its own funding rate, so one read serves all of that venue's contracts.
+    /// Each venue's turnover rate is read once, so one read serves all of that venue's contracts.
     /// </summary>
     private static string FundingVenue(string exchange) => exchange;
 

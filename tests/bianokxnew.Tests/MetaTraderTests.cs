@@ -65,6 +65,17 @@ public class MetaTraderTests
         venue.Stop();
     }
 
+    [Fact]
+    public async Task LatencyBadgeTimesTheConnectToTheBrokerServer()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var probe = new TimeOnlyProbeSocket();
+        var open = new Uri($"tcp://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/BTCUSD");
+        Assert.True(await probe.MeasureMillisecondsAsync(open, null, CancellationToken.None) >= 0);
+        Assert.Equal(-1, await probe.MeasureMillisecondsAsync(new Uri($"tcp://127.0.0.1:{FreePort()}/BTCUSD"), null, CancellationToken.None));
+    }
+
     private static int FreePort()
     {
         using var socket = new TcpListener(IPAddress.Loopback, 0);
