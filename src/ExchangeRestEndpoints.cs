@@ -67,6 +67,8 @@ internal static class ExchangeRestEndpoints
             "CoinUp.io" => "https://futuresopenapi.coinup.tw/fapi/v1/ping",
             "Tapbit" => "https://openapi.tapbit.com/swap/api/usdt/ticker/list",
             RankedMarketVenues.Kcex => "https://api.coingecko.com/api/v3/ping",
+            // MetaTrader has no public REST address; its badge connects to the saved broker server.
+            "MT4" or "MT5" => "",
             _ => throw new ArgumentException(exchange + " 没有可测延迟的公开接口。")
         });
 }

@@ -199,13 +199,13 @@ namespace bianokxnew
 
         static void UpdateMarketVenuePosition(PriceRowData row, bool closing, bool direction, PairExecutionResult result)
         {
-            if (result.State == PairExecutionState.Opened)
+            if (result.State == PairExecutionState.Completed)
             {
                 // Only a fully opened result sets a definite state; partial results are marked for
                 // checking and other states leave the row as it was.
                 row.持仓状态 = closing ? "无" : direction ? "多" : "空";
             }
-            if (result.State is PairExecutionState.ClosedPartially or PairExecutionState.OpenedPartially)
+            if (result.State == PairExecutionState.NeedsReview)
             {
                 row.持仓状态 = "待核对";
             }

@@ -148,16 +148,16 @@ internal static class MetaTraderAccounts
 
 /// <summary>
 /// The latency probe of a MetaTrader venue: a connect to the saved broker server, named after the
-/// symbol the asset maps to.
+/// symbol the asset maps to. Without a saved server there is nothing to probe.
 /// </summary>
 internal static class MetaTraderConnector
 {
-    internal static bool SupportsStandardSymbolProbe(string exchange) =>
-        MetaTraderAccounts.IsMetaTrader(exchange) && MetaTraderAccounts.ReadFields(exchange) is not null;
+    internal static bool SupportsStandardSymbolProbe(string exchange) => MetaTraderAccounts.IsMetaTrader(exchange);
 
     internal static Uri StandardSymbolProbeUri(string exchange, string asset)
     {
         var fields = MetaTraderAccounts.ReadFields(exchange);
+        if (fields is null) return null;
         var host = fields[2].Contains(':') ? $"[{fields[2]}]" : fields[2];
         return new Uri($"tcp://{host}:{fields[3]}/{Uri.EscapeDataString(MetaTraderAccounts.Contract(exchange, asset) ?? asset)}");
     }

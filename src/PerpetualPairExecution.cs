@@ -229,7 +229,7 @@ internal sealed class PerpetualPairExecution
                 if (preparedOrders == null)
                     return Review();
                 recovery?.Clear(operationId);
-                return new PairExecutionResult(PairExecutionState.Succeeded, (exitReason
+                return new PairExecutionResult(PairExecutionState.Completed, (exitReason
                     ?? (closing ? "平仓" : "开仓")) + " · B 腿已确认全量成交。",
                     receipts.ToArray(), attempts.Select(attempt => attempt.ClientOrderId).ToArray(), signalSpread,
                     size.Value.BaseAmount, closing ? null : DescribeEntry([], preparedOrders, size.Value.BaseAmount, inspection))
@@ -274,7 +274,7 @@ internal sealed class PerpetualPairExecution
             secondFillConfirmed = true;
             PerpetualEntry? openedEntry = closing ? null : DescribeEntry(firstFills, secondFills, size.Value.BaseAmount, inspection);
             recovery?.Clear(operationId);
-            return new PairExecutionResult(PairExecutionState.Succeeded, (exitReason == null
+            return new PairExecutionResult(PairExecutionState.Completed, (exitReason == null
                 ? "两腿已确认全量成交。"
                 : exitReason + " · 两腿已确认全量成交。"),
                 receipts.ToArray(), attempts.Select(attempt => attempt.ClientOrderId).ToArray(), signalSpread, size.Value.BaseAmount, openedEntry)

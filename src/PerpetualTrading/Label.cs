@@ -53,11 +53,7 @@ namespace bianokxnew {
         Completed,
         Skipped,
         NeedsReview,
-        PositionConflict,
-        Opened,
-        OpenedPartially,
-        ClosedPartially,
-        Succeeded
+        PositionConflict
     }
 
     /// <summary>

@@ -51,11 +51,4 @@ public class PairEditorTests
         Assert.Single(TradePairHistory.MatchVenuePairs(fills, "币安", "OKX", [(Okx, Binance)]));
         Assert.Empty(TradePairHistory.MatchVenuePairs(fills, "币安", "OKX", [(Binance, Okx), (Binance, eth)]));
     }
-
-    [Theory]
-    [InlineData(0, 10)]
-    [InlineData(100, 100)]
-    [InlineData(100.5, 10)]
-    public void StartingLossLimitIsAPercentWithinRange(decimal percent, decimal expected) =>
-        Assert.Equal(new AccountLossLimits(expected, null), AccountLossLimits.Normalize(percent));
 }

@@ -103,11 +103,13 @@ public class SigningVenueTests
         {
             if (!body.Contains("signature_timestamp")) return null;
             sentOrder = body;
+            long signed = JsonDocument.Parse(body).RootElement.GetProperty("signature_timestamp").GetInt64();
+            // The exchange stamps the order on arrival, right after it was signed.
             return JsonSerializer.Serialize(new
             {
                 id = "o1", account, client_id = cid, market = symbol, side = "BUY", instruction = "IOC", type = "LIMIT",
-                size = "0.01", price = "60301", flags = Array.Empty<string>(), status = "NEW", created_at = Now,
-                timestamp = JsonDocument.Parse(body).RootElement.GetProperty("signature_timestamp").GetInt64()
+                size = "0.01", price = "60301", flags = Array.Empty<string>(), status = "NEW", created_at = signed,
+                timestamp = signed
             });
         }
         IPerpetualTradingVenue venue = new ParadexTradingVenue(account, "0x" + secret.ToString(16),
