@@ -560,14 +560,28 @@ namespace bianokxnew
 
         private async Task RefreshCoinupScanBooksAsync(string first, string second, CancellationToken cancellation)
         {
-            List<Task<decimal?>> scans = [];
-            foreach (string venue in new[] { first, second })
+            lblScanBookStatus.Text = "正在读取两腿盘口…";
+            var opposite = first == "CoinUp.io" ? second : first;
+            var scan = await CoinupMarketData.ScanPairedBooksAsync(PairVenueHttp,
+                MarketScanner.Candidates(_marketScanQuotes, new Dictionary<string, IReadOnlyDictionary<string, MarketBookSnapshot>>(), DateTimeOffset.UtcNow, first, second),
+                first == "CoinUp.io", (symbols, token) => ReadScanBooksAsync(opposite, "CoinUp.io", token, symbols)!,
+                async (assets, token) => (await Task.WhenAll(assets.Select(asset => ReadScanRateAsync(asset, token))))
+                    .Where(item => item.Conversion != null).ToDictionary(item => item.Asset, item => item.Conversion!),
+                (_, _) => { }, cancellation);
+            // As in RefreshMarketScanBooksAsync, a cancelled user refresh keeps the earlier candidates.
+            if (cancellation.IsCancellationRequested && _scanBookRefresh != null)
             {
-                scans.Add(string.Equals(venue, "Coinup.io", StringComparison.OrdinalIgnoreCase)
-                    ? ibinance.GetOrderBookSnapshotAsync("COINUSDT", cancellation)
-                    : ihtxorder.GetOrderBookSnapshotAsync("COINUSDT", cancellation));
+                lblScanBookStatus.Text = "盘口刷新已取消 · 保留上一次扫描结果";
+                return;
             }
-            _ = await Task.WhenAll(scans);
+            var now = DateTimeOffset.UtcNow;
+            _marketCandidates = scan.Candidates;
+            UpdateMarketScanRanking();
+            var compared = _marketCandidates.Count(candidate => candidate.HasQuotes);
+            lblScanBookStatus.Text = $"共 {_marketCandidates.Length} 组跨所候选 · 有可比较盘口 {compared} 组";
+            lblScanBookStatus.Text += $" · 盘口快照 {now.ToOffset(MarketScanner.BeijingOffset):HH:mm:ss}（北京）";
+            if (scan.Failed) lblScanBookStatus.Text += " · 部分盘口查询失败";
+            if (scan.MissingRates) lblScanBookStatus.Text += " · 部分汇率缺失或过期";
         }
 
         private (string A, string B)? ReadScanVenues()

@@ -218,8 +218,8 @@ public partial class MainWindow
         Dictionary<string, PerpetualQuoteConversion?> conversions = new();
         if (readBooks && canCompare)
         {
-            // CoinUp.io pairs are handled entirely by their own routine, which returns before the
-            // candidate rebuild and status text below.
+            // CoinUp.io pairs are handled entirely by their own routine, which sets the candidates
+            // and status text itself instead of the rebuild below.
             if (a == "CoinUp.io" || b == "CoinUp.io")
             {
                 await RefreshCoinupScanBooksAsync(a, b, cancellation);

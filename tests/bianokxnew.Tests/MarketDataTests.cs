@@ -46,6 +46,33 @@ public class MarketDataTests
     }
 
     [Fact]
+    public async Task CoinUp_scan_compares_its_books_with_the_other_venue()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var ms = now.ToUnixTimeMilliseconds();
+        var coinup = new RecordingHandler(("contractName=E-BTC-USDT", $$$"""
+            {"code":"0","data":{"contractName":"E-BTC-USDT","time":{{{ms}}},"bids":[["100.2","1"]],"asks":[["100.3","1"]]}}
+            """));
+        var bitget = new RecordingHandler(("/api/v2/mix/market/tickers", $$$"""
+            {"code":"00000","data":[{"symbol":"BTCUSDT","bidPr":"99.9","askPr":"100","ts":"{{{ms}}}"}]}
+            """));
+        var candidates = MarketScanner.Candidates([("Bitget", Quote("BTCUSDT", 5000m)),
+                ("CoinUp.io", Quote("E-BTC-USDT", 3000m) with { BaseAsset = "BTC" })],
+            new Dictionary<string, IReadOnlyDictionary<string, MarketBookSnapshot>>(), now, "Bitget", "CoinUp.io");
+
+        var scan = await CoinupMarketData.ScanPairedBooksAsync(coinup.Client(), candidates, false,
+            (_, token) => BitgetTradingVenue.ReadMarketBooksAsync(bitget.Client(), token),
+            (_, _) => Task.FromResult<IReadOnlyDictionary<string, PerpetualQuoteConversion>>(
+                new Dictionary<string, PerpetualQuoteConversion>()),
+            (_, _) => { }, CancellationToken.None);
+
+        Assert.Equal((false, false), (scan.Failed, scan.MissingRates));
+        Assert.True(scan.Candidates.Single().HasQuotes);
+        // Bitget's ask of 100 against CoinUp.io's bid of 100.2 is a 20 bp gap.
+        Assert.Equal(20m, scan.Candidates[0].FirstLongGap);
+    }
+
+    [Fact]
     public async Task Public_source_reads_the_venue_perpetuals_and_matches_other_venues_by_asset()
     {
         var handler = new RecordingHandler(("/v5/market/tickers?category=linear", """
