@@ -57,6 +57,9 @@ namespace bianokxnew
                 return new("", async symbol => [await bianokxnenw.ibinance.GetMaxLeverageAsync(symbol)],
                     bianokxnenw.ibinance.SetLeverageAsync,
                     async symbol => await bianokxnenw.ibinance.GetCurrentLeverageAsync(symbol) + "x");
+            if (exchange == "OKX")
+                return new("逐仓", async symbol => [await iokxorder.GetMaxLeverageAsync(symbol)],
+                    iokxorder.SetLeverageAsync, async symbol => await iokxorder.GetCurrentLeverageAsync(symbol) ?? "");
             if (exchange != "HTX") throw new InvalidOperationException("此交易所暂不支持一键设置杠杆。");
             var htx = ReadHtxTradingVenue();
             var token = _marketVenueStop.Token;

@@ -125,7 +125,7 @@ namespace bianokxnew
                 _equityMayHaveChanged = DateTimeOffset.UtcNow;
                 // OKX closes first, on the opposite side. The callback runs just before submit and
                 // cancels if trading was disabled in the meantime.
-                bool okxClosed = await iokxorder.ClosePositionsAsync(row.币种B, !binanceLong.Value, journal,
+                bool okxClosed = await iokxorder.ClosePositionsAsync(row.币种B, binanceLong.Value, journal,
                     pnlExit?.OkxContracts, () =>
                     {
                         if (!row.允许交易 || (automated && !自动交易))

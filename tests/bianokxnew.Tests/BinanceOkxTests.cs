@@ -31,6 +31,40 @@ public sealed class BinanceOkxTests
     }
 
     [Fact]
+    public async Task OkxCloseOfABinanceLongPairTakesTheOkxShort()
+    {
+        using var okx = new LocalExchange(
+            ("/api/v5/account/positions", """{"code":"0","data":[{"instId":"ETH-USDT-SWAP","posSide":"short","pos":"3","mgnMode":"isolated"}]}"""),
+            ("/api/v5/account/config", """{"code":"0","data":[{"posMode":"long_short_mode"}]}"""),
+            ("/api/v5/public/instruments", """{"code":"0","data":[{"instId":"ETH-USDT-SWAP","settleCcy":"USDT","ctType":"linear","state":"live","ctVal":"0.1","ctValCcy":"ETH","lotSz":"1","minSz":"1","maxMktSz":"100"}]}"""));
+        UseOkx(okx);
+        int checks = 0;
+
+        // The window passes binanceLong as isShortPosition. The second check is the one just before
+        // the order would go out; it refuses, since a sent order is logged through Logger.Log.
+        Assert.False(await iokxorder.ClosePositionsAsync("ETH-USDT-SWAP", true, [], null, () => ++checks < 2));
+
+        Assert.Equal(2, checks);
+        Assert.DoesNotContain(okx.Handler.Requests, request => request.Request.RequestUri!.AbsolutePath == "/api/v5/trade/order");
+    }
+
+    [Fact]
+    public async Task OkxLeverageIsSetToTheInstrumentMaximumOnBothSides()
+    {
+        using var okx = new LocalExchange(
+            ("/api/v5/account/instruments?instType=SWAP&instId=ETH-USDT-SWAP", """{"code":"0","data":[{"instId":"ETH-USDT-SWAP","lever":"100"}]}"""),
+            ("/api/v5/account/config", """{"code":"0","data":[{"posMode":"long_short_mode"}]}"""),
+            ("/api/v5/account/set-leverage", """{"code":"0","data":[{"lever":"100"}]}"""));
+        UseOkx(okx);
+
+        Assert.True(await iokxorder.SetLeverageAsync("ETH-USDT-SWAP", await iokxorder.GetMaxLeverageAsync("eth-usdt-swap")));
+
+        Assert.Equal(new[] { "long", "short" }.Select(side => $$"""{"instId":"ETH-USDT-SWAP","lever":"100","mgnMode":"isolated","posSide":"{{side}}"}"""),
+            okx.Handler.Requests.Where(request => request.Request.Method == HttpMethod.Post).Select(request => request.Body));
+        Assert.All(okx.Handler.Requests, request => AssertOkxSigned(request.Request, request.Body));
+    }
+
+    [Fact]
     public async Task BinanceBalanceAndPositionsAreRead()
     {
         using var binance = new LocalExchange(
