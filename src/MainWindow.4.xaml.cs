@@ -563,7 +563,8 @@ namespace bianokxnew
             lblScanBookStatus.Text = "正在读取两腿盘口…";
             var opposite = first == "CoinUp.io" ? second : first;
             var scan = await CoinupMarketData.ScanPairedBooksAsync(PairVenueHttp,
-                MarketScanner.Candidates(_marketScanQuotes, new Dictionary<string, IReadOnlyDictionary<string, MarketBookSnapshot>>(), DateTimeOffset.UtcNow, first, second),
+                MarketScanner.Candidates(_marketScanQuotes,
+                    new Dictionary<string, IReadOnlyDictionary<string, MarketBookSnapshot>>(), DateTimeOffset.UtcNow, first, second),
                 first == "CoinUp.io", (symbols, token) => ReadScanBooksAsync(opposite, "CoinUp.io", token, symbols)!,
                 async (assets, token) => (await Task.WhenAll(assets.Select(asset => ReadScanRateAsync(asset, token))))
                     .Where(item => item.Conversion != null).ToDictionary(item => item.Asset, item => item.Conversion!),

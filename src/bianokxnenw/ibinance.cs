@@ -354,10 +354,6 @@ namespace bianokxnenw
                 : null;
         }
 
-        // 盘口快照的中间价；查询失败或价格无效时返回 null。
-        internal static async Task<decimal?> GetOrderBookSnapshotAsync(string symbol, CancellationToken cancellationToken) =>
-            await ReadPositionBookAsync(symbol, cancellationToken) is { } book ? (book.Bid + book.Ask) / 2 : null;
-
         internal static async Task<MarketBookSnapshot?> ReadTradeBookAsync(
             string symbol, CancellationToken cancellationToken, bool reportFailure = false)
         {
