@@ -590,7 +590,14 @@ internal sealed class BitunixTradingVenue(HttpClient client, string key, string 
             // rows is the last.
             if (total.HasValue ? total.Value <= skip : count < 100) yield break;
             // Short pause between pages to limit the request rate.
-            await Task.Delay(TimeSpan.FromMilliseconds(125), token);
+            try
+            {
+                await Task.Delay(TimeSpan.FromMilliseconds(125), token);
+            }
+            catch (OperationCanceledException) when (retainOnCancellation && token.IsCancellationRequested)
+            {
+                yield break;
+            }
         }
     }
 
