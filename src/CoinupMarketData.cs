@@ -152,7 +152,13 @@ internal static class CoinupMarketData {
     }
 
     private static async Task<MarketBookSnapshot?> TryReadBookAsync(
-            HttpClient client, string symbol, CancellationToken token) => await ReadBookAsync(client, symbol, token);
+            HttpClient client, string symbol, CancellationToken token) {
+        try {
+            return await ReadBookAsync(client, symbol, token);
+        } catch (OperationCanceledException exception) when (!token.IsCancellationRequested) {
+            throw new HttpRequestException("CoinUp.io 盘口请求超时。", exception);
+        }
+    }
 
     internal static async Task<MarketBookSnapshot?> ReadBookAsync(
             HttpClient client, string symbol, CancellationToken token) {
