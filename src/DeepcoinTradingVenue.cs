@@ -607,9 +607,11 @@ internal sealed class DeepcoinTradingVenue : IPositionScopedAccountCloseVenue, I
         var sent = DateTimeOffset.UtcNow;
         var timer = System.Diagnostics.Stopwatch.StartNew();
         var reply = await ReadAsync(HttpMethod.Post, OrderPath, body, await TimestampAsync(token), token);
-        var id = Text(reply.Data, "ordId");
-        if (!ValidId(id) || Text(reply.Data, "sCode") != "0" ||
-            (Text(reply.Data, "clOrdId") is { Length: > 0 } text && text != clientOrderId))
+        var row = reply.Data.ValueKind == JsonValueKind.Array
+            ? reply.Data.EnumerateArray().SingleOrDefault() : reply.Data;
+        var id = Text(row, "ordId");
+        if (!ValidId(id) || Text(row, "sCode") != "0" ||
+            (Text(row, "clOrdId") is { Length: > 0 } text && text != clientOrderId))
             throw new InvalidDataException("Deepcoin 未确认对应委托，请核对交易所订单。");
         return new(Exchange, symbol, isBuy, reduceOnly, orderUnits, "张", "USDT",
             id, referencePrice, sent, timer.Elapsed,
