@@ -319,7 +319,7 @@ internal sealed class DeribitTradingVenue(string key, string secret, HttpClient?
             var rowsInPage = result.EnumerateArray().ToArray();
             foreach (var row in rowsInPage.Where(row =>
                          Text(row, "instrument_name") == symbol &&
-                         Text(row, "order_state") == "filled" && Text(row, "trade_state") != "rejected")) {
+                         Text(row, "order_state") != "rejected" && Text(row, "trade_state") != "rejected")) {
                 var tradeId = Text(row, "trade_id");
                 var orderId = Text(row, "order_id");
                 var tradeSequence = Text(row, "trade_seq");
