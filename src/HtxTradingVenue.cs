@@ -295,6 +295,8 @@ internal sealed class HtxTradingVenue : IRecoverableAccountCloseVenue, IPerpetua
         { throw new ClearOrderNotSubmittedException("HTX 发单前已取消，市价委托未提交。", ex); }
         catch (Exception ex)
         { throw new ClearOrderNotSubmittedException("HTX 市价委托未提交。发单前校验失败：" + ex.Message, ex); }
+        // A new close order on this side supersedes any remembered recovered state.
+        if (reduceOnly) _recoveredPositions.Remove((symbol, !isBuy));
 
         var side = isBuy ? "buy" : "sell";
         // In hedge mode, isBuy != reduceOnly picks the side: buy-open and sell-reduce act on long,
@@ -538,11 +540,12 @@ internal sealed class HtxTradingVenue : IRecoverableAccountCloseVenue, IPerpetua
             var units = Decimal(row, "volume");
             if (units == 0) continue;
             var rowMargin = Text(row, "margin_mode");
-            // In clear-only mode, a position in the other margin mode on this contract skips the
-            // checks below and reaches the throw.
+            // In clear-only mode, a position in the other margin mode on this contract is skipped,
+            // as open orders in that margin mode are.
             var external = AccountClearOnly && rowMargin != MarginName
                 && (rowMargin == "cross" || rowMargin == "isolated") && Text(row, "contract_code") == symbol
                 && Text(row, "margin_currency") == "USDT";
+            if (external) continue;
             if (!external)
             {
                 var isLong = ReadPositionDirection(row);
