@@ -75,7 +75,11 @@ public partial class MainWindow : Window
         txtOKXSecret.Text = cfg.GetValueOrDefault("okx_APIsecret", "");
         txtOKXPassphrase.Text = cfg.GetValueOrDefault("okx_passphrase", "");
         txtOpInterval.Text = cfg.GetValueOrDefault("操作间隔秒", "1");
-        txtOKXCloseMultiplier.Text = cfg.GetValueOrDefault("okx平仓倍数", "0.95");
+        string savedCloseMultiplier = cfg.GetValueOrDefault("okx平仓倍数", "0.95");
+        txtOKXCloseMultiplier.Text = decimal.TryParse(savedCloseMultiplier, NumberStyles.AllowDecimalPoint,
+                CultureInfo.InvariantCulture, out decimal savedClose)
+            ? savedClose.ToString(CultureInfo.CurrentCulture)
+            : savedCloseMultiplier;
         // Saved multipliers are read with the invariant culture and shown in the current culture,
         // so a file written with "2.5" still loads on a machine that uses a comma separator.
         txtOpenFeeMultiplier.Text = LoadFeeMultiplier(cfg.GetValueOrDefault("开仓价差成本倍数", "3"));
