@@ -227,7 +227,7 @@ internal static class PositionIdClose
                 {
                     // For ids that need the contract and side, absence alone is not enough; the
                     // loop waits until the order is reported terminal.
-                    if (requireTerminal && (isTerminal == null ||
+                    if ((requireTerminal || current is not null) && (isTerminal == null ||
                             !await isTerminal(accepted, holding.Position.IsLong, token)))
                         continue;
                     recovery.Clear(operationId);
