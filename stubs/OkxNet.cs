@@ -55,7 +55,7 @@ namespace OKX.Net.Enums
     public enum OrderType { Market }
     public enum TradeMode { Isolated }
     public enum PositionSide { Net }
-    public enum OrderBookType { OrderBook_50_TBT }
+    public enum OrderBookType { OrderBook_5 }
 
     /// <summary>MainWindow.3 imports this with `using static`; nothing in it is used.</summary>
     public static class OKXEnums;
@@ -144,43 +144,22 @@ namespace OKX.Net.SocketClients
     public class OKXSocketClientUnifiedApiExchangeData
     {
         /// <summary>
-        /// The channel sends a snapshot and then only the changed levels; the book is kept here, so every
-        /// update hands on the whole book, best level first.
+        /// OrderBook_5, the one depth the program asks for: every push of the "books5" channel holds
+        /// the five best levels of each side, best level first, as [price, size, "0", orders].
         /// </summary>
         public Task<CallResult<UpdateSubscription>> SubscribeToOrderBookUpdatesAsync(
-            string symbol, OrderBookType type, Action<DataEvent<OKXOrderBook>> onData)
-        {
-            // OrderBook_50_TBT, the one depth the program asks for.
-            var bids = new SortedDictionary<decimal, decimal>(Comparer<decimal>.Create((a, b) => b.CompareTo(a)));
-            var asks = new SortedDictionary<decimal, decimal>();
-            return SubscribeAsync("books50-l2-tbt", symbol, (message, item) =>
+            string symbol, OrderBookType type, Action<DataEvent<OKXOrderBook>> onData) =>
+            SubscribeAsync("books5", symbol, (_, item) => onData(new(new OKXOrderBook
             {
-                if (message.GetProperty("action").GetString() == "snapshot")
-                {
-                    bids.Clear();
-                    asks.Clear();
-                }
-                Apply(bids, item.GetProperty("bids"));
-                Apply(asks, item.GetProperty("asks"));
-                onData(new(new OKXOrderBook
-                {
-                    Bids = bids.Keys.Select(price => new OKXOrderBookRow { Price = price }).ToArray(),
-                    Asks = asks.Keys.Select(price => new OKXOrderBookRow { Price = price }).ToArray()
-                }));
-            });
+                Bids = Levels(item.GetProperty("bids")),
+                Asks = Levels(item.GetProperty("asks"))
+            })));
 
-            // Each level is [price, size, "0", orders]; size 0 removes the level.
-            static void Apply(SortedDictionary<decimal, decimal> side, JsonElement levels)
+        private static OKXOrderBookRow[] Levels(JsonElement levels) =>
+            levels.EnumerateArray().Select(level => new OKXOrderBookRow
             {
-                foreach (var level in levels.EnumerateArray())
-                {
-                    decimal price = decimal.Parse(level[0].GetString()!, CultureInfo.InvariantCulture);
-                    decimal size = decimal.Parse(level[1].GetString()!, CultureInfo.InvariantCulture);
-                    if (size == 0) side.Remove(price);
-                    else side[price] = size;
-                }
-            }
-        }
+                Price = decimal.Parse(level[0].GetString()!, CultureInfo.InvariantCulture)
+            }).ToArray();
 
         public Task<CallResult<UpdateSubscription>> SubscribeToTickerUpdatesAsync(
             string symbol, Action<DataEvent<OKXTicker>> onData) =>

@@ -52,7 +52,7 @@ namespace bianokxnenw
             books.SubscribeAsync(symbol, async connection =>
             {
                 var r = await socketClient.UnifiedApi.ExchangeData.SubscribeToOrderBookUpdatesAsync(
-                    symbol, OrderBookType.OrderBook_50_TBT,
+                    symbol, OrderBookType.OrderBook_5,
                     update =>
                     {
                         // The epoch supplied here is stored on the entry so readers can tell
