@@ -503,7 +503,7 @@ internal sealed class PacificaTradingVenue
 		decimal price, decimal size, string order, string id) {
 		var fee = Number(row, "fee");
 		// Realized PnL is reported net of the fee. The fee sign is flipped for display.
-		var pnl = Number(row, "pnl") is { } grossPnl && fee is { } tradeFee ? grossPnl + tradeFee : (decimal?)null;
+		var pnl = Number(row, "pnl") is { } grossPnl && fee is { } tradeFee ? grossPnl - tradeFee : (decimal?)null;
 		return new(time, Name, symbol, buy ? "买" : "卖", longPosition ? "多仓" : "空仓", price, size,
 			symbol, fee is { } grossFee ? -grossFee : null, SettlementAsset, pnl, order, id)
 			{ RealizedPnlAsset = SettlementAsset };
