@@ -316,11 +316,11 @@ internal sealed class WhitebitTradingVenue : IRecoverableAccountCloseVenue,
             attempt.ExchangeOrderId, attempt.ClientOrderId, token);
         var result = ParseFinalClose(currentOrder, attempt.ExchangeOrderId,
             attempt.ClientOrderId, isLong, hedge, attempt.OrderUnits);
-        // The order must have been created before the position's recorded modify time, that is,
-        // ctime in seconds × 1000 < PositionUpdatedAtMilliseconds. Otherwise it cannot be linked
-        // to that position state.
+        // The order must not have been created before the position's recorded modify time, that
+        // is, ctime in seconds × 1000 >= PositionUpdatedAtMilliseconds. Otherwise it cannot be
+        // linked to that position state.
         if (result == null || Number(currentOrder, "ctime") is not { } created ||
-            created * 1000m >= (original.PositionUpdatedAtMilliseconds ?? 0))
+            created * 1000m < (original.PositionUpdatedAtMilliseconds ?? 0))
         {
             return null;
         }
@@ -650,6 +650,11 @@ internal sealed class WhitebitTradingVenue : IRecoverableAccountCloseVenue,
         var exposure = new Dictionary<string, decimal>(StringComparer.Ordinal);
         foreach (var position in positions.EnumerateArray())
         {
+            if (position.TryGetProperty("amount", out var amount) &&
+                amount.ValueKind == JsonValueKind.Null)
+            {
+                continue;
+            }
             var side = Text(position, "positionSide");
             var units = Amount(position, "amount");
             var validSide = hedge
