@@ -177,8 +177,10 @@ public class ExchangeBVenueTests
         Assert.Equal(("1690615676032452985", "张"), (receipt.OrderId, receipt.QuantityUnit));
     }
 
-    [Fact]
-    public async Task DeepcoinCloseOfAShortBuysOnTheMergedShortSide()
+    [Theory]
+    [InlineData("""{"ordId":"1000587866808715","clOrdId":"abc123","sCode":"0"}""")]
+    [InlineData("""[{"ordId":"1000587866808715","clOrdId":"abc123","sCode":"0"}]""")]
+    public async Task DeepcoinCloseOfAShortBuysOnTheMergedShortSide(string placed)
     {
         var recorded = new RecordingHandler(
             ("/deepcoin/market/instruments", """{"code":"0","data":[{"instType":"SWAP","instId":"BTC-USDT-SWAP","baseCcy":"BTC","ctType":"linear","settleCcy":"USDT","quoteCcy":"USDT","productGroup":"SwapU","assetType":"crypto","state":"live","ctValCcy":"BTC","ctVal":"0.001","lotSz":"1","minSz":"1","maxMktSz":"100000"}]}"""),
@@ -186,7 +188,7 @@ public class ExchangeBVenueTests
             ("/deepcoin/v2/account/positions", """{"code":"0","data":[{"instType":"SWAP","instId":"BTC-USDT-SWAP","ccy":"USDT","mgnMode":"cross","mrgPosition":"merge","posSide":"short","pos":"7"}]}"""),
             ("/deepcoin/market/tickers", $$$"""{"code":"0","data":[{"instType":"SWAP","instId":"BTC-USDT-SWAP","bidPx":"65000","askPx":"65001","ts":"{{{Fresh}}}"}]}"""),
             ("/deepcoin/market/time", $$$"""{"code":"0","data":{"ts":"{{{Fresh}}}"}}"""),
-            ("/deepcoin/trade/order", """{"code":"0","data":{"ordId":"1000587866808715","clOrdId":"abc123","sCode":"0"}}"""));
+            ("/deepcoin/trade/order", $$"""{"code":"0","data":{{placed}}}"""));
         var venue = new DeepcoinTradingVenue("key", "secret", "phrase", new StagedHandler(recorded).Client());
 
         var snapshot = await venue.ReadTradingSnapshotAsync("BTC-USDT-SWAP", default);

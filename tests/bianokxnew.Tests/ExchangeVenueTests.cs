@@ -173,6 +173,23 @@ public class ExchangeVenueTests
     }
 
     [Fact]
+    public async Task HtxCrossClearLeavesTheIsolatedPositionOfTheSameContractAside()
+    {
+        const string row = """{"contract_code":"BTC-USDT","margin_currency":"USDT","position_side":"long","position_mode":"dual_side","lever_rate":5,"created_time":"1700000000000",""";
+        var handler = new RecordingHandler(
+            ("/swap_contract_info", """{"status":"ok","data":[{"symbol":"BTC","contract_code":"BTC-USDT","contract_size":0.001,"contract_status":1,"support_margin_mode":"all","business_type":"swap","trade_partition":"USDT"}]}"""),
+            ("/v5/position/mode", """{"code":200,"data":{"position_mode":"dual_side"}}"""),
+            ("/v5/position/lever", """{"code":200,"data":[{"contract_code":"BTC-USDT","margin_mode":"cross","position_side":"long","lever_rate":5},{"contract_code":"BTC-USDT","margin_mode":"cross","position_side":"short","lever_rate":5}]}"""),
+            ("/v5/trade/position/opens", $$"""{"code":200,"data":[{{row}}"margin_mode":"cross","volume":"3","available":"3"},{{row}}"margin_mode":"isolated","volume":"2","available":"2"}]}"""),
+            ("/market/bbo", """{"status":"ok","ticks":[{"contract_code":"BTC-USDT","business_type":"swap","trade_partition":"USDT","bid":[65000,1],"ask":[65001,2],"ts":1700000000000}]}"""));
+        var venue = new HtxTradingVenue(handler.Client(), "key", "secret", true) { AccountClearOnly = true };
+
+        var snapshot = await venue.ReadTradingSnapshotAsync("BTC-USDT", default);
+
+        Assert.Equal((3m, 0m), (snapshot.LongOrderUnits, snapshot.ShortOrderUnits));
+    }
+
+    [Fact]
     public async Task BitmartClosesAShortWithSideTwo()
     {
         var handler = new RecordingHandler(
@@ -359,6 +376,23 @@ public class ExchangeVenueTests
         var fill = Assert.Single(fills);
         Assert.Equal(("买", "空仓", 1.5m, -0.325m, "4180284841", "149156519"),
             (fill.Side, fill.PositionSide, fill.RealizedPnl, fill.Fee, fill.OrderId, fill.TradeId));
+    }
+
+    [Fact]
+    public async Task WhitebitRecoveryConfirmsAFilledCloseSentAfterThePositionChanged()
+    {
+        var handler = new RecordingHandler(
+            ("/trade-account/order/history", $$$"""[{"id":4180284841,"clientOrderId":"{{{Cid}}}","market":"BTC_PERP","side":"sell","type":"market","positionSide":"BOTH","reduceOnly":true,"amount":"0.01","dealStock":"0.01","status":"FILLED","ctime":1700000010.5}]"""),
+            ("/hedge-mode", """{"hedgeMode":false}"""),
+            ("/positions/open", "[]"));
+        var venue = new WhitebitTradingVenue(handler.Client(), "key", "secret") { AccountClearOnly = true };
+        var attempt = new PerpetualOrderAttempt("WhiteBIT", "BTC_PERP", Cid, 0.01m)
+        {
+            ExchangeOrderId = "4180284841",
+            PositionBeforeClose = new(7, 1, 1, 0.01m, 1699990000000, PositionUpdatedAtMilliseconds: 1700000000000)
+        };
+
+        Assert.Equal(("4180284841", 0m), await venue.RecoverClearAsync(attempt, true, default));
     }
 
     [Fact]

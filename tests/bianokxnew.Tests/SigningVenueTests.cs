@@ -235,7 +235,9 @@ public class SigningVenueTests
         Assert.True(verifier.VerifySignature(Ed25519Base58.Decode(sent.GetProperty("signature").GetString()!, 64)));
 
         Assert.Equal("12345", receipt.OrderId);
-        Assert.Equal(60100m, Assert.Single(await receipt.ReadFills(default)).Price);
+        // The realized result of the fill is its pnl less the fee paid.
+        var fill = Assert.Single(await receipt.ReadFills(default));
+        Assert.Equal((60100m, -0.02m), (fill.Price, fill.RealizedPnl));
     }
 
     [Fact]
