@@ -35,7 +35,7 @@ namespace Binance.Net.Objects.Options
 
 namespace Binance.Net.Objects.Models.Options
 {
-    // MainWindow.10 imports this namespace; nothing in it is used.
+    // MainWindow.PublicFutures imports this namespace; nothing in it is used.
     internal static class BinanceOptionsModels;
 }
 

@@ -38,13 +38,13 @@ namespace OKX.Net.Objects.Options
 
 namespace OKX.Net.Objects.Account
 {
-    // MainWindow.7 and MainWindow.19 import this namespace; nothing in it is used.
+    // MainWindow.PerpetualPairSetup and MainWindow.LegHistory import this namespace; nothing in it is used.
     internal static class OKXAccountModels;
 }
 
 namespace OKX.Net.Objects.Funding
 {
-    // MainWindow.19 imports this namespace; nothing in it is used.
+    // MainWindow.LegHistory imports this namespace; nothing in it is used.
     internal static class OKXFundingModels;
 }
 
@@ -57,7 +57,7 @@ namespace OKX.Net.Enums
     public enum PositionSide { Net }
     public enum OrderBookType { OrderBook_5 }
 
-    /// <summary>MainWindow.3 imports this with `using static`; nothing in it is used.</summary>
+    /// <summary>MainWindow.HttpClients imports this with `using static`; nothing in it is used.</summary>
     public static class OKXEnums;
 }
 
