@@ -391,24 +391,24 @@ public partial class MainWindow
     private bool? ReadSingleLegExitSignal(PerpetualAutoSession session)
     {
         var now = DateTimeOffset.UtcNow;
-        if (session.ExitState is not (var longB, var entry, var position) ||
+        if (session.ExitState is not (var firstLong, var amount, var entry) ||
             session.Plan.BookMaximumAge is not { } age ||
             ReadSingleLegCachedBook(session.Plan.Second.Instrument) is not { } book ||
             !IsSingleLegBookFresh(book, now, age) ||
-            position.SecondTakerFee < 0m ||
-            ReadSingleLegRate(position.SecondPnlAsset, now) is not { } quote)
+            entry.SecondTakerFee < 0m ||
+            ReadSingleLegRate(entry.SecondPnlAsset, now) is not { } quote)
         {
             return null;
         }
-        // Exit is priced at the side that closes the B leg, the ask for a long and the bid for a
-        // short as written here.
-        var exit = longB ? book.Book.Ask : book.Book.Bid;
+        // Exit is priced at the side that closes the B leg: with the first leg long, B is short and
+        // buys back at the ask; otherwise it sells at the bid.
+        var exit = firstLong ? book.Book.Ask : book.Book.Bid;
         // Only the B leg carries a price and fee here; the A leg passes zeros because nothing is
         // traded on it.
-        var net = position.NetAtClose(
-            longB, entry, 0m, exit, 0m, position.SecondTakerFee,
+        var net = entry.NetAtClose(
+            firstLong, amount, 0m, exit, 0m, entry.SecondTakerFee,
             PerpetualQuoteConversion.Usdt, quote);
-        return position.AmountExit(session.Plan.ExitRules, net) is not null;
+        return entry.AmountExit(session.Plan.ExitRules, net) is not null;
     }
 
     private (string? FirstExchange, string? SecondExchange) ReadHistoryVenues() =>
