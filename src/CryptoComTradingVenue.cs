@@ -411,16 +411,13 @@ internal sealed partial class CryptoComTradingVenue(
         if (accountClear)
             _clearSnapshots[symbol] = (target, clearRule, tradable);
         var setup = new PerpetualQuantityRule(baseCurrency, 1, clearRule, 0m);
-        var book2 = new PositionBook(bid, ask);
-        var observation = observed;
-        var takerFee = fee;
+        var positionBook = new PositionBook(bid, ask);
         var closable = Math.Max(net, 0);
         var openable = Math.Max(-net, 0);
         var configurationReady = !accountClear && tradable && openMaximum >= quantityStep &&
             Amount(account_, "total_available_balance") > 0;
-        var openReady = tradable;
-        return new PerpetualTradingSnapshot(setup, book2, observation, takerFee, closable, openable,
-            null, configurationReady, openReady)
+        return new PerpetualTradingSnapshot(setup, positionBook, observed, fee, closable, openable,
+            null, configurationReady, tradable)
         { QuoteAsset = Asset, MarketOpenMaximum = openMaximum, AllowsCloseInBatches = accountClear };
     }
 

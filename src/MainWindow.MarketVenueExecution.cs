@@ -605,11 +605,11 @@ namespace bianokxnew
             };
             // The exchange's own feed is preferred, and the subscribed book stream is used only
             // when that feed has no current price.
-            var price2 = native ?? (ReadSubscribedMarketQuote(instrument) is
+            var displayed = native ?? (ReadSubscribedMarketQuote(instrument) is
                 { Snapshot: var snapshot } quote && IsCurrent(snapshot.ObservedAt, now)
                 ? MarketDisplayedMidpoint(snapshot.Book.Bid, snapshot.Book.Ask, quote.Connection)
                 : null);
-            if (price2 is not { } nativePrice)
+            if (displayed is not { } nativePrice)
             {
                 return null;
             }

@@ -112,8 +112,7 @@ internal sealed class PerpetualPairExecution
             bool buyFirst = firstLong != closing;   // 先买入或先卖出
             var priceA = buyFirst ? firstSnapshot.Book.Ask : firstSnapshot.Book.Bid;
             var priceB = buyFirst ? secondSnapshot.Book.Bid : secondSnapshot.Book.Ask;
-            var books0 = inspection.UsdtBooks;
-            var signedSpread = books0.OpeningSpread(buyFirst);
+            var signedSpread = inspection.UsdtBooks.OpeningSpread(buyFirst);
             signalSpread = onlySecondBook ? null : signedSpread;
 
             MatchedPerpetualQuantity? size;
