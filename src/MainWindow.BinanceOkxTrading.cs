@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         /// The many optional digits keep the full decimal precision without trailing zeros, and the
         /// current culture matches how the grid parses input.
         /// </summary>
-        private static string FormatTradeInput(decimal value) => value.ToString("0.############################", CultureInfo.CurrentCulture);
+        private static string FormatTradeInput(decimal value) => value.ToString(PlainDecimalFormat, CultureInfo.CurrentCulture);
 
         private static async Task<T?> ReadPreviewValueAsync<T>(T? cached, Func<Task<T?>> read) where T : struct
         {

@@ -203,7 +203,7 @@ namespace bianokxnew
             // confirmation.
             chkAllowPerpetualTrade.IsChecked = false;
             txtPerpetualQuantity.Text = size.BaseAmount.ToString(
-                "0.############################", System.Globalization.CultureInfo.CurrentCulture);
+                PlainDecimalFormat, System.Globalization.CultureInfo.CurrentCulture);
             return $"已填入两倍最小币数 {txtPerpetualQuantity.Text} {inspection.FirstSnapshot.Quantity.BaseAsset}。";
         }
 
