@@ -163,13 +163,13 @@ namespace bianokxnew
             CancellationToken token)
         {
             var recovery = ReadAccountClearRecovery(exchange);
-            var scope = new anz
+            var scope = new VenueClearSessions
             {
                 sessions = _multiPairSessions.Where(new PositionClearRun { exchanges = [exchange] }.Touches).ToArray(),
-                lor = new anu { lmq = new PositionClearRun { lmn = this }, clearToken = token }
+                clear = new ExchangePositionClear { run = new PositionClearRun { window = this }, clearToken = token }
             };
             var result = await RunAccountClearAsync(exchange, scope.sessions.Select(session => session.Completion),
-                () => authorized() ? scope.lor.ClearExchangePositionsAsync(exchange, symbols, recovery)
+                () => authorized() ? scope.clear.ClearExchangePositionsAsync(exchange, symbols, recovery)
                     : Task.FromResult(exchange + " · 授权状态已变化，本次未发单。"),
                 token, TimeSpan.FromSeconds(15));
             return AppendPendingClearSummary(result, exchange, recovery);

@@ -8,14 +8,14 @@ namespace bianokxnew;
 
 public partial class MainWindow
 {
-    private sealed partial class anu
+    private sealed partial class ExchangePositionClear
     {
-        internal async Task<string> lmt(
+        internal async Task<string> ClearByPositionIdAsync(
                         string exchange,
                         Func<IPositionIdCloseVenue> readAccount,
                         PerpetualOrderRecovery recovery)
         {
-            aoe a = new(); a.lph = this;
+            PositionIdClearScope a = new(); a.clear = this;
             a.exchange = exchange;
             PositionCloseTarget[] positions;
             try
@@ -39,7 +39,7 @@ public partial class MainWindow
             a.issues = new();
             foreach (var position in positions)
             {
-                aog b = new(); b.lpo = a;
+                TargetCloseScope b = new(); b.scope = a;
                 clearToken.ThrowIfCancellationRequested();
                 // The holding carries the exchange position id so a recorded issue can identify
                 // the exact position later.
@@ -52,9 +52,9 @@ public partial class MainWindow
                     // Each close gets its own 12-second budget, so one slow position cannot
                     // consume the time of the rest.
                     timeout.CancelAfter(TimeSpan.FromSeconds(12));
-                    result = await b.lpo.account.ClosePositionAsync(
-                        position, recovery, lmq.lmn.EnsureAuthorized,
-                        timeout.Token, b.lpp);
+                    result = await b.scope.account.ClosePositionAsync(
+                        position, recovery, run.window.EnsureAuthorized,
+                        timeout.Token, b.RecordIssue);
                 }
                 catch (Exception ex) when (!clearToken.IsCancellationRequested)
                 {
@@ -63,35 +63,35 @@ public partial class MainWindow
                     result = ex is OperationCanceledException
                         ? "请求超时，请核对当前持仓与委托。"
                         : ex.Message;
-                    b.lpo.issues.Add(new AccountClearIssue(
+                    b.scope.issues.Add(new AccountClearIssue(
                         b.holding, DescribeAccountClearError(ex)));
                 }
-                Logger.Log($"【一键清仓】{b.lpo.exchange} {position.Holding.Symbol} · {position.Holding.Position.Describe()} · {result}");
+                Logger.Log($"【一键清仓】{b.scope.exchange} {position.Holding.Symbol} · {position.Holding.Position.Describe()} · {result}");
             }
             // The final message comes from re-reading positions, not from the per-order results
             // logged above.
-            string message = await VerifyAccountClearAsync(a.exchange, a.lpi, clearToken, a.issues);
+            string message = await VerifyAccountClearAsync(a.exchange, a.RereadPositionsAsync, clearToken, a.issues);
             return confirmed > 0
                 ? message + $" 已复查 {confirmed} 笔按编号清仓的持仓。"
                 : message;
         }
 
-        internal async Task<string> lmu(
+        internal async Task<string> VerifyClearedAsync(
                         string exchange,
                         string[] symbols,
                         IReadOnlyList<AccountClearIssue> issues)
         {
-            aoh b = new(); b.lpq = this;
+            SymbolsRereadScope b = new(); b.clear = this;
             b.exchange = exchange; b.symbols = symbols;
             return await VerifyAccountClearAsync(
-                b.exchange, b.lpr, clearToken, issues);
+                b.exchange, b.RereadPositionsAsync, clearToken, issues);
         }
 
         /// <summary>
         /// Returns the positions found and the number of reads that failed; a failed bulk read
         /// counts as one.
         /// </summary>
-        internal async Task<(VenueContractPosition[], int)> lmv(string exchange, string[] symbols)
+        internal async Task<(VenueContractPosition[], int)> ReadExchangePositionsAsync(string exchange, string[] symbols)
         {
             clearToken.ThrowIfCancellationRequested();
             using var timeout = System.Threading.CancellationTokenSource
@@ -105,7 +105,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    return (await lmq.lmn.ReadAccountPositionsAsync(exchange, timeout.Token), 0);
+                    return (await run.window.ReadAccountPositionsAsync(exchange, timeout.Token), 0);
                 }
                 catch (Exception ex) when (!clearToken.IsCancellationRequested)
                 {
@@ -115,12 +115,12 @@ public partial class MainWindow
             }
             foreach (string symbol in symbols)
             {
-                aoi c = new(); c.symbol = symbol;
+                SymbolPositionScope c = new(); c.symbol = symbol;
                 try
                 {
-                    VenuePositionDisplay[] displays = await lmq.lmn.ReadInstrumentPositionsAsync(
+                    VenuePositionDisplay[] displays = await run.window.ReadInstrumentPositionsAsync(
                         new PerpetualInstrument(exchange, c.symbol), timeout.Token);
-                    rows.AddRange(displays.Select(c.lps));
+                    rows.AddRange(displays.Select(c.ToContractPosition));
                 }
                 catch (Exception ex) when (!clearToken.IsCancellationRequested)
                 {
@@ -138,38 +138,38 @@ public partial class MainWindow
                         string[] symbols,
                         PerpetualOrderRecovery recovery)
         {
-            aoc a = new(); a.lpb = this;
+            ExchangeClearScope a = new(); a.clear = this;
             a.exchange = exchange;
             clearToken.ThrowIfCancellationRequested();
-            // These exchanges close by position id through lmt and never use the symbol list.
+            // These exchanges close by position id through ClearByPositionIdAsync and never use the symbol list.
             if (a.exchange == "CoinW")
-                return await lmt(a.exchange,
-                    lmq.lmn.ReadCoinwAccount,
+                return await ClearByPositionIdAsync(a.exchange,
+                    run.window.ReadCoinwAccount,
                     recovery);
             if (a.exchange == "OrangeX")
-                return await lmt(a.exchange,
-                    lmq.lmn.ReadOrangexAccount,
+                return await ClearByPositionIdAsync(a.exchange,
+                    run.window.ReadOrangexAccount,
                     recovery);
             if (a.exchange == "CoinUp.io")
-                return await lmt(a.exchange,
-                    lmq.lmn.ReadCoinupAccount,
+                return await ClearByPositionIdAsync(a.exchange,
+                    run.window.ReadCoinupAccount,
                     recovery);
             if (a.exchange == "BingX")
-                return await lmt(a.exchange,
-                    lmq.lmn.ReadBingxTradingVenue,
+                return await ClearByPositionIdAsync(a.exchange,
+                    run.window.ReadBingxTradingVenue,
                     recovery);
             if (a.exchange == "OKX")
             {
                 // OKX closes through its native account path; issues are collected through the
                 // callback and passed to the final verification.
-                lmq.lmn.ReadOkxTradingVenue();
+                run.window.ReadOkxTradingVenue();
                 List<AccountClearIssue> nativeIssues = [];
                 var (nativeCount, _) = await iokxorder
                     .ClearNativeAccountPositionsAsync(
                         recovery,
-                        lmq.lmn.EnsureAuthorized, clearToken,
+                        run.window.EnsureAuthorized, clearToken,
                         null, nativeIssues.Add);
-                string message = await lmu(a.exchange, symbols, nativeIssues);
+                string message = await VerifyClearedAsync(a.exchange, symbols, nativeIssues);
                 return nativeCount > 0
                     ? message + $" 已核对 {nativeCount} 笔清仓委托。"
                     : message;
@@ -178,7 +178,7 @@ public partial class MainWindow
             // empty list means nothing can be checked.
             if (!HasBulkPositions(a.exchange) && symbols.Length == 0)
                 return a.exchange + " · 行情监控中没有可核对的合约。";
-            var (rows, unreadable) = await lmv(a.exchange, symbols);
+            var (rows, unreadable) = await ReadExchangePositionsAsync(a.exchange, symbols);
 
             if (unreadable > 0)
                 Logger.Log($"【一键清仓】{a.exchange} 有 {unreadable} 项持仓暂未查到。");
@@ -187,7 +187,7 @@ public partial class MainWindow
             // The WEEX native path is used only when every read succeeded, since it decides
             // targets from the full row set.
             WeexTradingVenue? weex = a.exchange == "WEEX" && unreadable == 0
-                ? (WeexTradingVenue)a.lpc(null)
+                ? (WeexTradingVenue)a.ReadClearVenue(null)
                 : null;
             var targetedSymbols = new HashSet<string>(StringComparer.Ordinal);
             if (weex is not null)
@@ -204,10 +204,10 @@ public partial class MainWindow
             if (unreadable == 0)
             {
                 int verifiedNative = (await VerifyFlatPendingClosesAsync(
-                    a.exchange, rows, a.lpc,
+                    a.exchange, rows, a.ReadClearVenue,
                     recovery, clearToken,
                     UsesPositionIdScope(a.exchange)
-                        ? new Func<long, IPositionScopedAccountCloseVenue>(a.lpd)
+                        ? new Func<long, IPositionScopedAccountCloseVenue>(a.ReadPositionScopedVenue)
                         : null)).Item1;
                 if (verifiedNative > 0)
                     verifiedNativeMessage += $" 已核对 {verifiedNative} 笔原清仓委托。";
@@ -226,8 +226,8 @@ public partial class MainWindow
             a.issues = new List<AccountClearIssue>();
             foreach (var row in rows)
             {
-                aod c = new(); c.lpe = a; c.row = row;
-                var instrument = new PerpetualInstrument(c.lpe.exchange, c.row.Symbol);
+                RowCloseScope c = new(); c.scope = a; c.row = row;
+                var instrument = new PerpetualInstrument(c.scope.exchange, c.row.Symbol);
                 try
                 {
                     clearToken.ThrowIfCancellationRequested();
@@ -239,61 +239,61 @@ public partial class MainWindow
                     {
                         timeout.CancelAfter(TimeSpan.FromSeconds(18));
                         string nativeResult = await weex.CloseNativePositionAsync(
-                            c.row, recovery, lmq.lmn.EnsureAuthorized,
-                            timeout.Token, c.lpf);
+                            c.row, recovery, run.window.EnsureAuthorized,
+                            timeout.Token, c.RecordIssue);
                         Logger.Log($"【一键清仓】{instrument} · {c.row.Position.Describe()} · {nativeResult}");
                         continue;
                     }
                     PerpetualTradeLeg leg;
-                    if (UsesPositionIdScope(c.lpe.exchange)
-                        && (c.lpe.exchange != "Crypto.com" || c.row.IsSeparated))
+                    if (UsesPositionIdScope(c.scope.exchange)
+                        && (c.scope.exchange != "Crypto.com" || c.row.IsSeparated))
                     {
                         long? parsed = PositionIdClose.ParseId(c.row.ExchangePositionId);
                         // Without a parseable id the close is refused rather than sent against an
                         // unscoped venue.
                         if (parsed is not { } positionId)
                             throw new ClearOrderNotSubmittedException("缺少持仓编号，本笔未发单。");
-                        var positionVenue = (IPerpetualTradingVenue)c.lpe.lpd(positionId);
+                        var positionVenue = (IPerpetualTradingVenue)c.scope.ReadPositionScopedVenue(positionId);
                         leg = new PerpetualTradeLeg(positionVenue, c.row.Symbol);
                     }
                     else
                     {
                         var margin = HtxMargin(c.row.Position.Margin);
-                        var venue = (IPerpetualTradingVenue)c.lpe.lpc(margin);
+                        var venue = (IPerpetualTradingVenue)c.scope.ReadClearVenue(margin);
                         leg = new PerpetualTradeLeg(venue, c.row.Symbol);
                     }
-                    if (c.lpe.exchange == "HTX")
+                    if (c.scope.exchange == "HTX")
                         timeout.CancelAfter(TimeSpan.FromSeconds(30));
                     string result = await CloseCurrentPositionAsync(
                         leg, c.row.Position.IsLong,
-                        recovery, lmq.lmn.EnsureAuthorized, timeout.Token, c.lpg);
+                        recovery, run.window.EnsureAuthorized, timeout.Token, c.ReportIssue);
                     Logger.Log($"【一键清仓】{instrument} · {c.row.Position.Describe()} · {result}");
                 }
                 catch (Exception ex) when (!clearToken.IsCancellationRequested)
                 {
-                    c.lpe.issues.Add(new AccountClearIssue(c.row, DescribeAccountClearError(ex)));
+                    c.scope.issues.Add(new AccountClearIssue(c.row, DescribeAccountClearError(ex)));
                     Logger.Log($"【一键清仓】{instrument} · {c.row.Position.Describe()} · {ex.Message}");
                 }
             }
             // The native verification notes are appended after the final position check.
-            return await lmu(a.exchange, symbols, a.issues) + verifiedNativeMessage;
+            return await VerifyClearedAsync(a.exchange, symbols, a.issues) + verifiedNativeMessage;
         }
     }
 
-    private sealed partial class anu
+    private sealed partial class ExchangePositionClear
     {
-        public PositionClearRun lmq;
+        public PositionClearRun run;
         public System.Threading.CancellationToken clearToken;
     }
 
     private sealed partial class PositionClearRun
     {
-        public MainWindow lmn;
+        public MainWindow window;
     }
 
-    private sealed class aoe
+    private sealed class PositionIdClearScope
     {
-        public anu lph;
+        public ExchangePositionClear clear;
         public string exchange;
         public IPositionIdCloseVenue account;
         public List<AccountClearIssue> issues;
@@ -302,15 +302,15 @@ public partial class MainWindow
         /// Re-reads the positions left after the closes under the same 25-second budget as the
         /// first read; a failed read counts as one problem.
         /// </summary>
-        internal async Task<(VenueContractPosition[], int)> lpi()
+        internal async Task<(VenueContractPosition[], int)> RereadPositionsAsync()
         {
             try
             {
-                using var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(lph.clearToken);
+                using var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(clear.clearToken);
                 timeout.CancelAfter(TimeSpan.FromSeconds(25));
                 return ((await account.ReadCloseTargetsAsync(timeout.Token)).Select(target => target.Holding).ToArray(), 0);
             }
-            catch (Exception ex) when (!lph.clearToken.IsCancellationRequested)
+            catch (Exception ex) when (!clear.clearToken.IsCancellationRequested)
             {
                 Logger.Log("【一键清仓】" + exchange + " 持仓复查未完成 · " + ex.Message);
                 return (Array.Empty<VenueContractPosition>(), 1);
@@ -318,33 +318,33 @@ public partial class MainWindow
         }
     }
 
-    private sealed class aog
+    private sealed class TargetCloseScope
     {
-        public aoe lpo;
+        public PositionIdClearScope scope;
         public VenueContractPosition holding;
 
-        internal void lpp(string reason) => lpo.issues.Add(new AccountClearIssue(holding, reason));
+        internal void RecordIssue(string reason) => scope.issues.Add(new AccountClearIssue(holding, reason));
     }
 
-    private sealed class aoh
+    private sealed class SymbolsRereadScope
     {
-        public anu lpq;
+        public ExchangePositionClear clear;
         public string exchange;
         public string[] symbols;
 
-        internal Task<(VenueContractPosition[], int)> lpr() => lpq.lmv(exchange, symbols);
+        internal Task<(VenueContractPosition[], int)> RereadPositionsAsync() => clear.ReadExchangePositionsAsync(exchange, symbols);
     }
 
-    private sealed class aoi
+    private sealed class SymbolPositionScope
     {
         public string symbol;
 
-        internal VenueContractPosition lps(VenuePositionDisplay position) => new(symbol, position);
+        internal VenueContractPosition ToContractPosition(VenuePositionDisplay position) => new(symbol, position);
     }
 
-    private sealed class aoc
+    private sealed class ExchangeClearScope
     {
-        public anu lpb;
+        public ExchangePositionClear clear;
         public string exchange;
         public IRecoverableAccountCloseVenue? clearVenue;
         public List<AccountClearIssue> issues;
@@ -353,9 +353,9 @@ public partial class MainWindow
         /// The exchange's venue in account-clear mode, built once per clear so that the closes and
         /// the checks share what it has read; HTX gets one per margin mode.
         /// </summary>
-        internal IRecoverableAccountCloseVenue lpc(string? margin)
+        internal IRecoverableAccountCloseVenue ReadClearVenue(string? margin)
         {
-            MainWindow window = lpb.lmq.lmn;
+            MainWindow window = clear.run.window;
             if (exchange == "HTX")
                 return window.ReadHtxTradingVenue(margin is null ? null : margin == "cross", true);
             return clearVenue ??= exchange switch
@@ -397,22 +397,22 @@ public partial class MainWindow
             };
         }
 
-        internal IPositionScopedAccountCloseVenue lpd(long positionId) => exchange switch
+        internal IPositionScopedAccountCloseVenue ReadPositionScopedVenue(long positionId) => exchange switch
         {
-            "Bitrue" => lpb.lmq.lmn.ReadBitrueTradingVenue(true, positionId),
-            "Deepcoin" => lpb.lmq.lmn.ReadDeepcoinTradingVenue(true, positionId),
-            _ => lpb.lmq.lmn.ReadCryptoComTradingVenue(true, positionId)
+            "Bitrue" => clear.run.window.ReadBitrueTradingVenue(true, positionId),
+            "Deepcoin" => clear.run.window.ReadDeepcoinTradingVenue(true, positionId),
+            _ => clear.run.window.ReadCryptoComTradingVenue(true, positionId)
         };
     }
 
-    private sealed class aod
+    private sealed class RowCloseScope
     {
-        public aoc lpe;
+        public ExchangeClearScope scope;
         public VenueContractPosition row;
 
-        internal void lpf(string reason) => lpe.issues.Add(new AccountClearIssue(row, reason));
+        internal void RecordIssue(string reason) => scope.issues.Add(new AccountClearIssue(row, reason));
 
-        internal void lpg(string reason) => lpf(reason);
+        internal void ReportIssue(string reason) => RecordIssue(reason);
     }
 
     /// <summary>

@@ -2,15 +2,15 @@ namespace bianokxnew;
 
 public partial class MainWindow
 {
-    private sealed partial class anz
+    private sealed partial class VenueClearSessions
     {
         /// <summary>
-        /// Sessions held together with the anu instance that owns them.
+        /// Sessions held together with the ExchangePositionClear instance that owns them.
         /// </summary>
         public PerpetualAutoSession[] sessions;
-        public anu lor;
+        public ExchangePositionClear clear;
 
-        public anz()
+        public VenueClearSessions()
         {
         }
     }
