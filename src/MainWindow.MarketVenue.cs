@@ -26,7 +26,7 @@ namespace bianokxnew
                     // shown under equity is a different measure for this exchange.
                     if (exchange == "CoinW")
                     {
-                        decimal balance = await lhv.ReadCoinwAccount().ReadUsdtAvailableBalanceAsync(timeout.Token);
+                        decimal balance = await window.ReadCoinwAccount().ReadUsdtAvailableBalanceAsync(timeout.Token);
                         return (balance, null);
                     }
 
@@ -34,7 +34,7 @@ namespace bianokxnew
                     // from the venue gets its own message instead of the generic no-equity text.
                     if (exchange == "Bitfinex")
                     {
-                        decimal? available = await lhv.ReadBitfinexTradingVenue(false).ReadDerivativeAvailableBalanceAsync(timeout.Token);
+                        decimal? available = await window.ReadBitfinexTradingVenue(false).ReadDerivativeAvailableBalanceAsync(timeout.Token);
                         if (available is decimal value)
                             return (value, null);
                         return (null, "Bitfinex · 未返回 USDt0 衍生品钱包可用余额。");
@@ -44,34 +44,34 @@ namespace bianokxnew
                     switch (exchange)
                     {
                         case "OrangeX":
-                            venue = lhv.ReadOrangexAccount();
+                            venue = window.ReadOrangexAccount();
                             break;
                         case "CoinUp.io":
-                            venue = lhv.ReadCoinupAccount();
+                            venue = window.ReadCoinupAccount();
                             break;
                         case "KuCoin":
-                            venue = lhv.ReadKucoinTradingVenue(true, false);
+                            venue = window.ReadKucoinTradingVenue(true, false);
                             break;
                         case "dYdX":
-                            venue = lhv.ReadDydxTradingVenue(true, false);
+                            venue = window.ReadDydxTradingVenue(true, false);
                             break;
                         case "Pacifica":
-                            venue = lhv.ReadPacificaTradingVenue(true, false);
+                            venue = window.ReadPacificaTradingVenue(true, false);
                             break;
                         case "Extended":
-                            venue = lhv.ReadExtendedTradingVenue(true, false);
+                            venue = window.ReadExtendedTradingVenue(true, false);
                             break;
                         case "Paradex":
-                            venue = lhv.ReadParadexTradingVenue(true, false);
+                            venue = window.ReadParadexTradingVenue(true, false);
                             break;
                         case "Lighter":
-                            venue = lhv.ReadLighterTradingVenue(true, false);
+                            venue = window.ReadLighterTradingVenue(true, false);
                             break;
                         case "edgeX":
-                            venue = lhv.ReadEdgeXTradingVenue(true, false);
+                            venue = window.ReadEdgeXTradingVenue(true, false);
                             break;
                         case "GRVT":
-                            venue = lhv.ReadGrvtAccount(false, false);
+                            venue = window.ReadGrvtAccount(false, false);
                             break;
                         default:
                             // Only exchanges that RankedMarketVenues allows for trading reach the
@@ -79,7 +79,7 @@ namespace bianokxnew
                             // implement IPerpetualEquityVenue, so both cases end at the
                             // unsupported notice below.
                             venue = RankedMarketVenues.CanTrade(exchange)
-                                ? lhv.ReadPerpetualTradingVenue(exchange) as IPerpetualEquityVenue
+                                ? window.ReadPerpetualTradingVenue(exchange) as IPerpetualEquityVenue
                                 : null;
                             break;
                     }

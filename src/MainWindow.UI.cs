@@ -443,11 +443,11 @@ public partial class MainWindow : Window
     /// _marketVenueEquityRead before it starts.
     /// </summary>
     Task<(decimal?, string)> ReadMarketVenueAccountAsync(string exchange)
-        => new VenueEquityQuery { lhv = this, timeout = _marketVenueEquityRead! }.ReadEquityAsync(exchange);
+        => new VenueEquityQuery { window = this, timeout = _marketVenueEquityRead! }.ReadEquityAsync(exchange);
 
     sealed partial class VenueEquityQuery
     {
-        public MainWindow lhv;
+        public MainWindow window;
         public CancellationTokenSource timeout;
     }
 
