@@ -153,7 +153,7 @@ public partial class MainWindow
                 return (Array.Empty<TradeFill>(), $"CoinW {coinwScope} 查询失败 · " + ex.Message, true, Array.Empty<CoinwTradeOrder>());
             }
         }
-        var coinup = new apm { lso = new LegHistoryScope { lsa = this, from = from, to = to, timeout = timeout }, leg = leg };
+        var coinup = new CoinupHistoryRead { historyScope = new LegHistoryScope { window = this, from = from, to = to, timeout = timeout }, leg = leg };
         (IReadOnlyList<TradeFill> historyFills, string historyStatus, bool incomplete) =
             await ReadHistoryAsync(leg.Exchange, all ? "全部品种" : leg.Symbol,
             async () =>

@@ -16,7 +16,7 @@ namespace bianokxnew
         /// </summary>
         private sealed class LegHistoryScope
         {
-            public MainWindow lsa;
+            public MainWindow window;
             public System.DateTimeOffset from;
             public System.DateTimeOffset to;
             public System.Threading.CancellationTokenSource timeout;
@@ -25,37 +25,37 @@ namespace bianokxnew
         /// <summary>
         /// The CoinUp.io single-contract history read; complete stays true for every other venue.
         /// </summary>
-        private sealed partial class apm
+        private sealed partial class CoinupHistoryRead
         {
-            public LegHistoryScope lso;
+            public LegHistoryScope historyScope;
             public PerpetualInstrument leg;
             public bool complete = true;
 
-            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(apn))]
+            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(CoinupHistoryStateMachine))]
             internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<TradeFill>> ReadCoinupTradeHistoryAsync()
             {
-                apn stateMachine = default(apn);
-                stateMachine.lsu = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>>.Create();
-                stateMachine.lsv = this;
-                stateMachine.lst = -1;
-                stateMachine.lsu.Start(ref stateMachine);
-                return stateMachine.lsu.Task;
+                CoinupHistoryStateMachine stateMachine = default(CoinupHistoryStateMachine);
+                stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>>.Create();
+                stateMachine.read = this;
+                stateMachine.machineState = -1;
+                stateMachine.builder.Start(ref stateMachine);
+                return stateMachine.builder.Task;
             }
 
-            internal partial struct apn : System.Runtime.CompilerServices.IAsyncStateMachine
+            internal partial struct CoinupHistoryStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
             {
-                public int lst;
+                public int machineState;
 
-                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>> lsu;
+                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>> builder;
 
-                public apm lsv;
+                public CoinupHistoryRead read;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool>> lsw;
+                private System.Runtime.CompilerServices.TaskAwaiter<System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool>> historyAwaiter;
 
                 void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
                 {
-                    int state = lst;
-                    apm scope = lsv;
+                    int state = machineState;
+                    CoinupHistoryRead scope = read;
                     System.Collections.Generic.IReadOnlyList<TradeFill> result;
                     try
                     {
@@ -64,22 +64,22 @@ namespace bianokxnew
                         // any other state starts the read.
                         if (state != 0)
                         {
-                            awaiter = scope.lso.lsa.ReadCoinupAccount().ReadTradeHistoryAsync(scope.leg.Symbol, scope.lso.from, scope.lso.to, scope.lso.timeout.Token).GetAwaiter();
+                            awaiter = scope.historyScope.window.ReadCoinupAccount().ReadTradeHistoryAsync(scope.leg.Symbol, scope.historyScope.from, scope.historyScope.to, scope.historyScope.timeout.Token).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
-                                lst = 0;
-                                lsw = awaiter;
-                                lsu.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                machineState = 0;
+                                historyAwaiter = awaiter;
+                                builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                 return;
                             }
                         }
                         else
                         {
-                            awaiter = lsw;
+                            awaiter = historyAwaiter;
                             // The stored awaiter is cleared before GetResult so the state machine
                             // holds no reference to the finished task.
-                            lsw = default(System.Runtime.CompilerServices.TaskAwaiter<System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool>>);
-                            lst = -1;
+                            historyAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter<System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool>>);
+                            machineState = -1;
                         }
                         System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool> result2 = awaiter.GetResult();
                         // The second tuple item reports that paging stopped early, so the read is
@@ -92,18 +92,18 @@ namespace bianokxnew
                     {
                         // State -2 marks the machine as finished, on both the exception and
                         // success paths.
-                        lst = -2;
-                        lsu.SetException(exception);
+                        machineState = -2;
+                        builder.SetException(exception);
                         return;
                     }
-                    lst = -2;
-                    lsu.SetResult(result);
+                    machineState = -2;
+                    builder.SetResult(result);
                 }
 
                 [System.Diagnostics.DebuggerHidden]
                 void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
                 {
-                    lsu.SetStateMachine(stateMachine);
+                    builder.SetStateMachine(stateMachine);
                 }
             }
         }
