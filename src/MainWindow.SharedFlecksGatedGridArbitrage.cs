@@ -315,7 +315,7 @@ namespace bianokxnew
             {
                 // Existing lines whose key is being set are removed first, then the new key/value
                 // lines appended, so each key appears once; lines without '=' are kept.
-                System.Collections.Generic.IEnumerable<string> enumerable = lines.Where(keepLineFilter ?? (keepLineFilter = KeepsLine)).Concat(values.Select(alv.kxh ?? (alv.kxh = alv.kqv.lfo)));
+                System.Collections.Generic.IEnumerable<string> enumerable = lines.Where(keepLineFilter ?? (keepLineFilter = KeepsLine)).Concat(values.Select(SettingLine.CachedToConfigLine ?? (SettingLine.CachedToConfigLine = SettingLine.Instance.ToConfigLine)));
                 FeeMultipliers? feeMultipliers = ratios;
                 // Fee and loss-limit settings are layered on only when they were supplied and
                 // valid, leaving earlier values untouched otherwise.
@@ -377,13 +377,13 @@ namespace bianokxnew
         /// <summary>
         /// SettingsUpdate's cached lambda: a setting back as its "key=value" config line.
         /// </summary>
-        private sealed class alv
+        private sealed class SettingLine
         {
-            public static readonly alv kqv = new alv();
+            public static readonly SettingLine Instance = new SettingLine();
 
-            public static Func<KeyValuePair<string, string>, string> kxh;
+            public static Func<KeyValuePair<string, string>, string> CachedToConfigLine;
 
-            internal string lfo(KeyValuePair<string, string> setting)
+            internal string ToConfigLine(KeyValuePair<string, string> setting)
             {
                 return setting.Key + "=" + setting.Value;
             }
