@@ -389,9 +389,9 @@ namespace bianokxnew
             }
         }
 
-        private sealed partial class aqh
+        private sealed partial class MarketScanRun
         {
-            public MainWindow luy;
+            public MainWindow window;
             public string scope;
             public string[] status;
             public string[] venues;
@@ -400,95 +400,95 @@ namespace bianokxnew
             public System.DateTimeOffset start;
             public System.DateTimeOffset now;
 
-            public aqh()
+            public MarketScanRun()
             {
             }
 
-            internal void luz()
+            internal void ShowStatus()
             {
                 // Status holds one entry per leg, index 0 for A and 1 for B.
-                luy.lblMarketScanStatus.Text = scope + " · A 腿 " + status[0] + " · B 腿 " + status[1];
+                window.lblMarketScanStatus.Text = scope + " · A 腿 " + status[0] + " · B 腿 " + status[1];
             }
 
-            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> lva(string venue, int index)
+            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> ReadVenueQuotesAsync(string venue, int index)
             {
-                return lvc(venue, index);
+                return ScanVenueAsync(venue, index);
             }
 
-            internal System.Collections.Generic.IEnumerable<System.ValueTuple<string, MarketScanQuote>> lvb(System.Collections.Generic.IReadOnlyList<MarketScanQuote> quotes, int index)
+            internal System.Collections.Generic.IEnumerable<System.ValueTuple<string, MarketScanQuote>> TagWithVenue(System.Collections.Generic.IReadOnlyList<MarketScanQuote> quotes, int index)
             {
                 // Each quote is tagged with the venue at the same index, so quotes from leg A and
                 // leg B stay distinguishable after merging.
                 return quotes.Select(quote=> (venues[index], quote));
             }
 
-            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(aqi))]
-            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> lvc(string venue, int index)
+            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(ScanVenueStateMachine))]
+            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> ScanVenueAsync(string venue, int index)
             {
-                aqi stateMachine = default(aqi);
-                stateMachine.lvi = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<MarketScanQuote>>.Create();
-                stateMachine.lvj = this;
+                ScanVenueStateMachine stateMachine = default(ScanVenueStateMachine);
+                stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<MarketScanQuote>>.Create();
+                stateMachine.scan = this;
                 stateMachine.venue = venue;
                 stateMachine.index = index;
-                stateMachine.lvh = -1;
-                stateMachine.lvi.Start(ref stateMachine);
-                return stateMachine.lvi.Task;
+                stateMachine.machineState = -1;
+                stateMachine.builder.Start(ref stateMachine);
+                return stateMachine.builder.Task;
             }
 
-            internal System.Threading.Tasks.Task<MarketScanQuote> lvd(string symbol, System.Threading.CancellationToken token)
+            internal System.Threading.Tasks.Task<MarketScanQuote> ReadBinanceDayAsync(string symbol, System.Threading.CancellationToken token)
             {
                 // The Binance read takes both start and now, while the OKX and Bitget reads take
                 // only start.
                 return bianokxnenw.ibinance.ReadMarketDayAsync(symbol, start, now, token);
             }
 
-            internal System.Threading.Tasks.Task<MarketScanQuote> lve(string symbol, System.Threading.CancellationToken token)
+            internal System.Threading.Tasks.Task<MarketScanQuote> ReadOkxDayAsync(string symbol, System.Threading.CancellationToken token)
             {
                 return iokxorder.ReadMarketDayAsync(symbol, start, token);
             }
 
-            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<ListedContract>> lvf(System.Threading.CancellationToken token)
+            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<ListedContract>> ReadBitgetContractsAsync(System.Threading.CancellationToken token)
             {
-                return luy.ReadMarketVenueContractsAsync("Bitget", token);
+                return window.ReadMarketVenueContractsAsync("Bitget", token);
             }
 
-            internal System.Threading.Tasks.Task<MarketScanQuote> lvg(string symbol, System.Threading.CancellationToken token)
+            internal System.Threading.Tasks.Task<MarketScanQuote> ReadBitgetDayAsync(string symbol, System.Threading.CancellationToken token)
             {
                 return BitgetTradingVenue.ReadMarketDayAsync(PairVenueHttp, symbol, start, token);
             }
 
             [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-            internal partial struct aqi : System.Runtime.CompilerServices.IAsyncStateMachine
+            internal partial struct ScanVenueStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
             {
-                public int lvh;
+                public int machineState;
 
-                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> lvi;
+                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> builder;
 
-                public aqh lvj;
+                public MarketScanRun scan;
 
                 public string venue;
 
                 public int index;
 
-                private aqk lvk;
+                private VenueScanScope venueScope;
 
-                private aql lvl;
+                private ContractScanScope contractScope;
 
-                private PublicFuturesProbe lvm;
+                private PublicFuturesProbe probe;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<ListedContract>> lvn;
+                private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<ListedContract>> contractsAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<(ListedContract[] Market, PublicFuturesRow[] Public)> lvo;
+                private System.Runtime.CompilerServices.TaskAwaiter<(ListedContract[] Market, PublicFuturesRow[] Public)> marketAndPublicAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<PublicFuturesRow[]> lvp;
+                private System.Runtime.CompilerServices.TaskAwaiter<PublicFuturesRow[]> publicRowsAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<MarketScanQuote[]> lvq;
+                private System.Runtime.CompilerServices.TaskAwaiter<MarketScanQuote[]> quoteArrayAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<ListedContract[]> lvr;
+                private System.Runtime.CompilerServices.TaskAwaiter<ListedContract[]> contractArrayAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<PublicFuturesProbe> lvs;
+                private System.Runtime.CompilerServices.TaskAwaiter<PublicFuturesProbe> probeAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> lvt;
+                private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> quotesAwaiter;
             }
         }
     }

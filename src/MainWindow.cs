@@ -53,7 +53,7 @@ public partial class MainWindow
         var scope = rolling ? "滚动 24 小时" : $"{start:yyyy-MM-dd}（北京时间）";
         var status = venues.Select(venue => venue + " 正在读取行情").ToArray();
         lblMarketScanStatus.Text = $"{scope} · " + string.Join(" · ", status);
-        var scan = new aqh { luy = this, rolling = rolling, cancellation = cancellation, start = start, now = now };
+        var scan = new MarketScanRun { window = this, rolling = rolling, cancellation = cancellation, start = start, now = now };
         try
         {
             // Each venue catches its own failures and returns an empty array, so one venue failing
@@ -62,7 +62,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    var quotes = await scan.lva(venue, index);
+                    var quotes = await scan.ReadVenueQuotesAsync(venue, index);
                     status[index] = $"{venue} {quotes.Count} 个";
                     return quotes;
                 }
@@ -113,9 +113,9 @@ public partial class MainWindow
     private Task<IReadOnlyList<MarketScanQuote>> ReadMarketScanQuotesAsync(
         string venue, DateTimeOffset start, DateTimeOffset now, CancellationToken token)
     {
-        var scan = new aqh { luy = this, start = start, now = now };
+        var scan = new MarketScanRun { window = this, start = start, now = now };
         return MarketScanner.ScanExchangeAsync(ct => ReadMarketVenueContractsAsync(venue, ct),
-            venue switch { "币安" => scan.lvd, "OKX" => scan.lve, _ => scan.lvg }, (_, _, _) => { }, token);
+            venue switch { "币安" => scan.ReadBinanceDayAsync, "OKX" => scan.ReadOkxDayAsync, _ => scan.ReadBitgetDayAsync }, (_, _, _) => { }, token);
     }
 
     private async Task<IReadOnlyList<MarketScanQuote>> ReadRankedMarketScanQuotesAsync(
@@ -421,13 +421,13 @@ public partial class MainWindow
 
     private void MarketScanSelectionChanged(object sender, SelectionChangedEventArgs e) => UpdateMarketScanRanking();
 
-    private sealed partial class aqh
+    private sealed partial class MarketScanRun
     {
-        private sealed class aqk;
+        private sealed class VenueScanScope;
 
-        private sealed class aql;
+        private sealed class ContractScanScope;
 
-        internal partial struct aqi
+        internal partial struct ScanVenueStateMachine
         {
             /// <summary>
             /// One venue's scan: the rolling or today read, as ScanSelectedMarketsAsync runs it.
@@ -436,31 +436,31 @@ public partial class MainWindow
             {
                 try
                 {
-                    if (lvh != 0)
+                    if (machineState != 0)
                     {
-                        lvt = (lvj.rolling
-                            ? lvj.luy.ReadRankedMarketScanQuotesAsync(venue, lvj.now, lvj.cancellation.Token)
-                            : lvj.luy.ReadMarketScanQuotesAsync(venue, lvj.start, lvj.now, lvj.cancellation.Token))
+                        quotesAwaiter = (scan.rolling
+                            ? scan.window.ReadRankedMarketScanQuotesAsync(venue, scan.now, scan.cancellation.Token)
+                            : scan.window.ReadMarketScanQuotesAsync(venue, scan.start, scan.now, scan.cancellation.Token))
                             .GetAwaiter();
-                        if (!lvt.IsCompleted)
+                        if (!quotesAwaiter.IsCompleted)
                         {
-                            lvh = 0;
-                            lvi.AwaitUnsafeOnCompleted(ref lvt, ref this);
+                            machineState = 0;
+                            builder.AwaitUnsafeOnCompleted(ref quotesAwaiter, ref this);
                             return;
                         }
                     }
-                    lvh = -2;
-                    lvi.SetResult(lvt.GetResult());
+                    machineState = -2;
+                    builder.SetResult(quotesAwaiter.GetResult());
                 }
                 catch (Exception ex)
                 {
-                    lvh = -2;
-                    lvi.SetException(ex);
+                    machineState = -2;
+                    builder.SetException(ex);
                 }
             }
 
             public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
-                => lvi.SetStateMachine(stateMachine);
+                => builder.SetStateMachine(stateMachine);
         }
     }
 }
