@@ -30,12 +30,12 @@ namespace bianokxnew
         private const string ProductsPath = "/public/products";
         private readonly Dictionary<string, bool> _clearModes = new Dictionary<string, bool>(StringComparer.Ordinal);
         private readonly Dictionary<(string Symbol, bool IsLong), ClosePositionState> _recoveredPositions = new Dictionary<(string Symbol, bool IsLong), ClosePositionState>();
-        private HttpClient pit;
-        private string piu;
-        private string piv;
+        private HttpClient _client;
+        private string _key;
+        private string _secret;
 
         // 初始化
-        public PhemexTradingVenue(HttpClient client, string key, string secret) { pit = client; piu = key; piv = secret; }
+        public PhemexTradingVenue(HttpClient client, string key, string secret) { _client = client; _key = key; _secret = secret; }
 
         // 统一交易场所接口实现
         public string Exchange => Name;
@@ -154,8 +154,8 @@ namespace bianokxnew
         public async Task<PerpetualTradingSnapshot> ReadTradingSnapshotAsync(string symbol, CancellationToken token)
         {
             string query = SymbolQuery(symbol);
-            Task<JsonElement[]> products = ReadProductsAsync(pit, token);
-            Task<JsonElement> ticker = SendPublicAsync(pit, TickerPath, query, token);
+            Task<JsonElement[]> products = ReadProductsAsync(_client, token);
+            Task<JsonElement> ticker = SendPublicAsync(_client, TickerPath, query, token);
             Task<JsonElement> positions = ReadUsdtPositionsAsync(symbol, token);
             Task<JsonElement>? fees = AccountClearOnly ? null :
                 SendPrivateAsync("/api-data/futures/fee-rate", "settleCurrency=USDT", token);
@@ -643,12 +643,12 @@ namespace bianokxnew
             // separators. The request expires 30 seconds from now.
             string expires = DateTimeOffset.UtcNow.AddSeconds(30).ToUnixTimeSeconds()
                 .ToString(CultureInfo.InvariantCulture);
-            request.Headers.Add("x-phemex-access-token", piu);
+            request.Headers.Add("x-phemex-access-token", _key);
             request.Headers.Add("x-phemex-request-expiry", expires);
             request.Headers.Add("x-phemex-request-signature", Convert.ToHexString(
-                HMACSHA256.HashData(Encoding.UTF8.GetBytes(piv),
+                HMACSHA256.HashData(Encoding.UTF8.GetBytes(_secret),
                     Encoding.UTF8.GetBytes(path + query + expires + body))).ToLowerInvariant());
-            return SendAsync(pit, request, token);
+            return SendAsync(_client, request, token);
         }
 
         private static Task<JsonElement> SendPublicAsync(HttpClient http, string path, string query,
