@@ -16,7 +16,7 @@ namespace bianokxnew
         /// </summary>
         private sealed class LegHistoryScope
         {
-            public MainWindow lsa;
+            public MainWindow window;
             public System.DateTimeOffset from;
             public System.DateTimeOffset to;
             public System.Threading.CancellationTokenSource timeout;
@@ -25,37 +25,37 @@ namespace bianokxnew
         /// <summary>
         /// The CoinUp.io single-contract history read; complete stays true for every other venue.
         /// </summary>
-        private sealed partial class apm
+        private sealed partial class CoinupHistoryRead
         {
-            public LegHistoryScope lso;
+            public LegHistoryScope historyScope;
             public PerpetualInstrument leg;
             public bool complete = true;
 
-            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(apn))]
+            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(CoinupHistoryStateMachine))]
             internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<TradeFill>> ReadCoinupTradeHistoryAsync()
             {
-                apn stateMachine = default(apn);
-                stateMachine.lsu = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>>.Create();
-                stateMachine.lsv = this;
-                stateMachine.lst = -1;
-                stateMachine.lsu.Start(ref stateMachine);
-                return stateMachine.lsu.Task;
+                CoinupHistoryStateMachine stateMachine = default(CoinupHistoryStateMachine);
+                stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>>.Create();
+                stateMachine.read = this;
+                stateMachine.machineState = -1;
+                stateMachine.builder.Start(ref stateMachine);
+                return stateMachine.builder.Task;
             }
 
-            internal partial struct apn : System.Runtime.CompilerServices.IAsyncStateMachine
+            internal partial struct CoinupHistoryStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
             {
-                public int lst;
+                public int machineState;
 
-                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>> lsu;
+                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<TradeFill>> builder;
 
-                public apm lsv;
+                public CoinupHistoryRead read;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool>> lsw;
+                private System.Runtime.CompilerServices.TaskAwaiter<System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool>> historyAwaiter;
 
                 void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
                 {
-                    int state = lst;
-                    apm scope = lsv;
+                    int state = machineState;
+                    CoinupHistoryRead scope = read;
                     System.Collections.Generic.IReadOnlyList<TradeFill> result;
                     try
                     {
@@ -64,22 +64,22 @@ namespace bianokxnew
                         // any other state starts the read.
                         if (state != 0)
                         {
-                            awaiter = scope.lso.lsa.ReadCoinupAccount().ReadTradeHistoryAsync(scope.leg.Symbol, scope.lso.from, scope.lso.to, scope.lso.timeout.Token).GetAwaiter();
+                            awaiter = scope.historyScope.window.ReadCoinupAccount().ReadTradeHistoryAsync(scope.leg.Symbol, scope.historyScope.from, scope.historyScope.to, scope.historyScope.timeout.Token).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
-                                lst = 0;
-                                lsw = awaiter;
-                                lsu.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                machineState = 0;
+                                historyAwaiter = awaiter;
+                                builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                 return;
                             }
                         }
                         else
                         {
-                            awaiter = lsw;
+                            awaiter = historyAwaiter;
                             // The stored awaiter is cleared before GetResult so the state machine
                             // holds no reference to the finished task.
-                            lsw = default(System.Runtime.CompilerServices.TaskAwaiter<System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool>>);
-                            lst = -1;
+                            historyAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter<System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool>>);
+                            machineState = -1;
                         }
                         System.ValueTuple<System.Collections.Generic.IReadOnlyList<TradeFill>, bool> result2 = awaiter.GetResult();
                         // The second tuple item reports that paging stopped early, so the read is
@@ -92,18 +92,18 @@ namespace bianokxnew
                     {
                         // State -2 marks the machine as finished, on both the exception and
                         // success paths.
-                        lst = -2;
-                        lsu.SetException(exception);
+                        machineState = -2;
+                        builder.SetException(exception);
                         return;
                     }
-                    lst = -2;
-                    lsu.SetResult(result);
+                    machineState = -2;
+                    builder.SetResult(result);
                 }
 
                 [System.Diagnostics.DebuggerHidden]
                 void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
                 {
-                    lsu.SetStateMachine(stateMachine);
+                    builder.SetStateMachine(stateMachine);
                 }
             }
         }
@@ -315,7 +315,7 @@ namespace bianokxnew
             {
                 // Existing lines whose key is being set are removed first, then the new key/value
                 // lines appended, so each key appears once; lines without '=' are kept.
-                System.Collections.Generic.IEnumerable<string> enumerable = lines.Where(keepLineFilter ?? (keepLineFilter = KeepsLine)).Concat(values.Select(alv.kxh ?? (alv.kxh = alv.kqv.lfo)));
+                System.Collections.Generic.IEnumerable<string> enumerable = lines.Where(keepLineFilter ?? (keepLineFilter = KeepsLine)).Concat(values.Select(SettingLine.CachedToConfigLine ?? (SettingLine.CachedToConfigLine = SettingLine.Instance.ToConfigLine)));
                 FeeMultipliers? feeMultipliers = ratios;
                 // Fee and loss-limit settings are layered on only when they were supplied and
                 // valid, leaving earlier values untouched otherwise.
@@ -377,21 +377,21 @@ namespace bianokxnew
         /// <summary>
         /// SettingsUpdate's cached lambda: a setting back as its "key=value" config line.
         /// </summary>
-        private sealed class alv
+        private sealed class SettingLine
         {
-            public static readonly alv kqv = new alv();
+            public static readonly SettingLine Instance = new SettingLine();
 
-            public static Func<KeyValuePair<string, string>, string> kxh;
+            public static Func<KeyValuePair<string, string>, string> CachedToConfigLine;
 
-            internal string lfo(KeyValuePair<string, string> setting)
+            internal string ToConfigLine(KeyValuePair<string, string> setting)
             {
                 return setting.Key + "=" + setting.Value;
             }
         }
 
-        private sealed partial class aqh
+        private sealed partial class MarketScanRun
         {
-            public MainWindow luy;
+            public MainWindow window;
             public string scope;
             public string[] status;
             public string[] venues;
@@ -400,95 +400,95 @@ namespace bianokxnew
             public System.DateTimeOffset start;
             public System.DateTimeOffset now;
 
-            public aqh()
+            public MarketScanRun()
             {
             }
 
-            internal void luz()
+            internal void ShowStatus()
             {
                 // Status holds one entry per leg, index 0 for A and 1 for B.
-                luy.lblMarketScanStatus.Text = scope + " · A 腿 " + status[0] + " · B 腿 " + status[1];
+                window.lblMarketScanStatus.Text = scope + " · A 腿 " + status[0] + " · B 腿 " + status[1];
             }
 
-            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> lva(string venue, int index)
+            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> ReadVenueQuotesAsync(string venue, int index)
             {
-                return lvc(venue, index);
+                return ScanVenueAsync(venue, index);
             }
 
-            internal System.Collections.Generic.IEnumerable<System.ValueTuple<string, MarketScanQuote>> lvb(System.Collections.Generic.IReadOnlyList<MarketScanQuote> quotes, int index)
+            internal System.Collections.Generic.IEnumerable<System.ValueTuple<string, MarketScanQuote>> TagWithVenue(System.Collections.Generic.IReadOnlyList<MarketScanQuote> quotes, int index)
             {
                 // Each quote is tagged with the venue at the same index, so quotes from leg A and
                 // leg B stay distinguishable after merging.
                 return quotes.Select(quote=> (venues[index], quote));
             }
 
-            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(aqi))]
-            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> lvc(string venue, int index)
+            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(ScanVenueStateMachine))]
+            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> ScanVenueAsync(string venue, int index)
             {
-                aqi stateMachine = default(aqi);
-                stateMachine.lvi = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<MarketScanQuote>>.Create();
-                stateMachine.lvj = this;
+                ScanVenueStateMachine stateMachine = default(ScanVenueStateMachine);
+                stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<MarketScanQuote>>.Create();
+                stateMachine.scan = this;
                 stateMachine.venue = venue;
                 stateMachine.index = index;
-                stateMachine.lvh = -1;
-                stateMachine.lvi.Start(ref stateMachine);
-                return stateMachine.lvi.Task;
+                stateMachine.machineState = -1;
+                stateMachine.builder.Start(ref stateMachine);
+                return stateMachine.builder.Task;
             }
 
-            internal System.Threading.Tasks.Task<MarketScanQuote> lvd(string symbol, System.Threading.CancellationToken token)
+            internal System.Threading.Tasks.Task<MarketScanQuote> ReadBinanceDayAsync(string symbol, System.Threading.CancellationToken token)
             {
                 // The Binance read takes both start and now, while the OKX and Bitget reads take
                 // only start.
                 return bianokxnenw.ibinance.ReadMarketDayAsync(symbol, start, now, token);
             }
 
-            internal System.Threading.Tasks.Task<MarketScanQuote> lve(string symbol, System.Threading.CancellationToken token)
+            internal System.Threading.Tasks.Task<MarketScanQuote> ReadOkxDayAsync(string symbol, System.Threading.CancellationToken token)
             {
                 return iokxorder.ReadMarketDayAsync(symbol, start, token);
             }
 
-            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<ListedContract>> lvf(System.Threading.CancellationToken token)
+            internal System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<ListedContract>> ReadBitgetContractsAsync(System.Threading.CancellationToken token)
             {
-                return luy.ReadMarketVenueContractsAsync("Bitget", token);
+                return window.ReadMarketVenueContractsAsync("Bitget", token);
             }
 
-            internal System.Threading.Tasks.Task<MarketScanQuote> lvg(string symbol, System.Threading.CancellationToken token)
+            internal System.Threading.Tasks.Task<MarketScanQuote> ReadBitgetDayAsync(string symbol, System.Threading.CancellationToken token)
             {
                 return BitgetTradingVenue.ReadMarketDayAsync(PairVenueHttp, symbol, start, token);
             }
 
             [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-            internal partial struct aqi : System.Runtime.CompilerServices.IAsyncStateMachine
+            internal partial struct ScanVenueStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
             {
-                public int lvh;
+                public int machineState;
 
-                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> lvi;
+                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> builder;
 
-                public aqh lvj;
+                public MarketScanRun scan;
 
                 public string venue;
 
                 public int index;
 
-                private aqk lvk;
+                private VenueScanScope venueScope;
 
-                private aql lvl;
+                private ContractScanScope contractScope;
 
-                private PublicFuturesProbe lvm;
+                private PublicFuturesProbe probe;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<ListedContract>> lvn;
+                private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<ListedContract>> contractsAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<(ListedContract[] Market, PublicFuturesRow[] Public)> lvo;
+                private System.Runtime.CompilerServices.TaskAwaiter<(ListedContract[] Market, PublicFuturesRow[] Public)> marketAndPublicAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<PublicFuturesRow[]> lvp;
+                private System.Runtime.CompilerServices.TaskAwaiter<PublicFuturesRow[]> publicRowsAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<MarketScanQuote[]> lvq;
+                private System.Runtime.CompilerServices.TaskAwaiter<MarketScanQuote[]> quoteArrayAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<ListedContract[]> lvr;
+                private System.Runtime.CompilerServices.TaskAwaiter<ListedContract[]> contractArrayAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<PublicFuturesProbe> lvs;
+                private System.Runtime.CompilerServices.TaskAwaiter<PublicFuturesProbe> probeAwaiter;
 
-                private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> lvt;
+                private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.IReadOnlyList<MarketScanQuote>> quotesAwaiter;
             }
         }
     }
