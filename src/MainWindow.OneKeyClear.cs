@@ -141,7 +141,8 @@ public partial class MainWindow
             ExchangeClearScope a = new(); a.clear = this;
             a.exchange = exchange;
             clearToken.ThrowIfCancellationRequested();
-            // These exchanges close by position id through ClearByPositionIdAsync and never use the symbol list.
+            // These exchanges close by position id through ClearByPositionIdAsync and never use the
+            // symbol list.
             if (a.exchange == "CoinW")
                 return await ClearByPositionIdAsync(a.exchange,
                     run.window.ReadCoinwAccount,
