@@ -546,29 +546,26 @@ internal sealed class HtxTradingVenue : IRecoverableAccountCloseVenue, IPerpetua
                 && (rowMargin == "cross" || rowMargin == "isolated") && Text(row, "contract_code") == symbol
                 && Text(row, "margin_currency") == "USDT";
             if (external) continue;
-            if (!external)
-            {
-                var isLong = ReadPositionDirection(row);
-                var mode = Text(row, "position_mode");
-                var available = Decimal(row, "available");
-                var createdText = Text(row, "created_time");
-                long? created = long.TryParse(createdText, NumberStyles.None,
-                        CultureInfo.InvariantCulture, out var milliseconds) && milliseconds > 0
-                    ? milliseconds
-                    : null;
-                // Every non-empty row must pass, or the whole read fails. TryAdd rejects a second
-                // row for one direction, and one-way mode allows only one direction.
-                if (Text(row, "contract_code") == symbol && rowMargin == MarginName
-                    && Text(row, "margin_currency") == "USDT"
-                    && (mode.Length == 0 || mode == (account.Hedge ? "dual_side" : "single_side"))
-                    && (!account.Hedge || Text(row, "position_side") != "both")
-                    && (AccountClearOnly || Decimal(row, "lever_rate") == (isLong ? account.LongLeverage
-                        : account.ShortLeverage) && available == units)
-                    && units >= 0 && available >= 0 && available <= units
-                    && by.TryAdd(isLong, new OpenPosition(units, available, created))
-                    && (account.Hedge || by.Count <= 1))
-                    continue;
-            }
+            var isLong = ReadPositionDirection(row);
+            var mode = Text(row, "position_mode");
+            var available = Decimal(row, "available");
+            var createdText = Text(row, "created_time");
+            long? created = long.TryParse(createdText, NumberStyles.None,
+                    CultureInfo.InvariantCulture, out var milliseconds) && milliseconds > 0
+                ? milliseconds
+                : null;
+            // Every non-empty row must pass, or the whole read fails. TryAdd rejects a second
+            // row for one direction, and one-way mode allows only one direction.
+            if (Text(row, "contract_code") == symbol && rowMargin == MarginName
+                && Text(row, "margin_currency") == "USDT"
+                && (mode.Length == 0 || mode == (account.Hedge ? "dual_side" : "single_side"))
+                && (!account.Hedge || Text(row, "position_side") != "both")
+                && (AccountClearOnly || Decimal(row, "lever_rate") == (isLong ? account.LongLeverage
+                    : account.ShortLeverage) && available == units)
+                && units >= 0 && available >= 0 && available <= units
+                && by.TryAdd(isLong, new OpenPosition(units, available, created))
+                && (account.Hedge || by.Count <= 1))
+                continue;
             throw new InvalidDataException("HTX V5 仓位与当前模式不符，或有仓位被占用。");
         }
         return (by.GetValueOrDefault(true), by.GetValueOrDefault(false));

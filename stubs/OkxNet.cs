@@ -38,7 +38,8 @@ namespace OKX.Net.Objects.Options
 
 namespace OKX.Net.Objects.Account
 {
-    // MainWindow.PerpetualPairSetup and MainWindow.LegHistory import this namespace; nothing in it is used.
+    // MainWindow.PerpetualPairSetup and MainWindow.LegHistory import this namespace; nothing in it
+    // is used.
     internal static class OKXAccountModels;
 }
 
