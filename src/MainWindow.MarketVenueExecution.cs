@@ -201,8 +201,8 @@ namespace bianokxnew
         {
             if (result.State == PairExecutionState.Completed)
             {
-                // Only a fully opened result sets a definite state; partial results are marked for
-                // checking and other states leave the row as it was.
+                // Only a full fill, opening or closing, sets a definite state; partial results are marked
+                // for checking and other states leave the row as it was.
                 row.持仓状态 = closing ? "无" : direction ? "多" : "空";
             }
             if (result.State == PairExecutionState.NeedsReview)
